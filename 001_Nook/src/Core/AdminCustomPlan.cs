@@ -69,3 +69,7 @@ public class AdminCustomPlan
         return o;
     }
 }
+
+/// <summary>How a plan limit is set: the plan's standard value, no limit, or a number. The order
+/// matches the editor's three choices.</summary>
+public enum LimitMode { Standard, Unlimited, Number }

@@ -32,3 +32,9 @@ public record Channel(
     /// </summary>
     public bool IsDM => Kind == "dm";
 }
+
+/// <summary>
+/// A channel as the browse list shows it, whether or not the person is in it.
+/// </summary>
+public record BrowseChannel(int Id, string? Name, string Kind, string? Topic = null, int? MemberCount = null, bool? IsMember = null);
+public record BrowseResult(List<BrowseChannel> Channels);

@@ -30,3 +30,9 @@ public record MailAttachment(
     long? Size,
     string? ContentId = null,
     bool? Inline = null);
+
+/// <summary>
+/// Path is the folder's key on the server; Special names a well-known folder ("inbox", "sent",
+/// "drafts", "trash", "junk", "archive", "flagged", "all") and is null for the person's own.
+/// </summary>
+public record MailFolder(string Path, string Name, string? FullName = null, string? Special = null, int? Unseen = null);

@@ -53,7 +53,7 @@ public static partial class Markup
             // Groups are tested in pattern order; group 6 only holds the bold or italic marker, so
             // it is never tested itself.
             if (m.Groups[1].Success)
-            { var id = int.Parse(m.Groups[1].Value); spans.Add(new(id == meId ? SpanKind.Self : SpanKind.Mention, "@" + (name(id) ?? L.T("common.someone")))); }
+            { var id = int.Parse(m.Groups[1].Value); spans.Add(new(id == meId ? SpanKind.MeMention : SpanKind.Mention, "@" + (name(id) ?? L.T("common.someone")))); }
             else if (m.Groups[2].Success) spans.Add(new(SpanKind.Special, "@" + m.Groups[2].Value));
             else if (m.Groups[3].Success) spans.Add(new(SpanKind.Special, "@" + L.T("format.group"), "g:" + m.Groups[3].Value));
             else if (m.Groups[4].Success) { var u = m.Groups[4].Value; spans.Add(new(SpanKind.Link, u, u.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? u : "https://" + u)); }
@@ -141,3 +141,5 @@ public static partial class Markup
         return result;
     }
 }
+
+public enum SpanKind { Text, Bold, Italic, Strike, Code, Mention, MeMention, Special, Link }

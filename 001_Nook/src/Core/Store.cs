@@ -10,7 +10,7 @@ namespace Nook.Core;
 /// Single app-wide state holder. Fields are mutated from async continuations and socket callbacks;
 /// UI listeners are reached through Changed, posted to the UI thread by Notify.
 /// </summary>
-public class Store
+public partial class Store
 {
     /// <summary>Where unsent drafts are kept between runs.</summary>
     static readonly string DraftFile = Path.Combine(

@@ -19,4 +19,9 @@ namespace Nook.Core
     // its start.
     public record NotificationLink(int? MessageId = null, int? ChannelId = null, int? ParentId = null,
         int? EventId = null, long? Start = null, string? Color = null);
+
+    // An activity notice: Kind is "task", "reminder", "import", "missed_call" or "event_invite".
+    public record AppNotification(int Id, string Kind, string? Title, string? Body, long At,
+        NotificationLink? Link = null);
+    public record NotificationList(List<AppNotification> Notifications, int Unread);
 }

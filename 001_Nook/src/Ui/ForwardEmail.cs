@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Nook.Core;
-using static Nook.Ui.Subview;
 
 namespace Nook.Ui {
     /// <summary>A forwarded email rendered as a self-contained card.</summary>

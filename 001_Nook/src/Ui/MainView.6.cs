@@ -140,6 +140,7 @@ public partial class MainView : UserControl
 		}
 	}
 
+#if MV6_UPDATE_ROW // A repeat of MainView.8's UpdateRow, written against an Updater API (Apply, LaunchApply) that doesn't exist; MainView.8's copy is built.
 	/// The update row; shows download progress while applying.
 	Control? UpdateRow(Flyout? menu)
 	{
@@ -182,6 +183,7 @@ public partial class MainView : UserControl
 		return b;
 	}
 
+#endif
 	/// Settings -> Check for updates: swaps in the update row, or shows the status, in place.
 	Control? CheckUpdatesRow(Flyout menu)
 	{

@@ -1,0 +1,53 @@
+using Microsoft.AspNetCore.Builder;
+using Nook.Core;
+using NookServer;
+using Xunit;
+
+namespace Nook.Tests;
+
+/// <summary>
+/// Starts the stub Nook server in-process on 127.0.0.1 with a free port and points the client at
+/// it (NOOK_SERVER), with its own settings folder, once for every test in the "stub" collection.
+/// </summary>
+public sealed class StubFixture : IAsyncLifetime
+{
+    public const string Email = "ada@nook.test";
+    public const string Password = "nook-demo-1";
+
+    public WebApplication Server { get; private set; } = null!;
+    public string Url { get; private set; } = "";
+
+    public async Task InitializeAsync()
+    {
+        // Before any client type reads its folders: the session file and the language choice
+        // then live in a folder of this run's own.
+        var home = Directory.CreateTempSubdirectory("nook-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Server = StubServer.Build(["--urls", "http://127.0.0.1:0"]);
+        await Server.StartAsync();
+        Url = Server.Urls.First();
+        Environment.SetEnvironmentVariable("NOOK_SERVER", Url);
+    }
+
+    public async Task DisposeAsync() => await Server.DisposeAsync();
+
+    /// <summary>A client with no stored session.</summary>
+    public Store NewStore()
+    {
+        var store = new Store();
+        store.Api.ForgetSession();
+        return store;
+    }
+
+    /// <summary>A client signed in as the seed account, in its workspace.</summary>
+    public async Task<Store> SignedIn(string email = Email, string password = Password)
+    {
+        var store = NewStore();
+        await store.SignIn(email, password);
+        return store;
+    }
+}
+
+[CollectionDefinition("stub")]
+public sealed class StubCollection : ICollectionFixture<StubFixture> { }
