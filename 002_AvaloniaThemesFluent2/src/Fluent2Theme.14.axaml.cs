@@ -5,7 +5,7 @@ using Avalonia.Styling;
 namespace Avalonia.Themes.Fluent2;
 public partial class Fluent2Theme : Styles, IResourceNode
 {
-    private class d
+    private partial class d
     {
         public static object? Build_2261(IServiceProvider? e)
         {

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Themes.Fluent2.Controls;
 using Avalonia.Styling;
 
 namespace Avalonia.Themes.Fluent2;

@@ -51,7 +51,7 @@ namespace Avalonia.Themes.Fluent2
         /// entry, so two methods with identical bodies are still separate entries and can't be
         /// merged or renumbered without changing what refers to them.
         /// </summary>
-        private class d
+        private partial class d
         {
             /// <summary>
             /// A static resource lookup finds the named brush once, when this entry is built. The

@@ -16,7 +16,7 @@ namespace Avalonia.Themes.Fluent2
         /// Three kinds exist: lookups that resolve an existing resource once, brushes whose colour
         /// stays bound to an accent resource, and brushes with a fixed colour.
         /// </summary>
-        private class d
+        private partial class d
         {
             /// <summary>
             /// Accepts either a binding or a plain Color, because a static lookup may return

@@ -158,7 +158,7 @@ namespace Avalonia.Themes.Fluent2
         {
             // The path draws three horizontal bars with rounded ends, stacked at y 5–7, 11–13 and
             // 17–19.
-            IGeometry geometry = StreamGeometry.Parse("M3 17h18a1 1 0 0 1 .117 1.993L21 19H3a1 1 0 0 1-.117-1.993L3 17h18H3Zm0-6" +
+            Geometry geometry = StreamGeometry.Parse("M3 17h18a1 1 0 0 1 .117 1.993L21 19H3a1 1 0 0 1-.117-1.993L3 17h18H3Zm0-6" +
                 " 18-.002a1 1 0 0 1 .117 1.993l-.117.007L3 13a1 1 0 0 1-.117-1.993L3 11l18-.002L" +
                 "3 11Zm0-6h18a1 1 0 0 1 .117 1.993L21 7H3a1 1 0 0 1-.117-1.993L3 5h18H3Z");
             return geometry;
