@@ -66,6 +66,8 @@ namespace Avalonia.Themes.Fluent2
             Register(typeof(NavigationPage), d.Build_1837);
             Register("DefaultNavigationPageTheme", d.Build_1838);
             Register(typeof(TreeView), d.Build_2188);
+            Register("ChevronDownPathData", d.Build_2316);
+            Register("ChevronRightPathData", d.Build_2318);
             Register("TreeViewExpandCollapseChevron", d.Build_2192);
             Register(typeof(TreeViewItem), d.Build_2194);
             Register("ComboBoxItemSelectionMarker", d.Build_2220);

@@ -34,10 +34,14 @@ public class ThemeTests
     }
 
     [AvaloniaFact]
-    public void Every_key_the_axaml_references_resolves_in_light_and_dark()
+    public void Every_key_the_axaml_and_the_builders_reference_resolves_in_light_and_dark()
     {
         var axaml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Fluent2Theme.axaml"));
+        var code = string.Concat(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "src"), "*.cs")
+            .Select(File.ReadAllText));
         var keys = Regex.Matches(axaml, "(?:x:Key=\"|ResourceKey=\"|DynamicResource )(\\w+)")
+            .Concat(Regex.Matches(code,
+                "(?:ResourceExtension\\(\\s*(?:\\(object\\))?|ResourceKey\\s*=\\s*|FindControlTheme\\(|(?:Resource|Brush|Stop)\\(\\w+,\\s*(?:[\\d.]+d?,\\s*)?)@?\"(\\w+)\""))
             .Select(m => m.Groups[1].Value).Distinct().ToList();
         var theme = new Fluent2Theme();
 
