@@ -34,7 +34,7 @@ public static class AuthArea
         });
 
         // No social sign-in in this stand-in.
-        app.MapGet("/api/auth/providers", () => Results.Json(new { Google = false, Apple = false }, State.Json));
+        app.MapGet("/api/auth/providers", () => Results.Json(AccountArea.Providers(state), State.Json));
 
         app.MapPost("/api/auth/logout", (HttpContext ctx) =>
         {

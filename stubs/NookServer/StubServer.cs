@@ -17,6 +17,19 @@ public static class StubServer
         WorkspaceArea.Map(app, state);
         MeArea.Map(app, state);
         SocketArea.Map(app, state);
+        CalendarArea.Map(app, state);
+        TasksArea.Map(app, state);
+        FilesArea.Map(app, state);
+        MailArea.Map(app, state);
+        ChatArea.Map(app, state);
+        AccountArea.Map(app, state);
+        WorkspacesArea.Map(app, state);
+        StatusArea.Map(app, state);
+        CallsArea.Map(app, state);
+        GifsArea.Map(app, state);
+        UpdatesArea.Map(app, state);
+        AdminArea.Map(app, state);
+        LarkArea.Map(app, state);
         return app;
     }
 

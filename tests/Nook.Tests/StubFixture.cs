@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+using Avalonia.Threading;
 using Microsoft.AspNetCore.Builder;
 using Nook.Core;
 using NookServer;
@@ -51,3 +53,15 @@ public sealed class StubFixture : IAsyncLifetime
 
 [CollectionDefinition("stub")]
 public sealed class StubCollection : ICollectionFixture<StubFixture> { }
+
+/// <summary>The store posts its socket events' work to the UI thread: give the tests one, as the app has.</summary>
+static class UiThread
+{
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        using var owned = new ManualResetEventSlim();
+        new Thread(() => { var ui = Dispatcher.UIThread; owned.Set(); ui.MainLoop(CancellationToken.None); }) { IsBackground = true, Name = "ui" }.Start();
+        owned.Wait();
+    }
+}

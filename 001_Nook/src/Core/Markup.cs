@@ -104,9 +104,15 @@ public static partial class Markup
         Regex.Replace(Regex.Replace(body, @"<@(\d+)>", m => "@" + (name(int.Parse(m.Groups[1].Value)) ?? L.T("common.someone"))),
             @"<!(channel|here)>", "@$1").Replace("```", "").Trim();
 
-    // Klipy's static CDN host only; a GIF beside other text stays plain.
+    // The GIF service: its API and its static CDN. Like NOOK_SERVER, a non-empty NOOK_GIFS points
+    // both at another host (the API under /klipy, the files under /klipy-static/).
+    static string? GifSite => Environment.GetEnvironmentVariable("NOOK_GIFS") is { Length: > 0 } s ? s.TrimEnd('/') : null;
+    public static string GifApi => GifSite is { } s ? s + "/klipy" : "https://api.klipy.com";
+    public static string GifMedia => GifSite is { } s ? s + "/klipy-static/" : "https://static.klipy.com/";
+
+    // The GIF service's static CDN only; a GIF beside other text stays plain.
     public static string? IsGif(string body) =>
-        Regex.IsMatch(body.Trim(), @"^https://static\.klipy\.com/\S+$") ? body.Trim() : null;
+        Regex.IsMatch(body.Trim(), "^" + Regex.Escape(GifMedia) + @"\S+$") ? body.Trim() : null;
 
     // Up to six text elements of emoji, symbols and whitespace; joiner and variation selector are allowed.
     public static bool OnlyEmoji(string body)

@@ -88,10 +88,6 @@ namespace Nook.Core
             {
                 return null;
             }
-            if (!OperatingSystem.IsWindows())
-            {
-                return L.T("app.updater.windowsOnly");
-            }
             try
             {
                 progress(L.T("app.updater.downloading"));
@@ -158,6 +154,11 @@ namespace Nook.Core
                 if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(download.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     return L.T("app.updater.damaged");
+                }
+                // The download and its hash check run anywhere; only the installer needs Windows.
+                if (!OperatingSystem.IsWindows())
+                {
+                    return L.T("app.updater.windowsOnly");
                 }
                 await File.WriteAllBytesAsync(path, bytes);
 

@@ -326,7 +326,7 @@ public static class AddCalendar
         Control Person(CalendarPerson p)
         {
             var u = store.Users.GetValueOrDefault(p.UserId)
-                ?? new User(p.UserId, p.Name, p.Title, "member", null, null);
+                ?? new User(p.UserId, p.Name, p.Title, "member", null, null, null, null, null, null, null);
             var meta = new StackPanel
             {
                 VerticalAlignment = VerticalAlignment.Center, Spacing = 2,

@@ -37,32 +37,20 @@ public static partial class WorkspaceAdmin
                 // selection. The index is set before the handler is attached, so setting it does
                 // not send a change.
                 var role = new ComboBox { ItemsSource = roles.Select(r => L.T("modals.role." + r)).ToList(), SelectedIndex = Array.IndexOf(roles, u.Role), Width = 120, IsEnabled = !you };
-                role.SelectionChanged += async (_, _) =>
-                {
-                    // This guards against the -1 "no selection" index, and against any index that
-                    // would fall outside the list.
-                    if (role.SelectedIndex < 0 || role.SelectedIndex >= roles.Length) return;
-                    var n = roles[role.SelectedIndex];
-                    // Choosing the role the person already has sends no request.
-                    if (n == u.Role) return;
-                    await Run(note, () => store.Api.Patch<JsonElement>($"/users/{u.Id}", new { role = n }, Wid), L.T("common.saved"));
-                    // The cached user is dropped before redrawing so the row is rebuilt from fresh
-                    // data rather than the old role.
-                    store.ForgetUser(u.Id);
-                    redraw();
-                };
+                // ChangeRole sends nothing for no selection or the role the person already has, and
+                // stores the user the server returns, so the redraw shows the new role.
+                role.SelectionChanged += async (_, _) => { await ChangeRole(role, roles, u, note); redraw(); };
                 var more = new Button { Content = Icons.Get("ellipsis", 16, Pal.Gray600), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(6), CornerRadius = new CornerRadius(6), IsEnabled = !you };
                 var menu = new MenuFlyout();
                 var rename = new MenuItem { Header = L.T("calendar.renameMenu") };
-                rename.Click += async (_, _) => { if (await PeopleModal.RenamePerson(store, win, u)) redraw(); };
+                rename.Click += async (s, e) => await RenameUser(s, e, u, note, redraw);
                 menu.Items.Add(rename);
                 if (u.NotJoined != true && !you)
                 {
                     var act = new MenuItem { Header = off ? L.T("modals.people.reactivate") : L.T("modals.people.deactivate") };
-                    // The new "active" value is the current off flag, so a deactivated person is
-                    // reactivated and an active one is deactivated. The flag is copied into
-                    // activated to choose between the "reactivated" and "deactivated" messages.
-                    act.Click += async (_, _) => { bool activated = off; await Run(note, () => store.Api.Patch<JsonElement>($"/users/{u.Id}", new Dictionary<string, object?> { ["active"] = off }), (activated ? L.T("modals.people.reactivated") : L.T("modals.people.deactivated")).Replace("{{name}}", u.Name)); store.ForgetUser(u.Id); redraw(); };
+                    // A deactivated person is reactivated and an active one is deactivated; the user
+                    // the server returns is stored before the redraw.
+                    act.Click += async (s, e) => await ToggleDisabled(s, e, u, off, note, redraw);
                     menu.Items.Add(act);
                 }
                 if (u.NotJoined == true)
@@ -71,12 +59,12 @@ public static partial class WorkspaceAdmin
                     // are what you can do. Convert it to a real person when
                     // they've signed up under a different address.
                     var merge = new MenuItem { Header = L.T("modals.people.samePerson") };
-                    merge.Click += async (_, _) => { if (await PeopleModal.MergePerson(store, win, u)) redraw(); };
+                    merge.Click += async (s, e) => await Merge(s, e, u, redraw);
                     menu.Items.Add(merge);
                     // A placeholder can be handed an address, or have the one
                     // it has changed.
                     var email = new MenuItem { Header = u.Email == null ? L.T("app.workspace.addEmailMenu") : L.T("app.workspace.changeEmailMenu") };
-                    email.Click += async (_, _) => { if (await PeopleModal.ChangeEmail(store, win, u)) redraw(); };
+                    email.Click += async (s, e) => await SetEmail(s, e, u, note, redraw);
                     menu.Items.Add(email);
                 }
                 // Delete is offered only for deactivated people and placeholders, never for your
@@ -154,12 +142,16 @@ public static partial class WorkspaceAdmin
         /// the groups it joins, a description and rules.</summary>
         Control PublicLink()
         {
-            var note = Note();
+            note = Note();
             var body = new StackPanel { Spacing = 14 };
-            Task draw() => UiGroups.ShowPublicJoin(body, store, win, note);
+            _body = body;
+            toggle = new ToggleSwitch();
+            toggle.IsCheckedChanged += SavePublicJoin;
+            desc = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60 };
+            rules = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60 };
             // The section is filled in without waiting, so the group is returned at once and its
             // body fills in later.
-            _ = draw();
+            LoadPublicJoin();
             return Group(L.T("publicJoin.title"), L.T("publicJoin.hint"), body);
         }
 

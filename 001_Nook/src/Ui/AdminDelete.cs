@@ -19,12 +19,12 @@ internal static class AdminDelete
         var error = new TextBlock { Foreground = Pal.Red, TextWrapping = TextWrapping.Wrap, IsVisible = false };
         var cancel = AdminUi.Secondary(L.T("common.cancel"));
         cancel.Click += (_, _) => win.Close();
-        var go = AdminUi.Primary(L.T("admin.delete.continue"), stretch: true);
+        var go = AdminUi.Primary(L.T("admin.delete.continue")).With(b => b.HorizontalAlignment = HorizontalAlignment.Stretch);
 
         void ShowSecond()
         {
             var typed = new TextBox { PlaceholderText = w.Name };
-            var go2 = AdminUi.Primary(L.T("admin.delete.confirm"), stretch: true);
+            var go2 = AdminUi.Primary(L.T("admin.delete.confirm")).With(b => b.HorizontalAlignment = HorizontalAlignment.Stretch);
             go2.IsEnabled = false;
             // The confirm button is enabled only when the trimmed input equals the workspace name
             // exactly, with case and inner spacing compared as-is.

@@ -44,7 +44,7 @@ internal static class AdminDetail
             }
             col.Children.Add(new StackPanel { Spacing = 2, Children = {
                 name,
-                AdminUi.Text("/" + (w.Slug ?? "w/" + w.Id), 13, color: Pal.Gray500),
+                AdminUi.Text("/" + (w.Slug ?? "w/" + w.Id), 13, FontWeight.Normal, color: Pal.Gray500),
             }});
 
             // Who it belongs to and what's in it.
@@ -66,7 +66,7 @@ internal static class AdminDetail
 
             var planBody = new StackPanel { Spacing = 6 };
             if (Health.Pill(w) is { } lamp)
-                planBody.Children.Add(AdminUi.Pill(lamp.Label, lamp.Bg, lamp.Fg)
+                planBody.Children.Add(AdminUi.Pill(lamp.Text, lamp.Ink, lamp.Bg)
                     .With(p => p.HorizontalAlignment = HorizontalAlignment.Left));
 
             // What the workspace can do right now (docs/SPEC-LIMITS.md). A
@@ -77,14 +77,14 @@ internal static class AdminDetail
                 if (bill.Plan == "trial" && bill.TrialEndsAt is { } ends)
                     planBody.Children.Add(AdminUi.Text(
                         L.T("admin.plan.trialUntil", ("date", AdminPlans.Day(ends))),
-                        13, color: Pal.Gray500));
+                        13, FontWeight.Normal, color: Pal.Gray500));
                 // A manual free-period overrides the plan outright, so say so —
                 // without this the plan summary above would still be true and
                 // the owner would stay blocked with the admin none the wiser.
                 if (!string.IsNullOrEmpty(bill.CustomName))
                     planBody.Children.Add(AdminUi.Text(
                         L.T("billing.plan." + bill.Plan) + " · " + bill.CustomName + (bill.CustomExpiresAt is { } until ? " · " + L.T("admin.plan.until", ("date", AdminPlans.Day(until))) : ""),
-                        13, color: Pal.Gray700, wrap: true));
+                        13, FontWeight.Normal, color: Pal.Gray700, wrap: true));
 
                 // A subscription that isn't purely a label explains itself
                 // (docs/SPEC-BILLING.md) — an admin changing the plan wants to
@@ -92,7 +92,7 @@ internal static class AdminDetail
                 if (bill.Subscription is { } sub)
                     planBody.Children.Add(AdminUi.Text(
                         L.T("admin.plan.subscription", ("status", sub.Status ?? ""), ("count", sub.Quantity ?? 0)),
-                        13, color: Pal.Gray500));
+                        13, FontWeight.Normal, color: Pal.Gray500));
             }
             if (w.DeletedAt is null)
                 planBody.Children.Add(AdminUi.Secondary(L.T("admin.menu.changePlan"))
@@ -114,17 +114,17 @@ internal static class AdminDetail
                 if (w.SuspendedAt is not null)
                     Act(AdminUi.Small(L.T("admin.reactivate"), false)).Click += (_, _) => admin.Reactivate(w, win);
                 else
-                    Act(AdminUi.Small(L.T("admin.suspend"), destructive: true)).Click += (_, _) =>
-                        admin.WorkspaceAct(win, w, "suspend", L.T("admin.suspendConfirm", ("name", w.Name)), L.T("admin.suspend"), destructive: true);
+                    Act(AdminUi.Small(L.T("admin.suspend"), true)).Click += (_, _) =>
+                        admin.WorkspaceAct(win, w, "suspend", L.T("admin.suspendConfirm", ("name", w.Name)), L.T("admin.suspend"), true);
                 if (w.ClosedAt is not null)
                     Act(AdminUi.Small(L.T("admin.reopen"), false)).Click += (_, _) =>
-                        admin.WorkspaceAct(win, w, "reopen", L.T("admin.reopenConfirm", ("name", w.Name)), L.T("admin.reopen"));
+                        admin.WorkspaceAct(win, w, "reopen", L.T("admin.reopenConfirm", ("name", w.Name)), L.T("admin.reopen"), false);
                 else
-                    Act(AdminUi.Small(L.T("common.close"), destructive: true)).Click += (_, _) =>
-                        admin.WorkspaceAct(win, w, "close", L.T("admin.closeConfirm", ("name", w.Name)), L.T("common.close"), destructive: true);
+                    Act(AdminUi.Small(L.T("common.close"), true)).Click += (_, _) =>
+                        admin.WorkspaceAct(win, w, "close", L.T("admin.closeConfirm", ("name", w.Name)), L.T("common.close"), true);
                 // Delete is always offered on a live workspace, regardless of suspended or closed
                 // state.
-                Act(AdminUi.Small(L.T("admin.delete.confirm"), destructive: true)).Click += (_, _) => admin.DeleteWorkspace(w, win);
+                Act(AdminUi.Small(L.T("admin.delete.confirm"), true)).Click += (_, _) => admin.DeleteWorkspace(w, win);
                 col.Children.Add(AdminUi.Card(
                     AdminUi.Section(L.T("admin.audit.action"), actions), new Thickness(18, 18, 18, 10)));
             }
@@ -148,7 +148,7 @@ internal static class AdminDetail
                 row.Children.Add(AdminUi.Initial(a.Name, 28));
                 row.Children.Add(new StackPanel {
                     Spacing = 1, Margin = new(10, 0),
-                    Children = { AdminUi.Text(a.Name, 13, FontWeight.Medium, Pal.Gray900), AdminUi.Text(a.Email, 12, color: Pal.Gray500) },
+                    Children = { AdminUi.Text(a.Name, 13, FontWeight.Medium, Pal.Gray900), AdminUi.Text(a.Email, 12, FontWeight.Normal, color: Pal.Gray500) },
                 }.With(p => Grid.SetColumn(p, 1)));
                 // A null Deactivated is shown as active.
                 row.Children.Add(AdminWindow.RoleBadge(m!.Role, m.Deactivated ?? false).With(p => Grid.SetColumn(p, 2)));
@@ -156,11 +156,11 @@ internal static class AdminDetail
             }
             // An empty list still gets a dash so the card isn't a bare heading.
             if (here.Count == 0)
-                people.Children.Add(AdminUi.Text("–", 13, color: Pal.Gray400));
+                people.Children.Add(AdminUi.Text("–", 13, FontWeight.Normal, color: Pal.Gray400));
             col.Children.Add(AdminUi.Card(AdminUi.Section(
                 L.T("admin.detail.people"), people), new Thickness(18)));
 
-            var done = AdminUi.Primary(L.T("common.done"), wide: false).With(b => b.HorizontalAlignment = HorizontalAlignment.Right);
+            var done = AdminUi.Primary(L.T("common.done")).With(b => b.HorizontalAlignment = HorizontalAlignment.Right);
             done.Click += (_, _) => win.Close();
             col.Children.Add(done);
 
@@ -184,7 +184,7 @@ internal static class AdminDetail
         var stack = new StackPanel { Spacing = 2, Margin = new Thickness(14, 12) };
         stack.Children.Add(AdminUi.Text(label, 11, FontWeight.SemiBold, Pal.Gray500));
         stack.Children.Add(AdminUi.Text(value, 15, FontWeight.SemiBold, Pal.Gray900));
-        if (sub is not null) stack.Children.Add(AdminUi.Text(sub, 12, color: Pal.Gray500));
+        if (sub is not null) stack.Children.Add(AdminUi.Text(sub, 12, FontWeight.Normal, color: Pal.Gray500));
         return new Border {
             Background = Pal.Surface, BorderBrush = Pal.Gray200, BorderThickness = new(1),
             CornerRadius = new(12), Margin = new(0, 0, 8, 8), Child = stack,

@@ -23,7 +23,7 @@ internal static class AdminPlanEditor
         // ShowDialog is modal relative to its owner and keeps us here until the
         // sheet closes — which is what makes this awaitable at all.
         var win = AdminUi.Sheet(owner, L.T("admin.plan.title", ("name", w.Name)),
-            560, maxHeight: 800);
+            560, height: 800);
 
         bool busy = false;
         var status = new TextBlock { FontSize = 13, IsVisible = false, TextWrapping = TextWrapping.Wrap };
@@ -81,8 +81,8 @@ internal static class AdminPlanEditor
 
         // With no stored trial end, the default is 14 days from today.
         var trialEnd = b?.TrialEndsAt is { } t ? AdminPlans.Local(t).Date : DateTime.Today.AddDays(14);
-        var trial = new DateField(L.T("admin.plan.trialEnds"), trialEnd, allowClear: false,
-            floor: DateTime.Today)
+        var trial = new DateField(L.T("admin.plan.trialEnds"), trialEnd, optional: false,
+            min: DateTime.Today)
         {
             IsVisible = plan == "trial",
         };
@@ -96,7 +96,7 @@ internal static class AdminPlanEditor
             trial.IsVisible = plan == "trial";
         };
 
-        var save = AdminUi.Primary(L.T("admin.plan.save"), disabled: false);
+        var save = AdminUi.Primary(L.T("admin.plan.save"));
         save.HorizontalAlignment = HorizontalAlignment.Left;
         // Only a trial sends an end date, as the end of the chosen day. Every other plan sends
         // null.
@@ -139,7 +139,7 @@ internal static class AdminPlanEditor
             var name = new TextBox { Text = c.Name, PlaceholderText = L.T("admin.custom.namePlaceholder") };
             var price = new TextBox { Text = c.PriceNote ?? "", PlaceholderText = L.T("admin.custom.priceNotePlaceholder") };
 
-            var customSave = AdminUi.Primary(L.T("admin.custom.save"), disabled: false);
+            var customSave = AdminUi.Primary(L.T("admin.custom.save"));
             // A name that is empty or whitespace-only blocks saving. The same check reruns on
             // every keystroke below.
             customSave.IsEnabled = c.Name.Trim() != "";
@@ -180,7 +180,7 @@ internal static class AdminPlanEditor
             // Optional expiry.
             var expires = new DateField(L.T("admin.custom.expires"),
                 c.ExpiresAt is { } e ? AdminPlans.Local(e).Date : null,
-                allowClear: true, floor: DateTime.Today);
+                optional: true, min: DateTime.Today);
             // Clearing the date sets no expiry (null). A chosen date is stored as the end of that
             // local day, so the plan lasts through it.
             expires.Changed += d => c.ExpiresAt = d is { } d2 ? AdminPlans.EndOfDay(d2) : null;
@@ -189,7 +189,7 @@ internal static class AdminPlanEditor
             var actions = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             if (hasSaved)
             {
-                var remove = AdminUi.Small(L.T("admin.custom.remove"), destructive: true);
+                var remove = AdminUi.Small(L.T("admin.custom.remove"), true);
                 remove.Padding = new Thickness(14, 8);
                 remove.CornerRadius = new CornerRadius(10);
                 remove.Click += async (_, _) =>
@@ -198,7 +198,7 @@ internal static class AdminPlanEditor
                     // name box may differ from what is being removed.
                     if (!await Dialogs.Confirm(win,
                         L.T("admin.custom.removeConfirm", ("name", b?.CustomName ?? c.Name)),
-                        L.T("admin.custom.remove"), destructive: true)) return;
+                        L.T("admin.custom.remove"), danger: true)) return;
                     // On success the sheet drops back to the "add" state, because the server no
                     // longer has a custom plan.
                     await Do(() => admin.Api.SetCustomPlan(w.Id, null),

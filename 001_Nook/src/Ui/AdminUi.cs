@@ -51,6 +51,13 @@ internal static class AdminUi
     /// <summary>
     /// Returns the same control so the call can sit inside an initializer.
     /// </summary>
+    public static T With<T>(this T c, System.Action<T> set) where T : Control { set(c); return c; }
+
+    public static Button WithClick(this Button b, System.Action click) { b.Click += (_, _) => click(); return b; }
+
+    /// <summary>
+    /// Returns the same control so the call can sit inside an initializer.
+    /// </summary>
     public static T Center<T>(T c) where T : Control
     {
         c.HorizontalAlignment = HorizontalAlignment.Center;

@@ -57,7 +57,7 @@ public class AdminWindow : UserControl
     {
         // ShowPanel can return no sheet, for example when no MainView is found above the control,
         // and then nothing is shown.
-        if (MainView.Of(from)?.ShowPanel(narrow: true, width: 940, height: 680) is not { } sheet) return;
+        if (MainView.Of(from)?.ShowPanel(false, 940, 680) is not { } sheet) return;
         var w = new AdminWindow(store) { sheet = sheet };
         current = w;
         // Clears the static reference only if it still points at this instance, since a later Show
@@ -204,9 +204,9 @@ public class AdminWindow : UserControl
         var brand = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, VerticalAlignment = VerticalAlignment.Center, Children =
         {
             logo,
-            AdminUi.Text(L.T("admin.title", ("app", "Nook")), 15, FontWeight.Bold),
+            AdminUi.Text(L.T("admin.title", ("app", "Nook")), 15, FontWeight.Bold, Pal.Gray900),
             new Border { Width = 1, Height = 18, Background = Pal.Gray200, VerticalAlignment = VerticalAlignment.Center },
-            AdminUi.Text(L.T("admin.section.overview"), 13, color: Pal.Gray500)
+            AdminUi.Text(L.T("admin.section.overview"), 13, FontWeight.Normal, color: Pal.Gray500)
         } };
 
         var email = store.Account?.Email ?? "";
@@ -265,8 +265,8 @@ public class AdminWindow : UserControl
 
         stack.Children.Add(new StackPanel { Spacing = 4, Children =
         {
-            AdminUi.Text(L.T("admin.health.title"), 25, FontWeight.Bold),
-            AdminUi.Text(L.T("admin.health.subtitle"), 13, color: Pal.Gray500, wrap: true)
+            AdminUi.Text(L.T("admin.health.title"), 25, FontWeight.Bold, Pal.Gray900),
+            AdminUi.Text(L.T("admin.health.subtitle"), 13, FontWeight.Normal, color: Pal.Gray500, wrap: true)
         } });
 
         // The notice persists across renders and is moved into each new stack, so it is detached
@@ -411,10 +411,10 @@ public class AdminWindow : UserControl
         var head = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(24, 20, 24, 14) };
         var titles = new StackPanel { Spacing = 3, Children =
         {
-            AdminUi.Text(L.T("admin.health.workspacesTitle"), 16, FontWeight.Bold),
+            AdminUi.Text(L.T("admin.health.workspacesTitle"), 16, FontWeight.Bold, Pal.Gray900),
             AdminUi.Text(L.T("admin.health.activeSummary",
                 ("active", all.Count(Health.Active)), ("total", all.Count(Health.Live))),
-                13, color: Pal.Gray500)
+                13, FontWeight.Normal, color: Pal.Gray500)
         } };
         head.Children.Add(titles);
 
@@ -568,10 +568,10 @@ public class AdminWindow : UserControl
         var name = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Children =
         {
             tags,
-            AdminUi.Text("/" + (w.Slug ?? "w/" + w.Id), 12, color: Pal.Gray500)
+            AdminUi.Text("/" + (w.Slug ?? "w/" + w.Id), 12, FontWeight.Normal, color: Pal.Gray500)
         } };
         if (w.Error != null)
-            name.Children.Add(AdminUi.Text(w.Error, 11, color: Pal.Red, wrap: true));
+            name.Children.Add(AdminUi.Text(w.Error, 11, FontWeight.Normal, color: Pal.Red, wrap: true));
 
         var owner = w.Owner?.Name ?? "–";
         var ownerCell = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), VerticalAlignment = VerticalAlignment.Center, Children =
@@ -580,33 +580,33 @@ public class AdminWindow : UserControl
         } };
         var ownerText = new StackPanel { Spacing = 1, Margin = new Thickness(10, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center, Children =
         {
-            AdminUi.Text(owner, 13, FontWeight.Medium),
-            AdminUi.Text(w.Owner?.Email ?? w.CreatedBy ?? "", 12, color: Pal.Gray500)
+            AdminUi.Text(owner, 13, FontWeight.Medium, Pal.Gray900),
+            AdminUi.Text(w.Owner?.Email ?? w.CreatedBy ?? "", 12, FontWeight.Normal, color: Pal.Gray500)
         } };
         Grid.SetColumn(ownerText, 1);
         ownerCell.Children.Add(ownerText);
 
         var members = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center, Children =
         {
-            AdminUi.Text(w.Members?.ToString("N0", L.Culture) ?? "–", 13, FontWeight.Medium)
+            AdminUi.Text(w.Members?.ToString("N0", L.Culture) ?? "–", 13, FontWeight.Medium, Pal.Gray900)
         } };
         // The not-joined line appears only for a positive count. Null and zero show nothing.
-        if (w.NotJoined is > 0) members.Children.Add(AdminUi.Text(L.T("admin.notJoined", ("count", w.NotJoined.Value)), 12, color: Pal.Gray500));
+        if (w.NotJoined is > 0) members.Children.Add(AdminUi.Text(L.T("admin.notJoined", ("count", w.NotJoined.Value)), 12, FontWeight.Normal, color: Pal.Gray500));
 
         // Workspaces without a pill from Health show a grey dash in the plan column.
-        Control pill = Health.Pill(w) is { } p ? AdminUi.Pill(p.Item1, p.Item2, p.Item3) : AdminUi.Text("–", 13, color: Pal.Gray400);
+        Control pill = Health.Pill(w) is { } p ? AdminUi.Pill(p.Item1, p.Item2, p.Item3) : AdminUi.Text("–", 13, FontWeight.Normal, color: Pal.Gray400);
         pill.HorizontalAlignment = HorizontalAlignment.Left;
         pill.VerticalAlignment = VerticalAlignment.Center;
 
         var activity = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center, Children =
         {
             Health.StatusLine(w),
-            AdminUi.Text(L.T("admin.health.lastMessage", ("time", Health.Ago(w.LastMessageAt))), 12, color: Pal.Gray500)
+            AdminUi.Text(L.T("admin.health.lastMessage", ("time", Health.Ago(w.LastMessageAt))), 12, FontWeight.Normal, color: Pal.Gray500)
         } };
         var storageCol = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center, Children =
         {
-            AdminUi.Text(Health.Bytes(w.FileBytes), 13, FontWeight.Medium),
-            AdminUi.Text(L.T("admin.health.files", ("count", w.Files ?? 0)), 12, color: Pal.Gray500)
+            AdminUi.Text(Health.Bytes(w.FileBytes), 13, FontWeight.Medium, Pal.Gray900),
+            AdminUi.Text(L.T("admin.health.files", ("count", w.Files ?? 0)), 12, FontWeight.Normal, color: Pal.Gray500)
         } };
 
         var menu = AdminUi.RoundIcon("ellipsis", L.T("admin.menu.actions", ("name", w.Name)), null, 32);
@@ -731,7 +731,7 @@ public class AdminWindow : UserControl
             {
                 panel.Children.Add(GroupHeader(L.T("admin.notInWorkspace"), null, false, loose.Count));
                 foreach (var a in loose)
-                    panel.Children.Add(AccountRow(a, AdminUi.Text("–", 12, color: Pal.Gray400)));
+                    panel.Children.Add(AccountRow(a, AdminUi.Text("–", 12, FontWeight.Normal, color: Pal.Gray400)));
             }
         }
         else
@@ -741,7 +741,7 @@ public class AdminWindow : UserControl
                 // In the flat view, closed workspaces are marked through a localized template. An
                 // account with no workspaces shows a dash.
                 var names = string.Join(", ", a.Workspaces.Select(m => m.Closed ? L.T("admin.closedName", ("name", m.Name)) : m.Name));
-                panel.Children.Add(AccountRow(a, AdminUi.Text(names == "" ? "–" : names, 12, color: Pal.Gray600, wrap: true)));
+                panel.Children.Add(AccountRow(a, AdminUi.Text(names == "" ? "–" : names, 12, FontWeight.Normal, color: Pal.Gray600, wrap: true)));
             }
         }
 
@@ -779,7 +779,7 @@ public class AdminWindow : UserControl
     internal static Control RoleBadge(string? role, bool deactivated)
     {
         // A membership without a role shows a grey dash instead of a badge.
-        if (role == null) return AdminUi.Text("–", 12, color: Pal.Gray400);
+        if (role == null) return AdminUi.Text("–", 12, FontWeight.Normal, color: Pal.Gray400);
         var (fg, bg) = role switch
         {
             "owner" => ((IBrush)Brushes.White, Pal.Accent),
@@ -807,12 +807,12 @@ public class AdminWindow : UserControl
 
         var ident = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center, Children =
         {
-            nameLine, AdminUi.Text(a.Email, 12, color: Pal.Gray500)
+            nameLine, AdminUi.Text(a.Email, 12, FontWeight.Normal, color: Pal.Gray500)
         } };
         second.VerticalAlignment = VerticalAlignment.Center;
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-        var reset = AdminUi.Small(L.T("admin.resetPassword"));
+        var reset = AdminUi.Small(L.T("admin.resetPassword"), false);
         reset.Click += async (_, _) =>
         {
             var r = await AccountAct(a, "password", L.T("admin.resetConfirm", ("email", a.Email)), L.T("admin.resetPassword"), false);
@@ -824,13 +824,13 @@ public class AdminWindow : UserControl
         // The two-factor reset button appears only for accounts that have two-factor enabled.
         if (a.TwoFactor == true)
         {
-            var tfa = AdminUi.Small(L.T("admin.twoFactorOff"));
+            var tfa = AdminUi.Small(L.T("admin.twoFactorOff"), false);
             tfa.Click += async (_, _) => await AccountAct(a, "2fa-reset", L.T("admin.twoFactorConfirm", ("email", a.Email)), L.T("admin.twoFactorOff"), true);
             actions.Children.Add(tfa);
         }
         if (a.DisabledAt != null)
         {
-            var en = AdminUi.Small(L.T("admin.enable"));
+            var en = AdminUi.Small(L.T("admin.enable"), false);
             en.Click += async (_, _) => await AccountAct(a, "enable", L.T("admin.enableConfirm", ("email", a.Email)), L.T("admin.enable"), false);
             actions.Children.Add(en);
         }
@@ -843,8 +843,8 @@ public class AdminWindow : UserControl
 
         const string cols = AcCols;
         return AdminUi.Row(cols, [ ident, second,
-            AdminUi.Text(Health.Ago(a.LastSignIn), 13, color: Pal.Gray700),
-            AdminUi.Text(a.CreatedAt is { } created ? AdminPlans.Day(created) : "–", 13, color: Pal.Gray700),
+            AdminUi.Text(Health.Ago(a.LastSignIn), 13, FontWeight.Normal, color: Pal.Gray700),
+            AdminUi.Text(a.CreatedAt is { } created ? AdminPlans.Day(created) : "–", 13, FontWeight.Normal, color: Pal.Gray700),
             actions ], null, 60);
     }
 
@@ -864,7 +864,7 @@ public class AdminWindow : UserControl
     /// <summary>The password is server-generated and shown once: the admin must copy it to the user.</summary>
     void PasswordNotice(string email, string password)
     {
-        var copy = AdminUi.Small(L.T("common.copy"));
+        var copy = AdminUi.Small(L.T("common.copy"), false);
         copy.HorizontalAlignment = HorizontalAlignment.Left;
         copy.Click += async (_, _) =>
         {
@@ -894,10 +894,10 @@ public class AdminWindow : UserControl
         var rows = data!.Audit ?? [];
         foreach (var e in rows)
             panel.Children.Add(AdminUi.Row(AuCols, [
-                AdminUi.Text(AdminPlans.Local(e.At).ToString("g", L.Culture), 13, color: Pal.Gray700),
-                AdminUi.Text(e.Admin, 13, color: Pal.Gray700),
-                AdminUi.Text(e.ActionText, 13, FontWeight.Medium, wrap: true),
-                AdminUi.Text(e.Target(data!.Workspaces), 13, color: Pal.Gray600, wrap: true)
+                AdminUi.Text(AdminPlans.Local(e.At).ToString("g", L.Culture), 13, FontWeight.Normal, color: Pal.Gray700),
+                AdminUi.Text(e.Admin, 13, FontWeight.Normal, color: Pal.Gray700),
+                AdminUi.Text(e.ActionText, 13, FontWeight.Medium, Pal.Gray900, wrap: true),
+                AdminUi.Text(e.Target(data!.Workspaces), 13, FontWeight.Normal, color: Pal.Gray600, wrap: true)
             ], null, 48));
         if (rows.Count == 0) panel.Children.Add(AdminUi.Empty(L.T("admin.audit.empty")));
         return AdminUi.Wide(panel, 700);
@@ -910,7 +910,7 @@ public class AdminWindow : UserControl
     Control AttentionCard()
     {
         var col = new StackPanel { Spacing = 16 };
-        col.Children.Add(AdminUi.Text(L.T("admin.attention.title"), 15, FontWeight.Bold));
+        col.Children.Add(AdminUi.Text(L.T("admin.attention.title"), 15, FontWeight.Bold, Pal.Gray900));
 
         // With no attention items, a single all-clear entry is shown instead.
         var items = Health.Attention(data!.Workspaces);
@@ -954,8 +954,8 @@ public class AdminWindow : UserControl
         };
         var text = new StackPanel { Spacing = 2, Margin = new Thickness(12, 0, 0, 0), Children =
         {
-            AdminUi.Text(title, 13, FontWeight.Bold, wrap: true),
-            AdminUi.Text(line, 12, color: Pal.Gray500, wrap: true)
+            AdminUi.Text(title, 13, FontWeight.Bold, Pal.Gray900, wrap: true),
+            AdminUi.Text(line, 12, FontWeight.Normal, color: Pal.Gray500, wrap: true)
         } };
         // The action link is added only when both its text and its handler are given. The
         // all-clear entry has neither.
@@ -970,10 +970,10 @@ public class AdminWindow : UserControl
     Control ActivityCard()
     {
         var col = new StackPanel { Spacing = 12 };
-        col.Children.Add(AdminUi.Text(L.T("admin.activity.title"), 15, FontWeight.Bold));
+        col.Children.Add(AdminUi.Text(L.T("admin.activity.title"), 15, FontWeight.Bold, Pal.Gray900));
         // Shows at most the first six audit entries in the order the server sent them.
         var rows = (data!.Audit ?? []).Take(6).ToList();
-        if (rows.Count == 0) col.Children.Add(AdminUi.Text(L.T("admin.activity.empty"), 13, color: Pal.Gray500, wrap: true));
+        if (rows.Count == 0) col.Children.Add(AdminUi.Text(L.T("admin.activity.empty"), 13, FontWeight.Normal, color: Pal.Gray500, wrap: true));
         foreach (var e in rows)
         {
             // Destructive actions get a red dot, restoring actions green. Every other action gets
@@ -985,10 +985,10 @@ public class AdminWindow : UserControl
             grid.Children.Add(new Border { Width = 6, Height = 6, CornerRadius = new CornerRadius(3), Background = dot,
                 VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 6, 10, 0) });
             // The separator and target are appended only when the target text is not empty.
-            var what = AdminUi.Text(e.ActionText + (target != "" ? " · " + target : ""), 13, color: Pal.Gray800, wrap: true);
+            var what = AdminUi.Text(e.ActionText + (target != "" ? " · " + target : ""), 13, FontWeight.Normal, color: Pal.Gray800, wrap: true);
             Grid.SetColumn(what, 1);
             grid.Children.Add(what);
-            var when = AdminUi.Text(Health.Ago(e.At), 12, color: Pal.Gray500);
+            var when = AdminUi.Text(Health.Ago(e.At), 12, FontWeight.Normal, color: Pal.Gray500);
             when.Margin = new Thickness(10, 1, 0, 0);
             when.VerticalAlignment = VerticalAlignment.Top;
             Grid.SetColumn(when, 2);

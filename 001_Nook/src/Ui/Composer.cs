@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
@@ -192,7 +193,7 @@ public class Composer : UserControl
             Background = Pal.Surface, Child = new Panel { Children = { area, mentionPopup } },
         };
 
-        text.GotFocus += (_, _) => box.BorderBrush = new SolidColorBrush(Pal.Accent.Color, 0.5);
+        text.GotFocus += (_, _) => box.BorderBrush = new SolidColorBrush(((ISolidColorBrush)Pal.Accent).Color, 0.5);
         text.LostFocus += (_, _) => box.BorderBrush = Pal.Gray300;
 
         archived = new Border

@@ -25,6 +25,10 @@ public class DetailsPane : UserControl
         error = new() { Foreground = Pal.Red, TextWrapping = TextWrapping.Wrap, IsVisible = false };
     }
 
+    /// <summary>The widest the pane may get: it narrows below its 360 so the chat keeps room,
+    /// and its text wraps within it.</summary>
+    public double WrapMax { get => MaxWidth; set => MaxWidth = value; }
+
     static readonly string[] IconChoices =
     {
         "", "📣","💬","🛍\uFE0F","👔","📦","🚚","💷","📈","🛠\uFE0F","🔒","🎉","📅","🧵","🏬","🤝",

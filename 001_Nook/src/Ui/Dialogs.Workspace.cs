@@ -15,6 +15,17 @@ public static partial class WorkspaceAdmin
 {
     private sealed partial class Page
     {
+        // The public join page's state, drawn by Show and saved by WorkspaceAdmin.5; PublicLink
+        // makes the controls afresh on each visit.
+        PublicJoin? cfg;
+        bool busy;
+        ToggleSwitch toggle;
+        string role = "member";
+        HashSet<int> picked = [];
+        TextBox desc, rules;
+        Panel _body;
+
+#if WA_JOIN_LINK // repeats InvitePeople's join link and invite list (Invite.Kind exists nowhere); nothing starts it
         /// <summary>
         /// Rebuilds both the join-link row and the open-invite list from one fetch of all invites.
         /// Every button here calls this again after its action, so the screen always shows a fresh
@@ -119,6 +130,7 @@ public static partial class WorkspaceAdmin
                 _open.Children.Add(Line());
             }
         }
+#endif
 
         /// <summary>URL field + open/reset, values in whichever state the server says.</summary>
         private void Show()
@@ -146,10 +158,10 @@ public static partial class WorkspaceAdmin
                 },
             };
             var copy = Btn(L.T("common.copy"), "secondary");
-            copy.Click += async (_, _) => { await Dialogs.Copy(win, link); Say(_note, L.T("app.workspace.linkCopied")); };
+            copy.Click += async (_, _) => { await Dialogs.Copy(win, link); Say(note, L.T("app.workspace.linkCopied")); };
             var open2 = Btn(L.T("publicJoin.openPage"), "secondary");
             // new Uri throws on an empty or relative string, and cfg.Url falls back to "" above.
-            open2.Click += async (_, _) => await Launcher.LaunchUriAsync(new Uri(link));
+            open2.Click += (_, _) => Open(link);
             var reset = Btn(L.T("publicJoin.reset"), "secondary");
             // Reset replaces cfg with the server's reply, so the new URL shows after the redraw.
             // Unlike the invite buttons, its errors are not caught.
@@ -185,13 +197,13 @@ public static partial class WorkspaceAdmin
                 b.Click += (_, _) => { role = val; Show(); };
                 roleRow.Children.Add(b);
             }
-            _body.Children.Add(new StackPanel { Spacing = 6, Children = { Caption(L.T("publicJoin.role")), roleRow } });
+            _body.Children.Add(new StackPanel { Spacing = 6, Children = { Section(L.T("publicJoin.role")), roleRow } });
 
             // channels
             var chRow = new WrapPanel { Orientation = Orientation.Horizontal, MaxWidth = 600, HorizontalAlignment = HorizontalAlignment.Left };
             // Direct messages can't be starting channels. Channels are sorted by name so the chip
             // order stays stable between redraws.
-            foreach (var c in store.Channels.Values.Where(c => !c.IsDm).OrderBy(c => c.Name))
+            foreach (var c in store.Channels.Values.Where(c => !c.IsDM).OrderBy(c => c.Name))
             {
                 var on = picked.Contains(c.Id);
                 var b = new Button
@@ -213,7 +225,7 @@ public static partial class WorkspaceAdmin
                 Spacing = 6,
                 Children =
                 {
-                    Caption(L.T("publicJoin.channels")),
+                    Section(L.T("publicJoin.channels")),
                     new TextBlock { Text = L.T("publicJoin.channelsHint"), FontSize = 12, Foreground = Pal.Gray500, TextWrapping = TextWrapping.Wrap },
                     chRow,
                 },
@@ -225,8 +237,8 @@ public static partial class WorkspaceAdmin
             _body.Children.Add(chBox);
 
             // description + rules
-            _body.Children.Add(new StackPanel { Spacing = 6, Children = { Caption(L.T("publicJoin.description")), desc } });
-            _body.Children.Add(new StackPanel { Spacing = 6, Children = { Caption(L.T("publicJoin.rules")), rules } });
+            _body.Children.Add(new StackPanel { Spacing = 6, Children = { Section(L.T("publicJoin.description")), desc } });
+            _body.Children.Add(new StackPanel { Spacing = 6, Children = { Section(L.T("publicJoin.rules")), rules } });
             var save = Btn(L.T("common.save"), "primary");
             // Captured once per redraw; the picked set cannot change without another redraw,
             // because every chip click calls Show.
@@ -241,7 +253,7 @@ public static partial class WorkspaceAdmin
                 // becomes the new cfg, so the view shows what the server stored.
                 cfg = await store.UpdatePublicJoin(new { role, channels = picked.ToList(), description = desc.Text ?? "", rules = rules.Text ?? "" });
                 // The toggle is reloaded as well, since the saved config may change its state.
-                LoadToggle();
+                RenderPublicJoin();
                 Show();
             };
             _body.Children.Add(save);

@@ -164,7 +164,7 @@ public class FilesPage : UserControl
             new TextBlock { Text = L.T("files.count", ("count", f.Count)) + " · " + FileList.Size(f.Size), FontSize = 12, Foreground = Pal.Gray500 },
         }};
         if (f.LastAt is { } at)
-            info.Children.Add(new TextBlock { Text = L.T("files.last", ("when", Pages.Ago(at))), FontSize = 11, Foreground = Pal.Gray400 });
+            info.Children.Add(new TextBlock { Text = L.T("files.last", ("when", Health.Ago(at))), FontSize = 11, Foreground = Pal.Gray400 });
         var body = new DockPanel();
         DockPanel.SetDock(avatar, Dock.Left);
         body.Children.Add(avatar); body.Children.Add(info);
@@ -422,7 +422,7 @@ public class FilesPage : UserControl
             open.Click += (_, _) => Open(f);
             var name = new Button { Content = new TextBlock { Text = f.Name, FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = Pal.Gray900, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0) };
             name.Click += (_, _) => Open(f);
-            var who = store.NameOf(f.UserId);
+            var who = store.NameOf(f.UserId, null);
             // The channel is named only when the list spans all channels; inside one channel it
             // would repeat the header.
             var where = !channelId.HasValue && store.Channels.TryGetValue(f.ChannelId, out var c) ? L.T("files.byIn", ("name", who), ("where", c.IsDM ? store.Title(c) : "#" + c.Name)) : who;
@@ -439,7 +439,7 @@ public class FilesPage : UserControl
                 show = new Button { Content = new TextBlock { Text = L.T("files.showInChat"), FontSize = 12, FontWeight = FontWeight.Medium, Foreground = Pal.Gray500 }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Opacity = 0, VerticalAlignment = VerticalAlignment.Center };
                 // The message built here carries only ids and time with empty text; it is enough
                 // to locate the message. Files without a message id do nothing.
-                show.Click += (_, _) => { if (f.MessageId is { } m) goTo(new Message(m, f.ChannelId, f.UserId, f.ParentId, "", f.CreatedAt)); };
+                show.Click += (_, _) => { if (f.MessageId is { } m) goTo(new Message(m, f.ChannelId, f.UserId, f.ParentId, "", f.CreatedAt, null, null, null, "", null, null, null, [], [], null)); };
                 actions.Children.Add(show);
             }
             actions.Children.Add(download);
@@ -469,7 +469,7 @@ public class FilesPage : UserControl
                 new TextBlock { Text = f.Name, FontSize = 12, Foreground = Pal.Gray700, Margin = new Thickness(8, 6), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis },
             }};
             b.Content = body;
-            ToolTip.SetTip(b, f.Name + " · " + store.NameOf(f.UserId));
+            ToolTip.SetTip(b, f.Name + " · " + store.NameOf(f.UserId, null));
             b.Click += (_, _) => Open(f);
             return b;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Nook.Core;
@@ -109,7 +110,7 @@ namespace Nook.Ui {
                 Background = new LinearGradientBrush {
                     StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
                     EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
-                    GradientStops = { new GradientStop(Colors.Transparent, 0), new GradientStop(Pal.Surface.Color, 1) }
+                    GradientStops = { new GradientStop(Colors.Transparent, 0), new GradientStop(((ISolidColorBrush)Pal.Surface).Color, 1) }
                 }
             };
             // A Panel stacks its children in the same cell, so the fade lies over the bottom 48

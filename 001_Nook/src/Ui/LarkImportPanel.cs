@@ -273,7 +273,7 @@ public static partial class LarkImportPanel {
       if (!syncOn) return cardBox;
 
       var detail = new StackPanel { Spacing = 10, Margin = new Thickness(26, 0, 0, 0) };
-      var until = new DateField(L.T("import.sync.until"), syncUntil, min: DateTime.Today) { Width = 260 };
+      var until = new DateField(L.T("import.sync.until"), syncUntil, false, DateTime.Today) { Width = 260 };
       // A cleared date is ignored, so syncUntil always holds a date.
       until.Changed += d => { if (d is { } dd) syncUntil = dd; };
       // An every value that isn't in LarkEvery.All gives index -1, which leaves the box with

@@ -329,13 +329,13 @@ public partial class MailView : UserControl
         };
         btn.Click += async (_, _) =>
         {
-            if (!await Dialogs.Confirm(this, L.T(trash ? "mail.view.emptyTrashTitle" : "mail.view.emptySpamTitle"),
-                    L.T(trash ? "mail.view.emptyTrashBody" : "mail.view.emptySpamBody", ("name", f.Name)),
+            if (!await Dialogs.Confirm(this, L.T(trash ? "mail.view.emptyTrashTitle" : "mail.view.emptySpamTitle") + "\n\n"
+                    + L.T(trash ? "mail.view.emptyTrashBody" : "mail.view.emptySpamBody", ("name", f.Name)),
                     L.T(trash ? "mail.view.emptyTrash" : "mail.view.emptySpam"), danger: true))
                 return;
             // The list reloads even when the delete fails, so it shows what is actually left on
             // the server.
-            try { await store.MailDeleteAll(account!.Value, folder); }
+            try { await store.EmptyMailFolder(account!.Value, folder); }
             catch (Exception e) { ShowError(e.Message); }
             await LoadList(false);
         };

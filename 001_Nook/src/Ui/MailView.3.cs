@@ -109,10 +109,10 @@ public partial class MailView : UserControl
             CornerRadius = new CornerRadius(6), VerticalAlignment = VerticalAlignment.Center };
         var rowActions = new StackPanel { Orientation = Orientation.Horizontal, Children =
         {
-            RowButton("archive", L.T("mail.view.archive"),         () => RowAction(t, g => store.MailArchive(g, Folder)).FireAndForget()),
-            RowButton("trash-2", L.T("common.delete"),             () => RowAction(t, g => store.MailSpam(g, Folder, true)).FireAndForget()),
+            RowButton("archive", L.T("mail.view.archive"),         () => _ = Move(t, "archive")),
+            RowButton("trash-2", L.T("common.delete"),             () => _ = Move(t, "trash")),
             RowButton(m.Seen ? "mail" : "mail-open", m.Seen ? L.T("mail.view.markUnread") : L.T("mail.view.markRead"),
-                                                                    () => RowAction(t, g => store.MailRead(g, Folder, !m.Seen)).FireAndForget()),
+                                                                    () => _ = Flag(t, !m.Seen, null)),
         } };
         hover.Child = rowActions;
 
@@ -164,14 +164,14 @@ public partial class MailView : UserControl
             i.Click += (_, _) => act();
             menu.Items.Add(i);
         }
-        // The read and flag items invert the state of the summary message, and RowAction applies
-        // that change to the whole thread t.
-        MenuItem(m.Seen ? L.T("mail.view.markUnread") : L.T("mail.view.markRead"), () => RowAction(t, g => store.MailRead(g, Folder, !m.Seen)).FireAndForget(), false);
-        MenuItem(m.Flagged ? L.T("app.mail.removeFlag") : L.T("mail.view.flag"), () => RowAction(t, g => store.MailFlag(g, Folder, !m.Flagged)).FireAndForget());
+        // The read and flag items invert the state of the summary message, and the change goes to
+        // the whole thread t.
+        MenuItem(m.Seen ? L.T("mail.view.markUnread") : L.T("mail.view.markRead"), () => _ = Flag(t, !m.Seen, null), false);
+        MenuItem(m.Flagged ? L.T("app.mail.removeFlag") : L.T("mail.view.flag"), () => _ = Flag(t, null, !m.Flagged));
         menu.Items.Add(new Separator());
-        MenuItem(L.T("mail.view.archive"), () => RowAction(t, g => store.MailArchive(g, Folder)).FireAndForget());
-        MenuItem(L.T("mail.reader.spam"), () => RowAction(t, g => store.MailSpam(g, Folder)).FireAndForget());
-        MenuItem(L.T("common.delete"), () => RowAction(t, g => store.MailSpam(g, Folder, true)).FireAndForget(), danger: true);
+        MenuItem(L.T("mail.view.archive"), () => _ = Move(t, "archive"));
+        MenuItem(L.T("mail.reader.spam"), () => _ = Move(t, "junk"));
+        MenuItem(L.T("common.delete"), () => _ = Move(t, "trash"), danger: true);
         row2.ContextMenu = menu; // right-click menu with the same core actions as the row buttons
         return row2;
     }

@@ -31,15 +31,15 @@ public partial class MailView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             MaxWidth = 460,
         };
-        row.Children.Add(Eqx("archive", L.T("mail.view.archive"), () => Move(PickedItems(), "archive")));
-        row.Children.Add(Eqx("shield-alert", L.T("mail.reader.spam"), () => Move(PickedItems(), "junk")));
-        row.Children.Add(Eqx("trash-2", L.T("common.delete"), () => Move(PickedItems(), "trash"), danger: true));
-        row.Children.Add(Eqx(unseen ? "mail-open" : "mail",
+        row.Children.Add(ToolButton("archive", L.T("mail.view.archive"), () => Move(PickedItems(), "archive")));
+        row.Children.Add(ToolButton("shield-alert", L.T("mail.reader.spam"), () => Move(PickedItems(), "junk")));
+        row.Children.Add(ToolButton("trash-2", L.T("common.delete"), () => Move(PickedItems(), "trash"), danger: true));
+        row.Children.Add(ToolButton(unseen ? "mail-open" : "mail",
             unseen ? L.T("mail.view.markRead") : L.T("mail.view.markUnread"),
-            () => Flag(PickedItems(), unseen)));
-        row.Children.Add(Eqx("flag",
+            () => Flag(PickedItems(), unseen, null)));
+        row.Children.Add(ToolButton("flag",
             flagged ? L.T("app.mail.removeFlag") : L.T("mail.view.flag"),
-            () => { var h = PickedHeads(); return Flag(h, flagged: !flagged); }));
+            () => { var h = PickedHeads(); return Flag(h, null, !flagged); }));
         var clear = new Button
         {
             Content = new TextBlock { Text = L.T("mail.view.clearSelection"), FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Pal.AccentText },
@@ -100,7 +100,7 @@ public partial class MailView : UserControl
         DrawList();
         // Fired without awaiting so the reader starts loading at once; only the unseen emails are
         // sent, and none at all when the thread is already read.
-        if (unread.Count > 0) _ = Flag(unread, true);
+        if (unread.Count > 0) _ = Flag(unread, true, null);
         // Older emails in oldest-first order: for a thread [newest, b, c] this gives [c, b], the
         // newest staying in the reader.
         var earlier = t.Skip(1).Reverse().ToList();
@@ -113,7 +113,7 @@ public partial class MailView : UserControl
             // The await can outlast the click: if another thread or folder was opened meanwhile,
             // this result is dropped so it never overwrites the newer reader.
             if (selected != uid || folder != fldr) return;
-            await ShowReader(a, msg, earlier, store.Me?.Prefs?.ExternalImages == "always");
+            await ShowMessage(a, msg, earlier, store.Me?.Prefs?.ExternalImages == "always");
         }
         catch (Exception e) { if (selected == uid) ShowPick(e.Message); }
     }
@@ -342,6 +342,34 @@ public partial class MailView : UserControl
         // The dialog only appears when this view sits in a Window; otherwise the method returns
         // without showing it.
         if (TopLevel.GetTopLevel(this) is Window owner) await win.ShowDialog(owner);
+    }
+
+    // Reply, reply-all or forward: the composer opens with fields taken from the message.
+    Task Compose(ComposeSeed s)
+    {
+        var m = s.Message;
+        if (!s.Reply)
+        {
+            // The forwarded message goes below a "----------" line, which QuoteStart reads as the
+            // start of the quoted part.
+            var head = "---------- " + L.T("mail.compose.title.forward") + " ----------\n"
+                + L.T("mail.compose.from") + ": " + (m.From?.Full ?? "") + "\n"
+                + L.T("mail.compose.subject") + ": " + m.Subject + "\n"
+                + L.T("mail.compose.to") + ": " + string.Join(", ", (m.To ?? []).Select(x => x.Full));
+            var subject = System.Text.RegularExpressions.Regex.IsMatch(m.Subject ?? "", "^(fwd?|fw):", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+                ? m.Subject : "Fwd: " + m.Subject;
+            return Compose(s.Account, null, "", "", subject, "\n\n" + head + "\n\n" + Body(m));
+        }
+        // A reply goes to Reply-To when the sender set one; reply-all copies everyone else on the
+        // message except this mailbox.
+        var me = accounts.FirstOrDefault(x => x.Id == s.Account)?.Email ?? "";
+        List<MailAddress> to = m.ReplyTo is { Count: > 0 } r ? r : m.From is { } f ? [f] : [];
+        var cc = s.All
+            ? (m.To ?? []).Concat(m.Cc ?? []).Where(x => !string.Equals(x.Email, me, StringComparison.OrdinalIgnoreCase)
+                && to.All(y => !string.Equals(y.Email, x.Email, StringComparison.OrdinalIgnoreCase))).ToList()
+            : [];
+        return Compose(s.Account, m, string.Join(", ", to.Select(x => x.Full)), string.Join(", ", cc.Select(x => x.Full)),
+            Re(m.Subject ?? ""), "\n\n" + Quote(m));
     }
 
     // A scheduled send is announced with its time; either way the queue is reloaded.

@@ -24,44 +24,50 @@ namespace Nook.Ui
             var header = new DockPanel { Height = 48, Margin = new Thickness(12, 0) };
             var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
 
-            // Unlike the list, the thread wins over one uid.
-            IEnumerable<int> ruid() => new List<int> { msg.Uid }.Concat(earlier.Select(e => e.Uid));
-
             var thread = ThreadOf(msg.Uid);
-            // All three compose actions share the thread of the open message; the booleans select
-            // reply versus forward, and the trailing true makes it reply-all.
-            eye("reply", L.T("mail.reader.reply"), () => store.Compose(new ComposeSeed(true, a, thread, msg)));
-            eye("reply-all", L.T("mail.reader.replyAll"), () => store.Compose(new ComposeSeed(true, a, thread, msg, true)));
-            eye("forward", L.T("mail.reader.forward"), () => store.Compose(new ComposeSeed(false, a, thread, msg)));
+            // All three compose actions start from the open message; the booleans select reply
+            // versus forward, and the trailing true makes it reply-all.
+            tools.Children.Add(IconButton("reply", L.T("mail.reader.reply"), () => Compose(new ComposeSeed(true, a, msg))));
+            tools.Children.Add(IconButton("reply-all", L.T("mail.reader.replyAll"), () => Compose(new ComposeSeed(true, a, msg, true))));
+            tools.Children.Add(IconButton("forward", L.T("mail.reader.forward"), () => Compose(new ComposeSeed(false, a, msg))));
             tools.Children.Add(new Border { Width = 1, Height = 18, Background = Pal.Line, Margin = new Thickness(4, 0) });
-            // Archive, delete and spam act on the open uid followed by every earlier uid of the
-            // thread.
-            eye("archive", L.T("mail.view.archive"), () => EmailOps.Act("archive", a, ruid(), null, msg.Folder ?? ""));
-            eye("trash-2", L.T("common.delete"), () => EmailOps.Act("destroy", a, ruid(), null, msg.Folder ?? ""));
-            eye("shield-alert", L.T("mail.reader.spam"), () => EmailOps.Act("spam", a, ruid(), null, msg.Folder ?? ""));
+            // Archive, delete and spam act on the whole thread of the open message.
+            tools.Children.Add(IconButton("archive", L.T("mail.view.archive"), () => Move(thread, "archive")));
+            tools.Children.Add(IconButton("trash-2", L.T("common.delete"), () => Move(thread, "trash")));
+            tools.Children.Add(IconButton("shield-alert", L.T("mail.reader.spam"), () => Move(thread, "junk")));
+            // Opening marked the thread read; each click turns it unread or back to read.
             var unread = false;
             Button? readButton = null;
-            // The button is declared first so the handler can capture it and pass it to TagToggle
-            // for restyling; "unread" starts false and carries the toggled state between clicks.
-            readButton = eye("mail", L.T("mail.view.markUnread"), async () =>
+            readButton = IconButton("mail", L.T("mail.view.markUnread"), async () =>
             {
-                unread = await TagToggle(a, "seen", unread, readButton!, Icons.Get("mail", 14, Pal.Gray700, 2),
-                    new System.Func<Task>(() => EmailOps.Act("read", a, ruid(), store.State.Read.TryGetValue($"{a}:{msg.Uid}", out var r) ? (string)r!.Value : null, msg.Folder ?? "")), "seen");
+                unread = !unread;
+                readButton!.Content = Icons.Get(unread ? "mail-open" : "mail", 14, Pal.Gray600);
+                ToolTip.SetTip(readButton, unread ? L.T("mail.view.markRead") : L.T("mail.view.markUnread"));
+                await Flag(thread, !unread, null);
             });
+            tools.Children.Add(readButton);
             // Flag is per-uid (flags are per-mailbox), unlike the thread-wide
             // actions.
-            var flaggedNow = items.FirstOrDefault(x => x.Account == a && x.Folder == (msg.Folder ?? "") && x.Uid == msg.Uid)?.Flagged ?? false;
+            var flaggedNow = items.FirstOrDefault(x => x.Uid == msg.Uid)?.Flagged ?? false;
             Button? flagButton = null;
-            // An empty flag value clears the flag when it is set; otherwise "\Flagged" is added.
-            // The label and icon reflect the state at render time only.
-            flagButton = eye("flag", flaggedNow ? L.T("app.mail.removeFlag") : L.T("mail.view.flag"), () => EmailOps.Act("flag", a, new List<int> { msg.Uid }, flaggedNow ? "" : "\\Flagged", msg.Folder ?? ""));
-            if (flaggedNow) flagButton.Content = Icons.Get("flag", 14, new SolidColorBrush(Color.Parse("#F59E0B")), 2);
+            void PaintFlag()
+            {
+                flagButton!.Content = Icons.Get("flag", 14, flaggedNow ? new SolidColorBrush(Color.Parse("#F59E0B")) : Pal.Gray600, 2);
+                ToolTip.SetTip(flagButton, flaggedNow ? L.T("app.mail.removeFlag") : L.T("mail.view.flag"));
+            }
+            flagButton = IconButton("flag", L.T("mail.view.flag"), async () =>
+            {
+                flaggedNow = !flaggedNow;
+                PaintFlag();
+                await Flag(thread.Where(x => x.Uid == msg.Uid).ToList(), null, flaggedNow);
+            });
+            PaintFlag();
+            tools.Children.Add(flagButton);
 
             var share = new Button { Padding = new Thickness(10, 5), VerticalAlignment = VerticalAlignment.Center,
                 Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6,
                     Children = { Icons.Get("messages-square", 14, Pal.Gray700, 2), new TextBlock { Text = L.T("mail.reader.shareToChat"), FontSize = 13 } } } };
-            // Shares this message by its "account:uid" key.
-            share.Click += (_, _) => store.Open("mail", $"{a}:{msg.Uid}");
+            share.Click += async (_, _) => await ShareToChat(a, msg);
             DockPanel.SetDock(share, Dock.Right);
             header.Children.Add(share);
             // Share is docked right before the toolbar is added, so the tools take the remaining
@@ -123,8 +129,7 @@ namespace Nook.Ui
             body.Children.Add(meta);
 
             var html = msg.Html ?? "";
-            // Attachments without an Index are left out, since the download call needs that index.
-            var atts = (msg.Attachments ?? new List<MailAttachment>()).Where(x => x.Index != null).ToList();
+            var atts = msg.Attachments ?? new List<MailAttachment>();
             if (atts.Count > 0)
             {
                 var list = new WrapPanel();
@@ -133,20 +138,8 @@ namespace Nook.Ui
                     var name2 = at.Filename ?? L.T("app.mail.attachment");
                     var chip = new Button { Margin = new Thickness(0, 0, 6, 6), Padding = new Thickness(10, 6), CornerRadius = new CornerRadius(8) };
                     chip.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { Icons.Get("paperclip", 13, Pal.Gray600, 2), new TextBlock { Text = name2, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Pal.Gray900, MaxWidth = 220, TextTrimming = TextTrimming.CharacterEllipsis } } };
-                    var idx = at.Index!.Value;
-                    chip.Click += Dialogs.Guard(async (_, _) =>
-                    {
-                        // Save straight to Downloads under its real name.
-                        var dest = Dialogs.DownloadPath(name2);
-                        // The download writes to dest; the path from the response is the one
-                        // revealed in the file manager.
-                        var resp = await Api.AttachmentAsync(a, msg.Uid, idx, msg.Folder, dest);
-                        var path = resp?["path"]?.ToString();
-                        var opened = path != null && Native.ShowFile(path);
-                        // The generic error shows when the response has no path or the file cannot
-                        // be shown.
-                        Toast.Show(opened ? L.T("app.chat.downloaded") : L.T("errors.genericBody"), opened ? name2 : null);
-                    });
+                    var idx = at.Index;
+                    chip.Click += (_, _) => Dialogs.Safe(store, () => SaveAttachment(a, msg, idx, name2));
                     list.Children.Add(chip);
                 }
                 body.Children.Add(list);
@@ -168,9 +161,8 @@ namespace Nook.Ui
                 // own: one accent label.
                 var show = new Button { Content = new TextBlock { Text = L.T("mail.reader.showPictures"), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Pal.AccentText },
                     Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(6, 0) };
-                // Sets the choosing field and reopens the same message, which presumably re-enters
-                // ShowMessage with pictures shown.
-                show.Click += (_, _) => { choosing = true; Open(a, msg.Uid); };
+                // Draws the same message again with its pictures shown.
+                show.Click += async (_, _) => await ShowMessage(a, msg, earlier, true);
                 body.Children.Add(new Border { Background = Pal.Gray50, CornerRadius = new CornerRadius(8), Padding = new Thickness(8),
                     Child = new WrapPanel { Children = { new TextBlock { Text = L.T("mail.reader.picturesHidden"), FontSize = 12, Foreground = Pal.Gray600, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center }, show } } });
             }
@@ -211,6 +203,31 @@ namespace Nook.Ui
                 panel.Children.Add(new ScrollViewer { Content = body });
                 reader.Content = panel;
             }
+        }
+
+        // The sender's unsubscribe offer. The server does a one-click or mail unsubscribe itself;
+        // a page or address it hands back is opened here to finish there.
+        Control Unsubscribe(int a, MailMessage msg)
+        {
+            var note = new TextBlock { FontSize = 12, Foreground = Pal.Gray600, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+            var btn = new Button { Content = new TextBlock { Text = L.T("mail.reader.unsubscribe"), FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Pal.AccentText },
+                Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(6, 0) };
+            btn.Click += async (_, _) =>
+            {
+                btn.IsEnabled = false;
+                try
+                {
+                    var r = await store.MailUnsubscribe(a, msg.Folder, msg.Uid);
+                    if (!string.IsNullOrEmpty(r.Open) && TopLevel.GetTopLevel(this) is { } top)
+                        await top.Launcher.LaunchUriAsync(new Uri(r.Open));
+                    note.Text = r.Ok == true ? L.T("mail.reader.unsubscribed") : "";
+                    btn.IsVisible = r.Ok != true;
+                }
+                catch (Exception e) { note.Text = e.Message; }
+                btn.IsEnabled = true;
+            };
+            return new Border { Background = Pal.Gray50, CornerRadius = new CornerRadius(8), Padding = new Thickness(8),
+                Child = new WrapPanel { Children = { note, btn } } };
         }
     }
 }

@@ -98,9 +98,8 @@ public partial class MailView : UserControl
                 new TextBlock { Text = L.T("mail.view.newEmail"), FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = Brushes.White },
             } },
         };
-        // Prefers the host's compose; the last delegate opens the built-in composer with empty
-        // fields.
-        compose.Click += (_, _) => Unread.CallAsync(() => HostApi.Compose(), null!, () => Compose("", "", ""));
+        // Opens the built-in composer with empty fields, from the account in view.
+        compose.Click += async (_, _) => { if (account is int a) await Compose(a, null, "", "", "", ""); };
 
         var settings = new Button
         {
@@ -112,7 +111,7 @@ public partial class MailView : UserControl
                 new TextBlock { Text = L.T("mail.view.mailboxes"), FontSize = 13, Foreground = Pal.Gray600 },
             } },
         };
-        settings.Click += (_, _) => Accounts();
+        settings.Click += async (_, _) => await Mailboxes.Show(this, store, () => _ = Start());
         DockPanel.SetDock(settings, Dock.Bottom);
 
         var sideScrollDock = new DockPanel { Background = Pal.Side };

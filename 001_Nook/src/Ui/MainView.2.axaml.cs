@@ -230,29 +230,22 @@ public partial class MainView : UserControl
     private MenuFlyout MeetingMenu(Channel c)
     {
         var menu = new MenuFlyout { Placement = Avalonia.Controls.PlacementMode.BottomEdgeAlignedRight };
-        // Ensures the channel has a meeting with this provider, then joins with the returned link;
-        // a failure in either await surfaces through the discarded task from the click handler.
-        async System.Threading.Tasks.Task Start(string provider)
-        {
-            // Each channel owns its meeting.
-            string url = await store.EnsureMeetingAsync(c.Id, provider);
-            await store.JoinAsync(c.Id, url);
-        }
         // Google Meet is listed first with an icon only when it can be started here and the user
-        // is not a guest; otherwise it is still offered lower down as a plain entry.
+        // is not a guest; otherwise it is still offered lower down as a plain entry, which opens
+        // a new Meet in the browser and asks for its link.
         bool google = canMeet && store.Me is { IsGuest: false };
-        if (google) Item(L.T("channel.startGoogleMeet"), () => Start("google"), "video");
-        // When the Zoom integration is available the entry only ensures the meeting, which either
-        // creates it or starts connecting in the browser, and does not join.
+        if (google) Item(L.T("channel.startGoogleMeet"), StartMeetSafe, "video");
+        // When the Zoom integration is available the entry creates the meeting, posts it and joins,
+        // or starts connecting in the browser when Zoom is not connected yet.
         if (store.Zoom?.Available == true)
             Item(store.Zoom.Connected ? L.T("channel.newMeeting", ("provider", "Zoom"))
                                       : L.T("app.chat.connectZoomBrowser"),
-                 () => store.EnsureMeetingAsync(c.Id, "zoom"));
-        else Item(L.T("channel.newMeeting", ("provider", "Zoom")), () => Start("zoom"));
-        if (!google) Item(L.T("channel.newMeeting", ("provider", "Google Meet")), () => Start("google"));
-        Item(L.T("channel.newMeeting", ("provider", "Microsoft Teams")), () => Start("teams"));
+                 () => ZoomMeetingSafe(c));
+        else Item(L.T("channel.newMeeting", ("provider", "Zoom")), () => NewZoomMeeting(c));
+        if (!google) Item(L.T("channel.newMeeting", ("provider", "Google Meet")), () => NewGoogleMeet(c));
+        Item(L.T("channel.newMeeting", ("provider", "Microsoft Teams")), () => NewTeamsMeeting(c));
         menu.Items.Add(new Separator());
-        Item(L.T("channel.shareMeetingLinkMenu"), () => store.StartMeetingAsync(c.Id));
+        Item(L.T("channel.shareMeetingLinkMenu"), () => ShareOtherMeeting(c));
 
         void Item(string text, Action run, string? icon = null)
         {
@@ -315,7 +308,7 @@ public partial class MainView : UserControl
         if (ch || store.Selected is not int id) { tabBody.Child = null; return; }
         tabBody.Child = chatTab switch
         {
-            "files" => new FilesPage.FileList(store, id, refresh: true, onGo: GoToMessage),
+            "files" => new FilesPage.FileList(store, id, true, GoToMessage),
             _ => PinsTab(id),
         };
     }
@@ -327,19 +320,18 @@ public partial class MainView : UserControl
         Load();
         return new ScrollViewer { Content = list };
 
-        // Runs synchronously up to its first await, and there is none, so the spinner is cleared
-        // and replaced before the list is returned.
+        // The spinner shows until the channel's pins arrive; a failure replaces it with the error.
         async void Load()
         {
+            List<Message> pins;
+            try { pins = (await store.Pins(channelId)).Where(m => !m.IsDeleted).ToList(); }
+            catch (Exception e)
+            {
+                list.Children.Clear();
+                list.Children.Add(new TextBlock { Text = e.Message, Foreground = Pal.Red, Margin = new Thickness(24) });
+                return;
+            }
             list.Children.Clear();
-            Channel? ch = store.Channels.GetValueOrDefault(channelId);
-            // Pinned ids whose message is not loaded or is deleted are dropped; a missing channel
-            // gives an empty list.
-            List<Message> pins = ch?.PinnedIds
-                .Select(id => store.Messages.GetValueOrDefault(id))
-                .Where(m => m != null && !m!.IsDeleted)
-                .Cast<Message>()
-                .ToList() ?? new List<Message>();
             if (pins.Count == 0)
             {
                 list.Children.Add(new TextBlock
@@ -350,7 +342,7 @@ public partial class MainView : UserControl
                 });
                 return;
             }
-            // Reversed so the last pinned id shows first.
+            // Reversed so the latest pin shows first.
             pins.Reverse();
             foreach (var pin in pins)
             {
@@ -359,16 +351,16 @@ public partial class MainView : UserControl
                     Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10,
                     Background = Brushes.Transparent
                 };
-                row.Children.Add(Avatar.Make(store, store.Users.GetValueOrDefault(pin.SenderId), 28));
+                row.Children.Add(Avatar.Make(store, store.Users.GetValueOrDefault(pin.UserId), 28));
                 var col = new StackPanel { Spacing = 1, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
                 col.Children.Add(new TextBlock
                 {
-                    Text = $"{store.NameOf(pin.SenderId)}  ·  {L.Relative(pin.At)}",
+                    Text = $"{store.NameOf(pin.UserId, pin.BotId)}  ·  {Health.Ago(pin.CreatedAt)}",
                     FontSize = 12, Foreground = Pal.Gray500
                 });
                 col.Children.Add(new TextBlock
                 {
-                    Text = pin.Text, FontSize = 14, Foreground = Pal.Gray800,
+                    Text = Markup.Plain(pin.Body, id => store.Users.GetValueOrDefault(id)?.Name), FontSize = 14, Foreground = Pal.Gray800,
                     TextWrapping = TextWrapping.Wrap, MaxHeight = 120, TextTrimming = TextTrimming.CharacterEllipsis
                 });
                 row.Children.Add(col);
@@ -405,7 +397,7 @@ public partial class MainView : UserControl
             ? L.T("message.sent")
             : L.T("message.seenBy", ("names", seen.Count == others.Count
                 ? L.T("message.seenAll")
-                : string.Join(", ", seen.Select(id => store.NameOf(id))))));
+                : string.Join(", ", seen.Select(id => store.NameOf(id, null))))));
         return tick;
     }
 }

@@ -37,13 +37,13 @@ public partial class MainView : UserControl
         foreach (Match found in Regex.Matches(body, "https?://[^\\s<]+[^\\s<.,:;\"')\\]!?]")) // bare URLs only, not anchor text inside <a>
         {
             var url = found.Value;
-            var hit = MeetingPatterns.FirstOrDefault(p => p.R.IsMatch(url));
+            var hit = MeetingPatterns.FirstOrDefault(p => p.Pattern.IsMatch(url));
             // A URL that matches no meeting pattern is skipped, and the same URL repeated in one
             // body produces only one card.
-            if (hit.P == null || !seen.Add(url)) continue;
+            if (hit.Name == null || !seen.Add(url)) continue;
             // The in-app choice is fixed when the card is built; the Join click below reuses this
             // result instead of asking the store again.
-            var inNook = hit.P == "Zoom" && store.ZoomJoinInNook(url, "Zoom", L.T("message.meeting.zoomTopic")) != null;
+            var inNook = hit.Name == "Zoom" && store.ZoomJoinInNook(url, "Zoom", L.T("message.meeting.zoomTopic")) != null;
             var joinBtn = new Button
             {
                 Content = new TextBlock
@@ -100,7 +100,7 @@ public partial class MainView : UserControl
                 VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0),
                 Children =
                 {
-                    new TextBlock { Text = L.T("message.meeting.title", ("provider", hit.P)), FontSize = 14, FontWeight = FontWeight.Bold, Foreground = Pal.Gray900 },
+                    new TextBlock { Text = L.T("message.meeting.title", ("provider", hit.Name)), FontSize = 14, FontWeight = FontWeight.Bold, Foreground = Pal.Gray900 },
                     new TextBlock { Text = url.Replace("https://", ""), FontSize = 12, Foreground = Pal.Gray500, TextTrimming = TextTrimming.CharacterEllipsis },
                 },
             });
@@ -126,7 +126,7 @@ public partial class MainView : UserControl
         if (avatars.Children.Count > 0) stack.Children.Add(avatars);
         stack.Children.Add(new TextBlock { Text = L.T("message.thread.replies", ("count", n)), FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Pal.AccentText, VerticalAlignment = VerticalAlignment.Center });
         if (m.LastReplyAt is { } lastAt)
-            stack.Children.Add(new TextBlock { Text = L.T("message.thread.lastReply", ("when", Pages.Ago(lastAt))), FontSize = 12, Foreground = Pal.Gray500, VerticalAlignment = VerticalAlignment.Center });
+            stack.Children.Add(new TextBlock { Text = L.T("message.thread.lastReply", ("when", Health.Ago(lastAt))), FontSize = 12, Foreground = Pal.Gray500, VerticalAlignment = VerticalAlignment.Center });
         var btn = new Button { Content = stack, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(4), CornerRadius = new CornerRadius(6), HorizontalAlignment = HorizontalAlignment.Left };
         btn.Click += (_, _) => Dialogs.Safe(store, () => store.OpenThread(m.Id));
         return btn;
@@ -148,7 +148,7 @@ public partial class MainView : UserControl
         // An empty plain-text body falls back to a localized title; longer bodies are cut to their
         // first 200 characters, e.g. a 250-character body keeps characters 0–199.
         var shortTitle = title.Length == 0 ? L.T("app.chat.followUp") : title.Length > 200 ? title[..200] : title;
-        Dialogs.Safe(store, () => store.CreateTask(shortTitle, linkedMessageId: m.Id));
+        Dialogs.Safe(store, () => CreateTaskFrom(m, shortTitle));
     }
 
     void ConfirmDelete(Message m) => Dialogs.Safe(store, async () =>
@@ -156,7 +156,7 @@ public partial class MainView : UserControl
         // Delete runs only after the user confirms; a declined dialog leaves the message
         // untouched.
         if (await Dialogs.Confirm(this, L.T("app.chat.deleteConfirm") + "\n\n" + L.T("app.message.deleteBody"),
-            L.T("common.delete"), destructive: true))
+            L.T("common.delete"), danger: true))
             await store.Delete(m);
     });
 }

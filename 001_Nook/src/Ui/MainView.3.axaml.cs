@@ -113,7 +113,7 @@ public partial class MainView : UserControl
                     // expected to carry a non-null Url.
                     var tap = s.Url!;
                     var lt = new TextBlock { Text = s.Text, Foreground = Pal.AccentText, TextDecorations = TextDecorations.Underline, Cursor = new Cursor(StandardCursorType.Hand), FontSize = 15 };
-                    lt.PointerPressed += (_, _) => OpenLink(tap);
+                    lt.PointerPressed += (_, _) => OpenUrl(tap);
                     tb.Inlines.Add(new InlineUIContainer(lt));
                     break;
             }

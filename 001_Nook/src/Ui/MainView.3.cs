@@ -22,12 +22,11 @@ public partial class MainView : UserControl
 		main.Children.Add(sidebar);
 
 		composer = new Composer(store, () => store.Selected, () => null);
-		// The thread composer posts to a channel only when OpenThreadId is negative, negated to a
-		// positive id, and otherwise passes null; it always receives the raw OpenThreadId as its
-		// thread.
-		threadComposer = new Composer(store, () => (store.OpenThreadId ?? 0) < 0
-				? -(store.OpenThreadId ?? 0) : null, () => store.OpenThreadId);
-		details = new DetailsPane(store, () => { detailsOpen = false; ((Visual)details).IsVisible = false; BuildHeader(); });
+		// The thread composer posts to the channel of the open thread's first message, with the
+		// open thread as its parent.
+		threadComposer = new Composer(store, () => store.OpenThreadId is int t ? store.Find(t)?.ChannelId : null,
+				() => store.OpenThreadId);
+		details = new DetailsPane(store, () => { detailsOpen = false; ((Visual)details).IsVisible = false; UpdateHeader(); });
 		((Visual)details).IsVisible = false;
 		// Right panel: chat (flexible) · thread · details · search.
 		var split = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto,Auto") };
@@ -64,6 +63,7 @@ public partial class MainView : UserControl
 		timer.Tick += (_, _) => { SaveRead(); if (store.MarkChanged()) store.Load(); };
 		timer.Start();
 
+#if MEET_NOTES // MeetPage and RemoteUi are in no source file, and no row is ever stored under these ids.
 		// Meet-link notes: quiet poll, an answer shows up by itself.
 		DispatcherTimer live = new() { Interval = TimeSpan.FromSeconds(15) };
 		live.Tick += (_, _) =>
@@ -84,6 +84,7 @@ public partial class MainView : UserControl
 				_ = rd.Poll();
 		};
 		remote.Start();
+#endif
 
 		oops.Child = oopsText;
 
@@ -118,38 +119,35 @@ public partial class MainView : UserControl
 			bool searching = search.Text?.Length > 0;
 			search.Text = "";
 			if (searching) return;
-			if (GmiDeskUi.ZoomOpen) { GmiDeskUi.CloseZoom(); return; }
-			if (detailsOpen) DetailsClosed();
+			if (ZoomNative.State == ZoomNative.Phase.Connecting) { ZoomNative.Cancel(); return; }
+			if (detailsOpen) CloseDetails();
 		};
 
 		// Minute tick: refresh relative times ("a minute ago").
 		DispatcherTimer minute = new() { Interval = TimeSpan.FromSeconds(60) };
 		// Does nothing until a conversation has been shown.
-		minute.Tick += (_, _) => { if (shown != null) BuildMessages(store.Selected == shown); };
+		minute.Tick += (_, _) => { if (shown != null) ShowMessages(store.Selected == shown); };
 		minute.Start();
 
 		scroller.ScrollChanged += (_, _) =>
 		{
-			Border? btn = down?.Parent as Border;
+			Border? btn = jumpPill?.Parent as Border;
 			// Shows the jump-down button once the view is more than 60 above the bottom.
 			bool show = scroller.Offset.Y < scroller.Extent.Height - scroller.Viewport.Height - 60;
 			// hidden, not Collapsed: its space stays, so the bar below never rises.
 			if (btn != null) btn.Opacity = show ? 1 : 0;
 			if (btn != null) btn.IsHitTestVisible = show;
 		};
+		scroller.ScrollChanged += OnChatScrolled;
+		StartPolls();
 
 		store.OlderLoaded += OnOlder;
 		store.Changed += OnChanged;
 		store.Oops += ShowOops;
 		Updater.Shared.Changed += BuildRail;
 		// Clear the subscriptions if the view ever leaves the tree.
-		DetachedFromVisualTree += (_, _) =>
-		{
-			// Only the rail and toast handlers come off here; the OlderLoaded and Changed handlers
-			// stay attached.
-			Updater.Shared.Changed -= BuildRail;
-			store.Oops -= ShowOops;
-		};
+		DetachedFromVisualTree += (_, _) => Updater.Shared.Changed -= BuildRail;
+		DetachedFromVisualTree += UnhookStore;
 		Redraw();
 	}
 

@@ -318,7 +318,7 @@ public partial class MainView : UserControl
         bool caller = c.CallerId == store.Me?.Id, missed = c.Missed && !caller;
         var title = !c.Missed ? L.T("message.call.ended", ("duration", c.DurationText))
             : caller ? L.T("message.call.notAnswered")
-            : L.T("message.call.missedFrom", ("name", store.NameOf(c.CallerId)));
+            : L.T("message.call.missedFrom", ("name", store.NameOf(c.CallerId, null)));
         var fg = missed ? Pal.Red : Pal.AccentText;
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         row.Children.Add(new Border

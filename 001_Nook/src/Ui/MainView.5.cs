@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -48,7 +49,7 @@ public partial class MainView : UserControl
                     } }
             };
             ToolTip.SetTip(b, who);
-            b.Click += (_, _) => _ = store.ToggleReaction(m.Id, r.Emoji);
+            b.Click += (_, _) => InlineError.Run(row, store, () => store.React(m, r.Emoji));
             row.Children.Add(b);
         }
         return row;
@@ -65,7 +66,7 @@ public partial class MainView : UserControl
         ((TextBlock)offlineBar.Child!).Text = L.T("workspace.reconnecting");
         // The id argument is ignored; any store change re-checks the connection state. Called once
         // immediately so the bar is correct before the first change.
-        void OnChanged(int? _id) => offlineBar.IsVisible = store.Connection == Connection.Offline;
+        void OnChanged(int? _id) => offlineBar.IsVisible = store.Offline;
         OnChanged(null);
         store.Changed += OnChanged;
         // Shortcuts listen on the window while this view is in it.
@@ -167,26 +168,25 @@ public partial class MainView : UserControl
         {
             // Copied into a local so each menu item's lambda keeps its own emoji.
             var emoji = e;
-            Item(L.T("app.main.react", ("emoji", emoji)), () => _ = store.ToggleReaction(m.Id, emoji));
+            Item(L.T("app.main.react", ("emoji", emoji)), () => Dialogs.Safe(store, () => store.React(m, emoji)));
         }
         if (!own) items.Add(new Separator());
 
         if (!inThread) Item(L.T("message.tool.replyInThread"), () => _ = store.OpenThread(m.Id));
-        Item(L.T("app.chat.forwardMenu"), () => _ = PickDestination(
-            L.T("app.chat.forward"), "⇥", d => store.Forward(m.Id, d)));
-        items.Add((Control)Decisions.Menu(store, m, this, Error));
-        Item(L.T("message.tool.createTask"), () => _ = CreateTask(m, near));
+        Item(L.T("app.chat.forwardMenu"), () => Dialogs.Safe(store, () => MessageActions.Forward(this, store, m)));
+        items.Add((Control)Decisions.Menu(store, m, this, e => ShowOops(e.Message)));
+        Item(L.T("message.tool.createTask"), () => CreateTaskFrom(m));
         if (CanPin(m)) Item(m.PinnedAt is null ? L.T("message.tool.pin") : L.T("message.tool.unpin"),
-            () => _ = store.TogglePin(m.Id, m.ParentId));
+            () => Dialogs.Safe(store, () => store.SetPinned(m, m.PinnedAt is null)));
         var saved = store.SavedIds.Contains(m.Id);
         Item(saved ? L.T("message.tool.unsave") : L.T("message.tool.save"),
-            () => _ = store.ToggleSaved(m.Id));
+            () => Dialogs.Safe(store, () => store.SetSaved(m, !saved)));
         items.Add(MessageActions.RemindMenu(this, store, m));
-        Item(L.T("app.chat.copyText"), () => _ = TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(MessageActions.CopyText(m, store.Lookup)));
+        Item(L.T("app.chat.copyText"), () => _ = TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name)));
         if (own && !m.IsDeleted)
         {
             Item(L.T("common.edit"), () => StartEdit(m));
-            Item(L.T("modals.people.delete"), () => AskDelete(m)).Foreground = Pal.Red;
+            Item(L.T("modals.people.delete"), () => ConfirmDelete(m)).Foreground = Pal.Red;
         }
         return items;
     }

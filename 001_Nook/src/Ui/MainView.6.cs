@@ -79,7 +79,7 @@ public partial class MainView : UserControl
 
 		protected override Size MeasureOverride(Size available)
 		{
-			foreach (Control c in Children) c.Measure(Size.Infinity);
+			foreach (Control c in Children) c.Measure(Avalonia.Size.Infinity);
 			// Children are fixed by position: index 0 is the name, index 1 the middle part, and
 			// everything from index 2 on is right-hand items.
 			double height = Children.Max(c => c.DesiredSize.Height);

@@ -200,7 +200,7 @@ public partial class MainView : UserControl
     void ShareMeetingLink(Channel c, string provider) =>
         Dialogs.Safe(store, () => ShareMeeting.Show(this, store, c.Id, provider));
 
-    void StartMeetSafe() => Dialogs.Safe(store, StartMeet);
+    void StartMeetSafe() => Dialogs.Safe(store, RunUrgentMeet);
 
     void ZoomMeetingSafe(Channel c) => Dialogs.Safe(store, () => ZoomMeetingIn(c));
 

@@ -91,8 +91,12 @@ public partial class MainView
                         HorizontalAlignment = HorizontalAlignment.Left,
                         Child = body,
                     };
+                    // Docked, not stacked, so the bubble still gets a width to wrap its text in.
                     if (mine && ReadTick(m) is { } tick)
-                        col.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left, Children = { bubble, tick } });
+                    {
+                        DockPanel.SetDock(tick, Dock.Right);
+                        col.Children.Add(new DockPanel { HorizontalAlignment = HorizontalAlignment.Left, Children = { tick, bubble } });
+                    }
                     else
                         col.Children.Add(bubble);
                 }
@@ -105,7 +109,10 @@ public partial class MainView
                         if (child is TextBlock tb) tb.TextAlignment = TextAlignment.Right;
                     }
                     if (mine && ReadTick(m) is { } tick)
-                        col.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { body, tick } });
+                    {
+                        DockPanel.SetDock(tick, Dock.Right);
+                        col.Children.Add(new DockPanel { Children = { tick, body } });
+                    }
                     else
                         col.Children.Add(body);
                 }
@@ -178,12 +185,12 @@ public partial class MainView
             // Only the first three quick emoji are shown, keeping the toolbar short.
             foreach (var e in Quick.Take(3))
             {
-                var b = clq(new TextBlock { Text = e, FontSize = 15 }, L.T("app.main.react", ("emoji", e)));
+                var b = ToolButton(new TextBlock { Text = e, FontSize = 15 }, L.T("app.main.react", ("emoji", e)));
                 b.Click += (_, _) => InlineError.Run(bar, store, () => store.React(m, e));
                 bar.Children.Add(b);
             }
         }
-        var more = clq(Icons.Get("smile", 16, Pal.Gray600), L.T("message.tool.addReaction"));
+        var more = ToolButton(Icons.Get("smile", 16, Pal.Gray600), L.T("message.tool.addReaction"));
         var moreFlyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         // The picker is rebuilt each time the flyout opens, so it is not created for rows that are
         // never used.
@@ -197,27 +204,27 @@ public partial class MainView
         // Replying in a thread is offered only for top-level messages outside a thread view.
         if (!inThread && m.ParentId is null)
         {
-            var reply = clq(Icons.Get("message-square", 16, Pal.Gray600), L.T("message.tool.replyInThread"));
+            var reply = ToolButton(Icons.Get("message-square", 16, Pal.Gray600), L.T("message.tool.replyInThread"));
             reply.Click += (_, _) => InlineError.Run(bar, store, () => store.OpenThread(m.Id));
             bar.Children.Add(reply);
         }
-        var fwd = clr("forward", L.T("message.tool.forward"));
+        var fwd = IconButton("forward", L.T("message.tool.forward"));
         fwd.Click += (_, _) => InlineError.Run(bar, store, () => MessageActions.Forward(this, store, m));
         bar.Children.Add(fwd);
-        var remindTool = clr("alarm-clock", L.T("message.tool.remindMe"), store.Reminders.Any(r => r.MessageId == m.Id));
+        var remindTool = IconButton("alarm-clock", L.T("message.tool.remindMe"), store.Reminders.Any(r => r.MessageId == m.Id));
         remindTool.Flyout = MessageActions.RemindFlyout(this, store, m);
         bar.Children.Add(remindTool);
-        var task = clr("list-todo", L.T("message.tool.createTask"));
+        var task = IconButton("list-todo", L.T("message.tool.createTask"));
         task.Click += (_, _) => CreateTaskFrom(m);
         bar.Children.Add(task);
         var saved = store.SavedIds.Contains(m.Id);
-        var save = clr("bookmark", saved ? L.T("message.tool.unsave") : L.T("message.tool.save"), saved);
+        var save = IconButton("bookmark", saved ? L.T("message.tool.unsave") : L.T("message.tool.save"), saved);
         // The new saved state is the opposite of the state captured when the toolbar was built.
         save.Click += (_, _) => InlineError.Run(bar, store, () => store.SetSaved(m, !saved));
         bar.Children.Add(save);
         if (CanPin(m))
         {
-            var pin = clr(m.PinnedAt is null ? "pin" : "pin-off", m.PinnedAt is null ? L.T("message.tool.pin") : L.T("message.tool.unpin"));
+            var pin = IconButton(m.PinnedAt is null ? "pin" : "pin-off", m.PinnedAt is null ? L.T("message.tool.pin") : L.T("message.tool.unpin"));
             // PinnedAt is read when clicked, so the action follows the message state at that
             // moment, not at build time.
             pin.Click += (_, _) => InlineError.Run(bar, store, () => store.SetPinned(m, m.PinnedAt is null));
@@ -226,14 +233,14 @@ public partial class MainView
         // Same own-message rule as above: edit and delete never appear for bot posts.
         if (m.UserId == store.Me?.Id && m.BotId is null)
         {
-            var edit = clr("pencil", L.T("common.edit"));
+            var edit = IconButton("pencil", L.T("common.edit"));
             edit.Click += (_, _) => StartEdit(m);
             bar.Children.Add(edit);
-            var del = clr("trash-2", L.T("common.delete"));
+            var del = IconButton("trash-2", L.T("common.delete"));
             del.Click += (_, _) => ConfirmDelete(m);
             bar.Children.Add(del);
         }
-        var more2 = clq(Icons.Get("ellipsis", 16, Pal.Gray600), L.T("common.more"));
+        var more2 = ToolButton(Icons.Get("ellipsis", 16, Pal.Gray600), L.T("common.more"));
         more2.Flyout = MessageMoreMenu(m, inThread, more2);
         bar.Children.Add(more2);
         // The negative top margin lifts the toolbar so it overlaps the top edge of the row.

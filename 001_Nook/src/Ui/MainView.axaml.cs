@@ -41,16 +41,16 @@ public partial class MainView : UserControl
     private DispatcherTimer? theirTimer;
 
     private readonly Store store;
-    private readonly Border rail;
-    private readonly Border sidebar;
-    private readonly Grid chat;
-    private readonly StackPanel messages;
-    private readonly ScrollViewer scroller;
+    private readonly Border rail = new() { Background = Pal.Side };
+    private readonly Border sidebar = new() { Background = Pal.Side };
+    private readonly Grid chat = new() { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
+    private readonly StackPanel messages = new() { Margin = new Thickness(0, 0, 0, 12) };
+    private readonly ScrollViewer scroller = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     private readonly Composer composer;
-    private readonly Border headerBar;
-    private readonly Border threadPane;
-    private readonly StackPanel threadList;
-    private readonly ScrollViewer threadScroller;
+    private readonly Border headerBar = new() { MinHeight = 56, Padding = new Thickness(8, 8) };
+    private readonly Border threadPane = new() { Width = 400, IsVisible = false };
+    private readonly StackPanel threadList = new() { Margin = new Thickness(0, 0, 0, 12) };
+    private readonly ScrollViewer threadScroller = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     private readonly Composer threadComposer;
     private int? shownThread;
     private bool canMeet;
@@ -59,29 +59,34 @@ public partial class MainView : UserControl
     private bool detailsOpen;
     private string? filter;
     private string? page;
-    private readonly Border pageHost;
+    private readonly Border pageHost = new() { Background = Pal.Surface, IsVisible = false };
     private Control? pageView;
     private string? pageShown;
     private int mailUnread;
     private NextMeeting? meeting;
-    private readonly TextBox search;
+    private readonly TextBox search = new();
     private int? shown;
-    private readonly Border searchPane;
+    private readonly Border searchPane = new() { Width = 400, IsVisible = false, BorderBrush = Pal.Line, BorderThickness = new Thickness(1, 0, 0, 0) };
     private string? chatTab;
-    private readonly StackPanel tabs;
-    private readonly Border tabBody;
-    private readonly Border topBar;
+    private readonly StackPanel tabs = new() { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 0) };
+    private readonly Border tabBody = new() { IsVisible = false };
+    private readonly Border topBar = new() { Height = 48 };
     private int? flash;
-    private readonly Border oops;
-    private readonly TextBlock oopsText;
+    private readonly Border oops = new()
+    {
+        IsVisible = false, Background = Pal.Gray900, CornerRadius = new CornerRadius(10), Padding = new Thickness(14, 10),
+        MaxWidth = 480, Margin = new Thickness(0, 0, 0, 96),
+        HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom,
+    };
+    private readonly TextBlock oopsText = new() { Foreground = Pal.Surface, FontSize = 13, TextWrapping = TextWrapping.Wrap };
     private DispatcherTimer? oopsTimer;
     private string? shownLook;
     private Flyout? userMenu;
-    private readonly Border sidebarHead;
-    private readonly ScrollViewer sidebarScroll;
+    private readonly Border sidebarHead = new() { Padding = new Thickness(12, 10, 12, 6) };
+    private readonly ScrollViewer sidebarScroll = new() { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
     private bool welcomeShown;
     private readonly HashSet<string> closedSections = [];
-    private readonly StackPanel welcome;
+    private readonly StackPanel welcome = new() { Spacing = 12, VerticalAlignment = VerticalAlignment.Center, IsVisible = false };
     private Control? chatTop;
     private string? welcomeFor;
     private int? tabFor;
@@ -90,10 +95,14 @@ public partial class MainView : UserControl
     private Button? debugPlus;
     private Button? debugMe;
     private Button? debugMeetings;
-    private readonly Border offlineBar;
+    private readonly Border offlineBar = new()
+    {
+        IsVisible = false, Background = Pal.AccentSoft, Padding = new Thickness(0, 5),
+        Child = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Pal.AccentText, HorizontalAlignment = HorizontalAlignment.Center },
+    };
     private int? editingId;
     private string? editDraft;
-    private readonly Panel panelLayer;
+    private readonly Panel panelLayer = new() { IsVisible = false };
     private Sheet? openSheet;
 
     // Intro at the top of a channel or DM, with the name in bold.
@@ -285,9 +294,9 @@ public partial class MainView : UserControl
             {
                 // Each delayed pass checks the channel again: a switch within the 200 ms window
                 // must not scroll the newly opened chat.
-                if (store.Current?.Id != channelId) return;
+                if (store.Selected != channelId) return;
                 // Target: unreadLine (first unread) or the bottom.
-                AnchorChatToTarget(opened, scroller);
+                ScrollAfterOpen(channelId, opened);
             };
             // Posted at Background priority so it runs after layout has measured the new rows.
             Dispatcher.UIThread.Post(anchor, DispatcherPriority.Background);
@@ -344,7 +353,9 @@ public partial class MainView : UserControl
         PaintWorkspace();
         ws.Flyout = menu;
         debugWs = ws;
-        workspaceButtonPaint = PaintWorkspace;
+        // Repaints the button with the logo and refills the workspace menu, which starts empty.
+        workspaceButtonPaint = () => RefreshWorkspaceMenu(ws, menu);
+        workspaceButtonPaint();
         var wsBox = new Border
         {
             Width = 352,
@@ -370,6 +381,7 @@ public partial class MainView : UserControl
         // The clear button shows only while there is text; clearing it hides the button again
         // through this handler.
         search.TextChanged += (_, _) => clear.IsVisible = !string.IsNullOrEmpty(search.Text);
+        search.KeyDown += OnSearchKey;
         var glass = Icons.Get("search", 15, Pal.Gray500, 2);
         glass.Margin = new Thickness(12, 0, 8, 0);
         glass.Opacity = 0.7;

@@ -139,13 +139,13 @@ public partial class MainView : UserControl
 			await store.GoTo(m);
 			chatTab = "messages";
 			ShowTab();
-			ShowMessages(scroll: true);
+			ShowMessages(false);
 		});
 	}
 
 	/// <summary>An activity notice → its target: the tasks, the reminder's or
 	/// missed call's channel, the import panel, or the calendar.</summary>
-	void OpenNotification(AppNotification n)
+	internal void OpenNotification(AppNotification n)
 	{
 		switch (n.Kind)
 		{
@@ -154,16 +154,15 @@ public partial class MainView : UserControl
 			// through to the calendar.
 			case "reminder" when n.Link?.ChannelId is { } ch:
 				Go("chats");
-				// This overload is synchronous, so it is wrapped in a completed task for
-				// Dialogs.Safe.
-				Dialogs.Safe(store, () => { store.SelectChannel(ch, true); return Task.CompletedTask; });
+				// Opens the reminded message's thread, or flashes the message.
+				Dialogs.Safe(store, () => OpenNotification(n, ch));
 				break;
 			case "import":
 				LarkImportPanel.Show(this, store);
 				break;
 			case "missed_call" when n.Link?.ChannelId is { } cid:
 				Go("chats");
-				Dialogs.Safe(store, () => store.SelectChannel(cid));
+				Dialogs.Safe(store, () => store.Select(cid));
 				break;
 			default: Go("calendar"); break;   // event_invite
 		}
@@ -180,7 +179,7 @@ public partial class MainView : UserControl
 		Go("chats");
 		searchPane.Child = Pages.SearchPane(
 			store, q,
-			m => MessageRow(m, thread: false, showChannel: true),
+			m => MessageRow(m, false, false, false),
 			m =>
 			{
 				// Choosing a result closes the pane before jumping to the message.
@@ -197,16 +196,10 @@ public partial class MainView : UserControl
 	{
 		// Does nothing unless the loaded channel is still the open one and an anchor was saved;
 		// the old offset and extent are needed to put the same messages back under the reader.
-		if (channelId != store.Selected || olderAnchor is not (var offset, var height)) return;
-		ShowMessages(scroll: true, keepView: true);
-		// The new rows have no size until layout runs, so scrolling has to wait for LayoutUpdated.
-		// The handler removes itself first, so it restores the view only once.
-		void OnLayout(object? _, EventArgs __)
-		{
-			scroller.LayoutUpdated -= OnLayout;
-			scroller.ScrollToOffset(offset, height);
-		}
-		scroller.LayoutUpdated += OnLayout;
+		if (channelId != store.Selected || olderAnchor is not { } anchor) return;
+		ShowMessages(true, true);
+		// The new rows have no size until layout runs, so the view is restored once they have.
+		KeepAnchorAfterOlder(anchor);
 	}
 
 	/// <summary>Scroll to and briefly highlight a flash target, once its row

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using LTrans = Nook.Core.L;
+using FileInfo = Nook.Core.FileInfo;
 
 namespace Nook.Ui;
 

@@ -121,12 +121,12 @@ public static class Onboarding
         StackPanel Profile()
         {
             TextBlock error = new TextBlock { FontSize = 12, Foreground = Pal.Red, TextWrapping = TextWrapping.Wrap };
-            ContentControl avatar = new ContentControl { Content = Avatar.Make(store, store.Me) };
+            ContentControl avatar = new ContentControl { Content = Avatar.Make(store, store.Me, 64) };
             Button photo = new Button { Content = store.Me?.AvatarUrl == null ? L.T("onboarding.welcome.profile.photo") : L.T("onboarding.welcome.profile.changePhoto"), VerticalAlignment = VerticalAlignment.Center };
             // The content type is taken from the file extension alone; anything other than png,
             // gif or webp is sent as image/jpeg. Upload failures appear in the error line instead
             // of escaping the async handler.
-            photo.Click += async (_, _) => { IReadOnlyList<IStorageFile> picks = await win.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = [FilePickerFileTypes.ImageAll] }); if (picks.Count == 0) { return; } try { string name = picks[0].Name; string type = Path.GetExtension(name).ToLowerInvariant() switch { ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp", _ => "image/jpeg" }; Stream input = await picks[0].OpenReadAsync(); await using (input) { await store.UploadAvatar(name, input, type); avatar.Content = Avatar.Make(store, store.Me); error.Text = ""; } } catch (Exception ex) { error.Text = ex.Message; } };
+            photo.Click += async (_, _) => { IReadOnlyList<IStorageFile> picks = await win.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = [FilePickerFileTypes.ImageAll] }); if (picks.Count == 0) { return; } try { string name = picks[0].Name; string type = Path.GetExtension(name).ToLowerInvariant() switch { ".png" => "image/png", ".gif" => "image/gif", ".webp" => "image/webp", _ => "image/jpeg" }; Stream input = await picks[0].OpenReadAsync(); await using (input) { await store.UploadAvatar(name, input, type); avatar.Content = Avatar.Make(store, store.Me, 64); error.Text = ""; } } catch (Exception ex) { error.Text = ex.Message; } };
             // An empty saved emoji falls back to a default. MaxLength counts UTF-16 units, so two
             // units fits one emoji made from a surrogate pair.
             TextBox emoji = new TextBox { Text = string.IsNullOrEmpty(store.Me?.Status?.Emoji) ? "💬" : store.Me!.Status!.Emoji, Width = 48, MaxLength = 2, HorizontalContentAlignment = HorizontalAlignment.Center };

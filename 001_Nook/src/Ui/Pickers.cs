@@ -102,7 +102,7 @@ public static class Pickers
     /// <summary>Klipy search; empty query lists trending.</summary>
     public static async Task<List<Gif>> SearchGifs(GifConfig c, string q)
     {
-        var url = $"https://api.klipy.com/api/v1/{c.Key}/gifs/{(q.Length == 0 ? "trending" : "search")}?page=1&per_page=24&customer_id={Uri.EscapeDataString(c.CustomerId)}&content_filter=medium"
+        var url = $"{Markup.GifApi}/api/v1/{c.Key}/gifs/{(q.Length == 0 ? "trending" : "search")}?page=1&per_page=24&customer_id={Uri.EscapeDataString(c.CustomerId)}&content_filter=medium"
                   + (q.Length == 0 ? "" : "&q=" + Uri.EscapeDataString(q));
         // Throws on network errors or when data.data is missing; callers must catch.
         using var doc = JsonDocument.Parse(await Http.GetStringAsync(url));
@@ -132,7 +132,7 @@ public static class Pickers
     {
         // The task is not awaited, so its failures are never observed and the caller never waits
         // on the network.
-        Http.PostAsync($"https://api.klipy.com/api/v1/{c.Key}/gifs/share/{g.Slug}",
+        Http.PostAsync($"{Markup.GifApi}/api/v1/{c.Key}/gifs/share/{g.Slug}",
             new StringContent(JsonSerializer.Serialize(q.Length == 0
                 ? new Dictionary<string, string> { ["customer_id"] = c.CustomerId }
                 : new Dictionary<string, string> { ["customer_id"] = c.CustomerId, ["q"] = q }),

@@ -68,7 +68,7 @@ public static class SharedEmailUi
         string path = Path.Combine(dir, SafeName(p.Name!));
         await File.WriteAllBytesAsync(path, bytes);
         var launcher = TopLevel.GetTopLevel(from)?.Launcher;
-        if (launcher != null) await launcher.LaunchFileInfoAsync(new FileInfo(path));
+        if (launcher != null) await launcher.LaunchFileInfoAsync(new System.IO.FileInfo(path));
     }
 
     static async Task Save(Control from, Store store, string emailId, SharedEmailPart p)

@@ -158,7 +158,7 @@ public static class SignatureDesigns
             {
                 // Scripts are disabled, so the preview shows only what the signature's HTML itself
                 // renders.
-                inner = EmailWeb.View(EmailWeb.Document(d.Html, dark: true, allowScripts: false));
+                inner = EmailWeb.View(EmailWeb.Document(d.Html, true, false));
             }
             previewHolder.Child = inner;
         }

@@ -248,7 +248,7 @@ public class SignatureEditor : UserControl
         // Text with no recognised tag is escaped and its newlines turned into <br>, so plain-text
         // signatures keep their line breaks in the preview.
         Control content = web
-            ? EmailWeb.View(EmailWeb.Document(LooksHtml(Html) ? Html : WebUtility.HtmlEncode(Html).Replace("\n", "<br>"), dark: true))
+            ? EmailWeb.View(EmailWeb.Document(LooksHtml(Html) ? Html : WebUtility.HtmlEncode(Html).Replace("\n", "<br>"), true, false))
             : new ScrollViewer { Content = new SelectableTextBlock
                 {
                     Text = Mailboxes.SignatureText(Html), Margin = new Thickness(12, 10), FontSize = 14,

@@ -402,7 +402,7 @@ public static class StatusUi
                     // once while the call runs. It is re-enabled whether the call succeeds or
                     // fails.
                     message.IsEnabled = false;
-                    try { await store.OpenDm(new(u.Id)); close(); }
+                    try { await store.OpenDm([u.Id]); close(); }
                     catch (Exception ex) { InlineError.Show(message, store, ex.Message); }
                     message.IsEnabled = true;
                 };

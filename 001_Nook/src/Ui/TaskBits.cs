@@ -74,7 +74,7 @@ public static class TaskBits
     {
         var block = new TextBlock { FontSize = size, FontWeight = weight, Foreground = color, TextWrapping = TextWrapping.Wrap,
             TextDecorations = strike ? TextDecorations.Strikethrough : null };
-        foreach (var span in Markup.Inline(text, _ => null))
+        foreach (var span in Markup.Inline(text, _ => null, null))
             if (span.Kind == SpanKind.Link && span.Url is { } url)
             {
                 var run = new TextBlock { Text = span.Text, FontSize = size, Foreground = Pal.AccentText, TextDecorations = TextDecorations.Underline,

@@ -43,7 +43,7 @@ public class TasksView : UserControl
         // name keeps the combo order stable and matched to the people list.
         var people = store.Users.Values.Where(u => u.Id != store.Me?.Id && u.Deactivated != true).OrderBy(u => u.Name).ToList();
         var who = new ComboBox { ItemsSource = new[] { L.T("app.tasks.me") }.Concat(people.Select(u => u.Name)).ToList(), SelectedIndex = 0, Width = 160, VerticalAlignment = VerticalAlignment.Center };
-        var due = new DateField(L.T("tasks.form.due")) { Width = 236, VerticalAlignment = VerticalAlignment.Center };
+        var due = new DateField(L.T("tasks.form.due"), null, true, null, true, true) { Width = 236, VerticalAlignment = VerticalAlignment.Center };
         async void Add()
         {
             var text = title.Text?.Trim();
@@ -256,7 +256,7 @@ public class TasksView : UserControl
 
     private async void Edit(TaskItem t)
     {
-        if (await MessageActions.TaskForm(this, store, t)) Load();
+        if (await MessageActions.TaskForm(this, store, t, null)) Load();
     }
 
     private Control Row(TaskItem t)
@@ -295,7 +295,7 @@ public class TasksView : UserControl
             var open = new Button { Content = new TextBlock { Text = L.T("app.tasks.openMessage"), FontSize = 12, Foreground = Pal.AccentText }, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Cursor = new Cursor(StandardCursorType.Hand) };
             // Handled stops the click from reaching the row underneath. The Message is built only
             // from the task's ids, creator and time, with an empty body.
-            open.Click += (_, e) => { e.Handled = true; goTo(new Message(mid, cid, t.CreatedBy, null, "", t.CreatedAt)); };
+            open.Click += (_, e) => { e.Handled = true; goTo(new Message(mid, cid, t.CreatedBy, null, "", t.CreatedAt, null, null, null, "", null, null, null, [], [], null)); };
             AddMeta(open);
         }
         // Shown while files dropped on this task upload.

@@ -47,7 +47,8 @@ public static partial class WorkspaceAdmin
                 list.Children.Clear();
                 var q = (query.Text ?? "").Trim();
                 // Deactivated users and bots are never offered as members.
-                var roster = store.Roster(q, includeBots: false).Where(x => x.Deactivated != true).ToList();
+                var roster = store.Users.Values.Where(x => x.Deactivated != true && (q.Length == 0 || x.Name.Contains(q, StringComparison.CurrentCultureIgnoreCase)))
+                    .OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
                 if (roster.Count == 0)
                     list.Children.Add(new TextBlock { Text = L.T("modals.people.noMatches"), Foreground = Pal.Gray400, FontSize = 12.5, Margin = new Thickness(8, 22) });
                 // At most 60 matches are drawn. People beyond that are reached by narrowing the
@@ -123,8 +124,7 @@ public static partial class WorkspaceAdmin
                 {
                     // Deleting sets saved to true, so the caller treats a deletion as a change
                     // just like a save.
-                    var (yes, _) = await ConfirmWindow.AskAsync(win, L.T("modals.confirm.delete", ("handle", g.Handle)), "", L.T("groups.delete"), destructive: true);
-                    if (!yes) return;
+                    if (!await Dialogs.Confirm(w, L.T("modals.confirm.delete", ("handle", g.Handle)), L.T("groups.delete"), true)) return;
                     await store.DeleteGroup(g.Id);
                     saved = true;
                     w.Close();
@@ -175,6 +175,12 @@ public static partial class WorkspaceAdmin
             return saved;
         }
 
+        /// <summary>A handle is 2 to 32 lower-case letters, digits, '-' or '_'.</summary>
+        static bool ValidGroupHandle(string? h) => h is { Length: >= 2 and <= 32 } && h.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '-' or '_');
+
+        Control Person(User u) => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children =
+            { Avatar.Make(store, u, 24), new TextBlock { Text = u.Name, FontSize = 14, Foreground = Pal.Gray800, VerticalAlignment = VerticalAlignment.Center } } };
+
         internal static TextBlock Section(string text) => new TextBlock
         {
             Text = text,
@@ -195,6 +201,7 @@ public static partial class WorkspaceAdmin
             Children = { new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Pal.Gray700 }, c }
         };
 
+#if WA2_BOTS_AS_USERS // bots as users: Bots/Emoji/BotBody repeat WorkspaceAdmin.6/.7 on a Store API that exists nowhere (CreateBot, ApiCall, WorkspaceUsers, Upload(bytes), Emojis)
         /// <summary>The Bots card: the workspace's bots, with a way to add one, upload its icon, or remove it.</summary>
         IEnumerable<Control> Bots()
         {
@@ -459,5 +466,6 @@ public static partial class WorkspaceAdmin
             string Icon,
             [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] int? ChannelId,
             [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] int? CalendarId);
+#endif
     }
 }

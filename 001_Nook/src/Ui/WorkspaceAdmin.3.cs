@@ -16,20 +16,29 @@ namespace Nook.Ui;
 /// and when the desk opens.</summary>
 public static partial class WorkspaceAdmin
 {
+#if WA3_PAGE
     sealed partial class Page : StackPanel
+#else
+    sealed partial class Page
+#endif
     {
-        readonly TextBox name;
-        readonly TextBlock note;
+        TextBox name;
+        TextBlock note;
+#if WA3_PAGE
         readonly HoursEditor hours = new();
+#endif
         string accent, sidebar;
+#if WA3_PAGE
         readonly Image logo;
+#endif
         TextBox slug;
-        TextBlock changeAddr;
+        Button changeAddr;
         string current;
         TextBlock problem;
         int check;
         readonly bool admin;
 
+#if WA3_PAGE // the General page as a Page : StackPanel of its own, on members that exist nowhere (Brush, Caption, Theme.Current, HoursEditor, Me(), RemoveButton, Shell, OkEnvelope); GeneralRows is built
         public Page()
         {
             Spacing = 14;
@@ -65,6 +74,11 @@ public static partial class WorkspaceAdmin
             Children.Add(identity);
             Children.Add(Caption(Nook.Core.L.T("app.workspace.logo")));
             Children.Add(logo = new Image { Width = 72, Height = 72, MaxWidth = 72, MaxHeight = 72 });
+#else
+        /// <summary>The logo's upload and remove buttons, for GeneralRows.</summary>
+        StackPanel LogoButtons()
+        {
+#endif
             var pick = Button(Nook.Core.L.T("app.workspace.logoUpload"), async (_, _) =>
             {
                 var f = await PickFile(Nook.Core.L.T("app.workspace.logo"), "*.png", "*.jpg", "*.jpeg", "*.webp", "*.gif");
@@ -80,7 +94,7 @@ public static partial class WorkspaceAdmin
                     // The workspace the server returns replaces the cached one, so the logo and
                     // swatches reload from the server's state.
                     store.SetWorkspace(won.Workspace);
-                    Load();
+                    Select("general");
                 }, Nook.Core.L.T("app.workspace.logoUpdated"));
             });
             var remove = Button(Nook.Core.L.T("app.common.remove"), async (_, _) =>
@@ -89,12 +103,13 @@ public static partial class WorkspaceAdmin
                 {
                     var won = await store.Api.Delete<WorkspaceEnvelope>("/workspace/logo", Wid);
                     store.SetWorkspace(won.Workspace);
-                    Load();
+                    Select("general");
                 });
             });
             var logoButtons = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
             logoButtons.Children.Add(pick);
             logoButtons.Children.Add(remove);
+#if WA3_PAGE
             Children.Add(logoButtons);
             // Both logo handlers above report into this note, and so do Save, SaveSlug, the member
             // rows and delete.
@@ -230,6 +245,14 @@ public static partial class WorkspaceAdmin
         /// the real list builder.
         /// </summary>
         Action Redraw = () => { };
+#else
+            return logoButtons;
+        }
+
+        Button Button(string title, EventHandler<RoutedEventArgs> click) { var b = Btn(title, "secondary"); b.Click += click; return b; }
+#endif
+
+#if WA3_PAGE
 
         void AddSwatches()
         {
@@ -271,6 +294,8 @@ public static partial class WorkspaceAdmin
             Children.Add(washes);
         }
 
+#endif
+
         async Task Save()
         {
             // A blank or all-space name is never sent, and nothing else on the page is saved
@@ -279,7 +304,8 @@ public static partial class WorkspaceAdmin
             await Run(note, async () =>
             {
                 store.SetWorkspace((await store.Api.Patch<WorkspaceEnvelope>(
-                    "/workspace", new { name = name.Text.Trim(), accent, sidebar }, Wid)).Workspace);
+                    "/workspace", new { name = name.Text.Trim(), accent, sidebarTheme = sidebar }, Wid)).Workspace);
+#if WA3_PAGE
                 if (admin)
                 {
                     // Null means hours are switched off. Hours are written only when they differ
@@ -289,6 +315,7 @@ public static partial class WorkspaceAdmin
                     if (!WorkingHours.Same(submitted, store.Workspace?.WorkingHours))
                         await store.SaveWorkspaceHours(submitted);
                 }
+#endif
             }, Nook.Core.L.T("settings.savedDot"));
         }
 

@@ -46,7 +46,7 @@ public static partial class WorkspaceAdmin
             // If the update fails, cfg keeps the last server value, so re-rendering puts the
             // toggle back where the server has it.
             RenderPublicJoin();
-            Rerender();
+            Show();
         }
 
         private async void LoadPublicJoin()
@@ -57,7 +57,7 @@ public static partial class WorkspaceAdmin
                 RenderPublicJoin();
             }
             catch (Exception e) { Say(note, e.Message, true); }
-            Rerender();
+            Show();
         }
 
         private async void Reset()
@@ -98,7 +98,7 @@ public static partial class WorkspaceAdmin
         private void Choose(string vv)
         {
             role = vv;
-            Rerender();
+            Show();
         }
 
         private void Pick(int id)
@@ -106,9 +106,10 @@ public static partial class WorkspaceAdmin
             // This works as a toggle. Remove returns false when the id is absent, and then it is
             // added.
             if (!picked.Remove(id)) picked.Add(id);
-            Rerender();
+            Show();
         }
 
+#if WA5_GROUP_EDITOR // repeats WorkspaceAdmin.2's GroupEditor, on fields (w, g, handle, members, list…) that editor keeps as its own locals
         private CheckBox PersonRow(User u)
         {
             var box = new CheckBox { IsChecked = members.Contains(u.Id) };
@@ -189,6 +190,11 @@ public static partial class WorkspaceAdmin
             }
             catch (Exception e) { error.Text = e.Message; error.IsVisible = true; }
         }
+#endif
+
+        // The bots tab's state; the controls are in WorkspaceAdmin.6.
+        StackPanel shown;
+        readonly StackPanel icons = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
 
         private void BotLink(string name, string url)
         {
@@ -212,6 +218,7 @@ public static partial class WorkspaceAdmin
             return string.Join(" · ", parts);
         }
 
+#if WA5_ORG_BOTS // repeats WorkspaceAdmin.6's AddBot against /organisations/{org}/bots, Store.Organisation/SetBots/Secrets exist nowhere
         private async void AddBot(object? _, RoutedEventArgs __)
         {
             try
@@ -233,6 +240,7 @@ public static partial class WorkspaceAdmin
             }
             catch (Exception e) { Say(error, e.Message, true); }
         }
+#endif
 
         private void IconPicker()
         {

@@ -14,22 +14,48 @@ public static partial class WorkspaceAdmin
     {
         sealed class BotBody
         {
-            public string name { get; } public string icon; public int? addTo; public int? addToCalendar;
+            public string name { get; } public string icon { get; } public int? addTo { get; } public int? addToCalendar { get; }
             public BotBody(string n, string i, int? a, int? c) { name = n; icon = i; addTo = a; addToCalendar = c; }
         }
 
-        readonly TextBox name = new() { Watermark = L.T("app.workspace.botNameWatermark"), MaxWidth = 400, HorizontalAlignment = HorizontalAlignment.Left };
-        readonly Button addButton;
+        readonly TextBox botName = new() { Watermark = L.T("app.workspace.botNameWatermark"), MaxWidth = 400, HorizontalAlignment = HorizontalAlignment.Left };
+        Button addButton;
         readonly Border adding = new() {
-            BorderBrush = Pal.IndigoSoft, BorderThickness = new Avalonia.Thickness(1), CornerRadius = new Avalonia.CornerRadius(10),
+            BorderBrush = Pal.AccentSoft, BorderThickness = new Avalonia.Thickness(1), CornerRadius = new Avalonia.CornerRadius(10),
             Background = Pal.Gray50, Padding = new Avalonia.Thickness(18, 16), Margin = new Avalonia.Thickness(0, 14, 0, 0), IsVisible = false };
         readonly Panel rows = new StackPanel { Spacing = 2 };
         readonly TextBlock error = new() { Foreground = Pal.Red, FontSize = 12, IsVisible = false };
         List<CalendarInfo> calendars = new();
-        readonly ComboBox addsTo = Ui.Search(true, new List<string>());
-        readonly ComboBox postsIn = Ui.Search(true, new List<string>());
-        List<ChannelInfo> channels = new();
-        string icon = BotIcons.Default;
+        readonly ComboBox addsTo = new() { Width = 400 };
+        readonly ComboBox postsIn = new() { Width = 400 };
+        List<Channel> channels = new();
+        string icon = "🤖";
+
+        /// <summary>The bots tab: the address shown once, the bots, and the form that adds one.</summary>
+        IEnumerable<Control> Bots()
+        {
+            // The field controls are reused on every visit, so they leave the last visit's page first.
+            foreach (var c in new Control[] { rows, adding, botName, postsIn, addsTo, error, icons }) (c.Parent as Panel)?.Children.Remove(c);
+            shown = new StackPanel { Spacing = 6, IsVisible = false };
+            addButton = Btn(L.T("bots.add"));
+            addButton.Click += ShowAdding;
+            addButton.Click += (_, _) => FillCalendars();
+            var cancel = Btn(L.T("common.cancel"), "secondary");
+            cancel.Click += HideAdding;
+            var create = Btn(L.T("bots.form.create"));
+            create.Click += AddBot;
+            // Index 0 is "no channel", so channel N sits at index N + 1 (AddBot reads it so).
+            channels = store.Channels.Values.Where(Joinable).OrderBy(c => c.Name).ToList();
+            postsIn.ItemsSource = new[] { L.T("bots.form.noChannel") }.Concat(channels.Select(c => "#" + c.Name)).ToList();
+            postsIn.SelectedIndex = 0;
+            FillCalendars();
+            IconPicker();
+            adding.Child = new StackPanel { Spacing = 10, Children = { icons, Labelled(L.T("common.name"), botName),
+                Labelled(L.T("bots.form.postsIn"), postsIn), Labelled(L.T("bots.form.addsTo"), addsTo), error,
+                new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { cancel, create } } } };
+            Refresh();
+            yield return Group(L.T("bots.title"), L.T("app.workspace.botsHint"), shown, rows, addButton, adding);
+        }
 
         /// <summary>
         /// Creates the bot. It needs a name and at least a channel it posts in or a
@@ -45,16 +71,16 @@ public static partial class WorkspaceAdmin
             int? calendar = addsTo.SelectedIndex <= 0 || addsTo.SelectedIndex - 1 >= calendars.Count ? null : calendars[addsTo.SelectedIndex - 1].Id;
             // A blank or whitespace-only name, or neither a channel nor a calendar, quietly does
             // nothing and shows no error.
-            if ((name.Text ?? "").Trim().Length == 0 || !channel.HasValue && !calendar.HasValue) { return; }
+            if ((botName.Text ?? "").Trim().Length == 0 || !channel.HasValue && !calendar.HasValue) { return; }
             try {
                 // The name is sent trimmed, so "  Bob " is created as "Bob".
-                var created = await store.Api.Post<BotCreated>("/bots", new BotBody(name.Text.Trim(), icon, channel, calendar), Wid);
+                var created = await store.Api.Post<BotCreated>("/bots", new BotBody(botName.Text.Trim(), icon, channel, calendar), Wid);
                 // The address from the server is shown once here; the form is reset only after the
                 // post succeeds, so a failure keeps what was typed.
-                ShowUrl(created.Bot.Name, created.Url);
+                BotLink(created.Bot.Name, created.Url);
                 adding.IsVisible = false;
                 addButton.IsVisible = true;
-                name.Text = "";
+                botName.Text = "";
                 error.IsVisible = false;
                 Refresh();
             } catch (Exception ex) {
@@ -98,7 +124,7 @@ public static partial class WorkspaceAdmin
                         // when the menu was built.
                         string botName = bot.Name;
                         var res = await store.Api.Post<BotUrl>($"/bots/{bot.Id}/rotate", new { }, Wid);
-                        ShowUrl(botName, res.Url);
+                        BotLink(botName, res.Url);
                     } catch (Exception ex) {
                         store.Report(ex);
                     }
@@ -135,7 +161,7 @@ public static partial class WorkspaceAdmin
                     VerticalAlignment = VerticalAlignment.Center,
                     Children = {
                         new TextBlock { Text = bot.Name + (off ? " " + L.T("bots.offTag") : ""), FontSize = 14, FontWeight = FontWeight.SemiBold, Foreground = off ? Pal.Gray400 : Pal.Gray900 },
-                        new TextBlock { Text = Describe(bot), FontSize = 12, Foreground = Pal.Gray500 }
+                        new TextBlock { Text = BotLine(bot), FontSize = 12, Foreground = Pal.Gray500 }
                     }
                 });
                 rows.Children.Add(new Button {
@@ -154,7 +180,7 @@ public static partial class WorkspaceAdmin
         void IconChosen(string ii)
         {
             icon = ii;
-            ClosePicker();
+            IconPicker();
         }
 
         /// <summary>
@@ -163,10 +189,20 @@ public static partial class WorkspaceAdmin
         /// </summary>
         static readonly char[] emojiChars = "_+-".ToCharArray();
 
-        readonly TextBox emojiName = new();
+        readonly TextBox emojiName = new() { PlaceholderText = ":name:", Width = 180 };
+        EmojiForm emojiForm;
+
+        /// <summary>The emoji tab: the add form, then every custom emoji with a way to remove it.</summary>
+        IEnumerable<Control> Emoji()
+        {
+            foreach (var c in new Control[] { emojiName, countTitle, grid }) (c.Parent as Panel)?.Children.Remove(c);
+            emojiForm = new EmojiForm(this);
+            RefreshGrid();
+            yield return Group(L.T("emoji.addOne"), L.T("app.workspace.emojiHint"), emojiForm.Bar(), emojiForm.note);
+            yield return new StackPanel { Spacing = 10, Children = { countTitle, grid } };
+        }
         Avalonia.Platform.Storage.IStorageFile file;
         Button choose;
-        TextBlock note;
         readonly TextBlock countTitle = new() { FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Pal.Gray700 };
         readonly WrapPanel grid = new() { Orientation = Avalonia.Layout.Orientation.Horizontal };
 
@@ -205,13 +241,8 @@ public static partial class WorkspaceAdmin
                 ToolTip.SetTip(x, L.T("common.remove"));
                 // Each tile keeps its own copy of the key for its remove handler.
                 string nn = k;
-                x.Click += async (c, d) => {
-                    try { await store.Api.Delete<bool>("/emojis/custom/" + nn, Wid); } catch {}
-                    // Assigning the collection to itself is kept as is; the tiles are redrawn from
-                    // it straight after, and a failed delete is ignored.
-                    store.CustomEmojis = store.CustomEmojis;
-                    RefreshGrid();
-                };
+                // The form's Remove deletes it on the server and redraws the tiles.
+                x.Click += (c, d) => emojiForm.Remove(nn);
                 var tile = new DockPanel { Width = 150 };
                 DockPanel.SetDock(x, Dock.Right);
                 tile.Children.Add(x);

@@ -14,6 +14,29 @@ namespace Nook.Ui
         {
             sealed partial class EmojiForm
             {
+                readonly Page page;
+                readonly TextBox name;
+                readonly Button choose = Btn(L.T("app.workspace.choosePicture"), "secondary");
+                internal readonly TextBlock note = Note();
+                Avalonia.Platform.Storage.IStorageFile? file;
+
+                public EmojiForm(Page page)
+                {
+                    this.page = page;
+                    // The page's name box keeps the name to the allowed characters (onNameTyped).
+                    name = page.emojiName;
+                    choose.Click += (_, _) => PickImage();
+                }
+
+                internal Control Bar()
+                {
+                    var add = Btn(L.T("common.add"));
+                    add.Click += (_, _) => Add();
+                    return new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 12, Children = { choose, name, add } };
+                }
+
+                void Load() => page.RefreshGrid();
+
                 /// <summary>
                 /// Lets the admin choose an emoji image; cancelling the picker leaves the previous
                 /// choice and the name untouched.
@@ -53,7 +76,7 @@ namespace Nook.Ui
                     }, L.T("app.workspace.emojiAdded", ("name", n)));
                 }
 
-                async void Remove(string emojiName)
+                internal async void Remove(string emojiName)
                 {
                     await page.Run(note, async () =>
                     {

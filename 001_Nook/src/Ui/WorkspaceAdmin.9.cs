@@ -12,7 +12,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Nook.Core;
-using Nook.Net;
 
 namespace Nook.Ui;
 
@@ -26,14 +25,14 @@ public static partial class WorkspaceAdmin
         {
             // The note is created first so that every save, close or link handler below can report
             // into it, even though it is yielded as the last row.
-            var note = Note();
+            note = Note();
             var logoRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 16 };
-            // Logo() fills logoRow, so it must run after the panel exists and before the group is
-            // yielded.
-            Logo();
+            // The logo and its buttons fill logoRow before the group is yielded.
+            logoRow.Children.Add(Logo(64));
+            logoRow.Children.Add(LogoButtons());
             yield return Group(L.T("app.workspace.logo"), L.T("modals.workspace.logoHint"), logoRow);
 
-            var name = Input(store.Workspace?.Name ?? "", "");
+            name = Input(store.Workspace?.Name ?? "", "");
             yield return Group(L.T("common.name"), null, new StackPanel
             {
                 Spacing = 6,
@@ -44,24 +43,23 @@ public static partial class WorkspaceAdmin
                 },
             });
 
-            // This is the slug of the entry in store.Workspaces whose Id matches CurrentId, or
-            // empty if none matches; it is also the baseline that Save compares against.
-            var current = store.Workspaces.FirstOrDefault(w => w.Id == store.CurrentId)?.Slug ?? "";
-            var slug = new TextBox { Text = current, FontSize = 14, BorderThickness = new Thickness(0), Background = Avalonia.Media.Brushes.Transparent, VerticalAlignment = VerticalAlignment.Center };
+            // This is the slug of the entry in store.Workspaces whose Id matches WorkspaceId, or
+            // empty if none matches; it is also the baseline that PreviewSlug compares against.
+            current = store.Workspaces.FirstOrDefault(w => w.Id == store.WorkspaceId)?.Slug ?? "";
+            slug = new TextBox { Text = current, FontSize = 14, BorderThickness = new Thickness(0), Background = Avalonia.Media.Brushes.Transparent, VerticalAlignment = VerticalAlignment.Center };
             var host = new Border { Background = Pal.Gray50, Padding = new Thickness(10, 0), Child = new TextBlock { Text = store.Api.Base.Host + "/", FontSize = 14, Foreground = Pal.Gray500, VerticalAlignment = VerticalAlignment.Center } };
             var addressBox = new DockPanel { Height = 36 };
             DockPanel.SetDock(host, Dock.Left);
             addressBox.Children.Add(host);
             addressBox.Children.Add(slug);
-            var problem = new TextBlock { FontSize = 12, Foreground = Pal.Red, IsVisible = false };
-            var changeAddr = Btn(L.T("common.change"), "secondary");
+            problem = new TextBlock { FontSize = 12, Foreground = Pal.Red, IsVisible = false };
+            changeAddr = Btn(L.T("common.change"), "secondary");
             // The change button starts disabled and stays that way until the address handlers
             // enable it.
             On(changeAddr, false);
-            var check = 0;
 
-            slug.TextChanged += (_, _) => ScheduleCheck();
-            changeAddr.Click += (_, _) => _ = ApplyAddress(this);
+            slug.TextChanged += async (_, _) => await PreviewSlug();
+            changeAddr.Click += (_, _) => _ = SaveSlug();
 
             // The address takes the same footprint as the name field: the
             // box on top, the button on the right of the row below it,
@@ -77,22 +75,45 @@ public static partial class WorkspaceAdmin
 
             yield return new TextBlock { Text = L.T("app.workspace.planOnWeb"), FontSize = 13, Foreground = Pal.Gray500, TextWrapping = TextWrapping.Wrap };
 
+#if WA9_IMPORT // App.LoadWhatsApp and Api.ImportChats exist nowhere
             var import = Btn(L.T("modals.workspace.importButton"), "secondary");
             import.Click += async (_, _) => await App.LoadWhatsApp(async raw =>
             {
                 await store.Api.ImportChats(raw);
             } , L.T("modals.workspace.import") + " — " + store.Api.Base.Host, "");
             yield return Group(L.T("modals.workspace.import"), L.T("app.workspace.importHintWeb"), import);
+#endif
 
             // When the workspace has no accent, this default is used, and Save sends an icon only
             // if the chosen accent differs from the stored value.
-            var accent = store.Workspace?.Accent ?? "#5b4bdb";
+            accent = store.Workspace?.Accent ?? "#5b4bdb";
             var swatches = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+            void RefreshIcons()
+            {
+                swatches.Children.Clear();
+                foreach (var c in new[] { "#5b4bdb", "#2563eb", "#0891b2", "#059669", "#65a30d", "#d97706", "#dc2626", "#db2777" })
+                {
+                    var b = new Button { Width = 28, Height = 28, CornerRadius = new CornerRadius(14), Background = new SolidColorBrush(Color.Parse(c)),
+                        BorderBrush = c == accent ? Pal.Gray900 : Brushes.Transparent, BorderThickness = new Thickness(2) };
+                    b.Click += (_, _) => { accent = c; RefreshIcons(); };
+                    swatches.Children.Add(b);
+                }
+            }
             RefreshIcons();
             yield return Group(L.T("modals.workspace.accent"), null, swatches);
 
-            var sidebar = store.Workspace?.SidebarTheme ?? "light";
+            sidebar = store.Workspace?.SidebarTheme ?? "light";
             var choice = new UniformGrid { Rows = 1, Width = 520, HorizontalAlignment = HorizontalAlignment.Left };
+            void DrawThemeChoice()
+            {
+                choice.Children.Clear();
+                foreach (var (v, label) in new[] { ("light", L.T("sidebar.menu.lightMode")), ("dark", L.T("sidebar.menu.darkMode")) })
+                {
+                    var b = Btn(label, v == sidebar ? "primary" : "secondary");
+                    b.Click += (_, _) => { sidebar = v; DrawThemeChoice(); };
+                    choice.Children.Add(b);
+                }
+            }
             DrawThemeChoice();
             yield return Group(L.T("modals.workspace.sidebarStyle"), null, choice);
 
@@ -103,16 +124,15 @@ public static partial class WorkspaceAdmin
             var admin = store.Me?.Role is "owner" or "admin";
             if (admin)
             {
-                var workingHours = WorkingHoursUi.Editor(hours, async weekHours =>
-                {
-                    await store.Api.UpdateWorkspaceSettings(new JsonObject { ["workingHours"] = JsonSerializer.SerializeToNode(weekHours) });
-                }, store.Report, L.T("modals.workspace.workingHoursOn"), "", null, null, store.Me?.Prefs?.WeekStart ?? 1);
+                var workingHours = WorkingHoursUi.Editor(hours, store.SaveWorkspaceHours, store.Report, L.T("modals.workspace.workingHoursOn"), "", null, null, store.Me?.Prefs?.WeekStart ?? 1);
                 yield return Group(L.T("modals.workspace.workingHours"), L.T("modals.workspace.workingHoursHint"), workingHours);
             }
 
             var cancel = Btn(L.T("common.cancel"), "secondary");
-            cancel.Click += (_, _) => App.ClosePage();
+            cancel.Click += (_, _) => win.Close();
             var submit = Btn(L.T("settings.saveChanges"), "primary");
+            submit.Click += async (_, _) => await Save();
+#if WA9_SETTINGS // Api.UpdateWorkspaceSettings/SetConfig/Json, AppPaths, App.* exist nowhere; Save (WorkspaceAdmin.3) patches /workspace
             submit.Click += async (_, _) =>
             {
                 SetBusy(submit, true);
@@ -150,11 +170,13 @@ public static partial class WorkspaceAdmin
                 }
                 catch (Exception e) { store.Report(e); App.SetFormError(note, store.Api.Message(e)); SetBusy(submit, false); }
             };
+#endif
             yield return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right, Children = { cancel, submit } };
 
             yield return note;
         }
 
+#if WA9_INVITE_ROWS // repeats Admin.People's Invites() on an API that exists nowhere (Api.Json, /api/workspace/open-invites, OpenInvites, JoinLink, App.*)
         /* ---------- page: invite someone ---------- */
 
         private IEnumerable<Control> InviteRows()
@@ -238,6 +260,7 @@ public static partial class WorkspaceAdmin
             // it.
             yield return Group(L.T("modals.invite.open"), null, open, note);
         }
+#endif
 
         /* ---------- page: leave / delete the workspace ---------- */
 
@@ -251,15 +274,9 @@ public static partial class WorkspaceAdmin
             {
                 var confirm = Input("", "");
                 var close = Btn(L.T("modals.close.title"), "danger");
-                // Close stays disabled until UpdateState enables it from the confirmation text.
+                // Close stays disabled until the confirmation text matches the name (Delete).
                 On(close, false);
-                confirm.TextChanged += (_, _) => UpdateState();
-                close.Click += async (_, _) =>
-                {
-                    SetBusy(close, true);
-                    try { await store.Api.DeleteWorkspace(); App.ClosePage(); }
-                    catch (Exception e) { store.Report(e); App.SetFormError(note, store.Api.Message(e)); SetBusy(close, false); }
-                };
+                Delete(wsName, note, confirm, close);
                 // The hint falls back to a generic label for an unnamed workspace, but the
                 // type-to-confirm prompt always uses the raw name, even when it is empty.
                 var ws = wsName.Length > 0 ? wsName : L.T("app.workspace.thisWorkspace");
@@ -276,14 +293,8 @@ public static partial class WorkspaceAdmin
             else
             {
                 var leave = Btn(L.T("app.workspace.leaveName", ("name", wsName)), "danger");
-                leave.Click += async (_, _) =>
-                {
-                    SetBusy(leave, true);
-                    // The user leaves the workspace selected as current, which is the one this
-                    // page shows.
-                    try { await store.Leave(store.CurrentId); App.ClosePage(); }
-                    catch (Exception e) { store.Report(e); App.SetFormError(note, store.Api.Message(e)); SetBusy(leave, false); }
-                };
+                // The user leaves the workspace this page shows.
+                leave.Click += (_, _) => Leave(wsName, note);
                 yield return Group(L.T("modals.leave.confirm"), L.T("app.workspace.leaveHint"), leave);
             }
             yield return note;

@@ -75,6 +75,7 @@ public static partial class WorkspaceAdmin
             this.store = store;
             this.win = win;
             this.owner = owner;
+            emojiName.TextChanged += onNameTyped;
 
             var side = new StackPanel { Margin = new Thickness(20), Spacing = 2 };
             side.Children.Add(new TextBlock { Text = store.Workspace?.Name ?? L.T("emoji.workspace"), FontSize = 20, FontWeight = FontWeight.Bold,
@@ -147,12 +148,12 @@ public static partial class WorkspaceAdmin
             // default of the tab field.
             var page = tab switch
             {
-                "general" => General(),
+                "general" => GeneralRows(),
                 "people" => People(),
                 "invites" => Invites(),
                 "bots" => Bots(),
                 "emoji" => Emoji(),
-                "leave" => Leave(),
+                "leave" => LeaveRows(),
                 _ => Groups(),
             };
             foreach (var c in page) content.Children.Add(c);
@@ -176,7 +177,7 @@ public static partial class WorkspaceAdmin
                 {
                     new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeight.Bold,
                         Foreground = Pal.Gray900 },
-                } }.Also(c => { if (hint != null) c.Children.Add(new TextBlock { Text = hint, FontSize = 13,
+                } }.With(c => { if (hint != null) c.Children.Add(new TextBlock { Text = hint, FontSize = 13,
                     Foreground = Pal.Gray500, TextWrapping = Avalonia.Media.TextWrapping.Wrap }); }),
             } };
             foreach (var c in content) stack.Children.Add(c);
@@ -290,24 +291,19 @@ public static partial class WorkspaceAdmin
             void Build()
             {
                 rows.Children.Clear();
-                var me = store.Me?.Author_id;
                 var q = query.Text?.Trim() ?? "";
-                // The current user and deactivated accounts are left out. Anyone named "Anonymous"
-                // sorts after everyone else, then names sort case-insensitively.
-                var all = store.Users.Values.Where(u => u.Author_id != me && !u.Deactivated.GetValueOrDefault()
-                    && (q == "" || u.Name.Contains(q, StringComparison.OrdinalIgnoreCase)))
-                    .OrderBy(u => u.Name == "Anonymous" ? 1 : 0).ThenBy(u => u.Name, StringComparer.OrdinalIgnoreCase).ToList();
-                PagedList<User>.Mount(rows, all, u => Row(new Avatar(u, store, 32), new TextBlock
-                {
-                    Text = u.Name, FontSize = 14, Foreground = Pal.Gray800,
-                    TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
-                }, width: 240), win);
+                // Deactivated accounts sort after active ones, so they can be reactivated or
+                // deleted. Anyone named "Anonymous" sorts after everyone else, then names sort
+                // case-insensitively.
+                var all = store.Users.Values.Where(u => q == "" || u.Name.Contains(q, StringComparison.OrdinalIgnoreCase))
+                    .OrderBy(u => u.Deactivated == true ? 1 : 0).ThenBy(u => u.Name == "Anonymous" ? 1 : 0).ThenBy(u => u.Name, StringComparer.OrdinalIgnoreCase).ToList();
+                foreach (var u in all) { rows.Children.Add(PersonRow(u, note, Build)); rows.Children.Add(Line()); }
             }
             // Each keystroke rebuilds the filtered list from store.Users, so the list reflects the
             // store at the moment of typing.
             query.TextChanged += (_, _) => Build();
             Build();
-            // This count includes the current user, unlike the list above, which leaves them out.
+            // This count leaves out deactivated accounts, which the list above shows last.
             var active = store.Users.Values.Count(u => !u.Deactivated.GetValueOrDefault());
             yield return Group(L.T("groups.peopleLabel"), L.T("app.workspace.activeIn", ("count", active), ("workspace", store.Workspace?.Name ?? L.T("app.workspace.thisWorkspace"))),
                 query, note, rows);

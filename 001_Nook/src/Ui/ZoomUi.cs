@@ -117,7 +117,7 @@ public static class ZoomUi
         // link opens only if the user confirms.
         async void Failed(ZoomJoin meeting, string message)
         {
-            if (await Dialogs.Confirm(owner, L.T("app.zoom.joinFailedInNook", ("error", message)), L.T("zoom.openInApp"), destructive: false))
+            if (await Dialogs.Confirm(owner, L.T("app.zoom.joinFailedInNook", ("error", message)), L.T("zoom.openInApp")))
                 OpenLink(owner, meeting.Url);
         }
     }

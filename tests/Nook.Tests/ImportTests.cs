@@ -1,0 +1,99 @@
+using System.Net.Http;
+using System.Text.Json;
+using Nook.Core;
+using Xunit;
+using S = NookServer;
+
+namespace Nook.Tests;
+
+/// <summary>Issue 11: the Lark import, GIFs and the updater against their stand-ins.</summary>
+[Collection("stub")]
+public class ImportTests(StubFixture stub)
+{
+    const string Password = "pass-word-11";
+
+    async Task<Store> Member()
+    {
+        var state = S.StubServer.State(stub.Server);
+        var email = $"i{Guid.NewGuid():N}@nook.test";
+        lock (state.Gate)
+        {
+            var a = new S.Account { Id = state.Accounts.Max(x => x.Id) + 1, Email = email, Name = "Ida Lund" };
+            S.State.SetPassword(a, Password);
+            state.Accounts.Add(a);
+            var m = new S.Member { Id = state.NextId(), AccountId = a.Id, Email = email, Name = a.Name, Welcome = true };
+            state.Workspace("w1")!.Members.Add(m);
+            state.Workspace("w1")!.Channels.First(c => c.Name == "general").MemberIds.Add(m.Id);
+        }
+        return await stub.SignedIn(email, Password);
+    }
+
+    static async Task<T> Until<T>(Func<Task<T>> get, Func<T, bool> done)
+    {
+        var v = await get();
+        for (int i = 0; i < 100 && !done(v); i++) { await Task.Delay(100); v = await get(); }
+        Assert.True(done(v));
+        return v;
+    }
+
+    [Fact]
+    public async Task LarkExportIsCopiedWithItsPinsAndReactions()
+    {
+        var store = await Member();
+        Assert.True(store.Workspace!.LarkApp);
+        var url = await store.LarkStart(groups: true, reactions: true, null, "daily");
+        using (var browser = new HttpClient()) (await browser.PostAsync(url, null)).EnsureSuccessStatusCode();
+
+        var done = await Until(store.LarkStatus, s => s.IsDone);
+        Assert.Equal(8, done.Counts!.Messages);
+        Assert.Equal(2, done.Counts.Chats);
+        await store.Start();
+        var group = store.Channels.Values.Single(c => c.Name == "Spring launch");
+        var messages = (await store.Api.Get<MessagePage>($"/channels/{group.Id}/messages", store.WorkspaceId)).Messages;
+        var launch = messages.Single(m => m.Body.StartsWith("Launch date"));
+        Assert.NotNull(launch.PinnedAt);
+        Assert.Equal(2, launch.Reactions.Single().UserIds.Count);
+    }
+
+    [Fact]
+    public async Task SyncIsKeptOnItsIntervalUntilStopped()
+    {
+        var store = await Member();
+        var kept = await store.LarkSaveSync(DateTime.Today.AddDays(7), "hourly");
+        Assert.Equal("hourly", LarkEvery.Of(kept.Sync!.Every));
+
+        Assert.Null((await store.LarkStopSync()).Sync);
+        await Assert.ThrowsAsync<ApiException>(() => store.LarkSaveSync(DateTime.Today.AddDays(-2), "hourly"));
+    }
+
+    [Fact]
+    public async Task GifFromTheSearchIsSentAndShownAsAGif()
+    {
+        Environment.SetEnvironmentVariable("NOOK_GIFS", stub.Url);
+        var store = await Member();
+        using var http = new HttpClient();
+        var found = JsonDocument.Parse(await http.GetStringAsync($"{Markup.GifApi}/api/v1/{store.Gifs!.Key}/gifs/search?q=cat&customer_id={store.Gifs.CustomerId}"));
+        var url = found.RootElement.GetProperty("data").GetProperty("data")[0].GetProperty("file").GetProperty("md").GetProperty("gif").GetProperty("url").GetString()!;
+
+        var general = store.Channels.Values.Single(c => c.Name == "general").Id;
+        await store.Send(general, url);
+        Assert.Equal(url, Markup.IsGif(store.Messages[general].Last().Body));
+        Assert.Equal("GIF", Markup.Plain(url, _ => null));
+        Assert.NotEmpty(await http.GetByteArrayAsync(url));
+    }
+
+    [Fact]
+    public async Task UpdateIsFoundDownloadedAndCheckedButADamagedOneIsRefused()
+    {
+        Environment.SetEnvironmentVariable("NOOK_UPDATES", stub.Url);
+        await Updater.Shared.Check();
+        Assert.Equal("1.0.1", Updater.Shared.Available!.Version);
+        Assert.Equal(L.T("app.updater.windowsOnly"), await Updater.Shared.Install(_ => { }));
+
+        var release = S.UpdatesArea.Of(S.StubServer.State(stub.Server));
+        var good = release.Bytes;
+        release.Bytes = [.. good.Reverse()];
+        try { Assert.Equal(L.T("app.updater.damaged"), await Updater.Shared.Install(_ => { })); }
+        finally { release.Bytes = good; }
+    }
+}
