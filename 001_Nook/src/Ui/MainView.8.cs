@@ -169,6 +169,8 @@ public partial class MainView : UserControl
         flyout.Opening += (_, _) =>
         {
             side.Content = null;
+            // The side panel is reused, so it leaves the last opening's body first.
+            (side.Parent as Panel)?.Children.Remove(side);
             // The body is rebuilt on every opening, so name, status, workspaces, mention counts
             // and update state are read fresh each time, and the status side panel always starts
             // closed.

@@ -10,7 +10,7 @@ namespace Nook.Ui;
 /// <summary>
 /// Settings, in two tabs: "profile" (you, your time zone and your account's sign-in) and
 /// "general" (language, appearance, notifications, working hours, mail). Every row writes through
-/// the store as soon as it changes; the window is rebuilt in a new language at once.
+/// the store as soon as it changes; the window is rebuilt in a new language or theme at once.
 /// </summary>
 public static class SettingsWindow
 {
@@ -28,11 +28,14 @@ public static class SettingsWindow
             tabs.SelectedIndex = tab == "general" ? 1 : 0;
         }
         void Relabel() { tab = tabs.SelectedIndex == 1 ? "general" : "profile"; Build(); }
+        // A new theme repaints it too, as it does the main window.
+        void Repaint(object? sender, EventArgs e) { win.Background = Pal.Surface; Relabel(); }
         Build();
         win.Content = tabs;
         L.Changed += Relabel;
+        Application.Current!.ActualThemeVariantChanged += Repaint;
         try { await win.ShowDialog(parent); }
-        finally { L.Changed -= Relabel; }
+        finally { L.Changed -= Relabel; Application.Current!.ActualThemeVariantChanged -= Repaint; }
     }
 
     static Control Page(Control body) => new ScrollViewer { Content = new Border { Padding = new Thickness(8, 12, 16, 24), Child = body } };
