@@ -61,7 +61,7 @@ public static class AdminArea
     } };
     static object InviteView(HttpContext ctx, Workspace w, JoinInvite i) => new
     {
-        i.Token, Email = i.Email ?? "", i.Role, i.ChannelIds, i.CreatedAt, i.ExpiresAt, i.Uses,
+        i.Token, i.Email, i.Role, i.ChannelIds, i.CreatedAt, i.ExpiresAt, i.Uses,
         Url = $"{Base(ctx)}/invite/{w.Slug}/{i.Token}", i.Permanent,
     };
     static List<int> Ints(JsonNode? n) => n is JsonArray a ? a.Select(v => v is JsonValue j && j.TryGetValue<int>(out var i) ? i : 0).Where(i => i != 0).Distinct().ToList() : [];
@@ -457,22 +457,22 @@ public static class AdminArea
                         if (plan is not ("auto" or "free" or "trial" or "pro" or "comp")) return State.Error(400, "Unknown plan.");
                         if (plan == "trial" && (long?)body["trialEndsAt"] is not > 0) return State.Error(400, "A trial needs an end date.");
                         (x.Plan, x.TrialEndsAt) = (plan, plan == "trial" ? (long?)body["trialEndsAt"] : null);
-                        Audit(state, a, "plan", w.Id, details: new { Plan = plan });
+                        Audit(state, a, "plan", w.Id, details: new { Plan = plan, w.Name });
                         return Ok(new { Ok = true });
                     case "custom-plan":
                         if (body["custom"] is JsonObject c && ((string?)c["name"] ?? "").Trim() == "") return State.Error(400, "A custom plan needs a name.");
                         x.Custom = body["custom"]?.DeepClone() as JsonObject;
-                        Audit(state, a, x.Custom == null ? "custom-remove" : "custom", w.Id, details: x.Custom == null ? null : new { Custom = new { Name = (string?)x.Custom["name"] } });
+                        Audit(state, a, "custom-plan", w.Id, details: new { w.Name, Custom = x.Custom == null ? null : new { Name = (string?)x.Custom["name"] } });
                         return Ok(new { Ok = true });
                     case "delete":
-                        if ((string?)body["confirm"] != w.Name) return State.Error(400, "Type the workspace's name exactly to delete it.");
+                        if (((string?)body["confirm"])?.Trim() != w.Name) return State.Error(400, "Type the workspace's name exactly to delete it.");
                         state.Workspaces.Remove(w);
                         d.Ws.Remove(w.Id);
                         Audit(state, a, "delete", w.Id, details: new { w.Name });
                         return Ok(new { Ok = true });
                     default: return State.Error(404, "Unknown action.");
                 }
-                Audit(state, a, action, w.Id);
+                Audit(state, a, action, w.Id, details: new { w.Name });
                 return Ok(new { Ok = true });
             }
         });

@@ -85,8 +85,10 @@ public static class LarkArea
             {
                 Channel c;
                 var news = new List<Message>();
+                List<object> people;
                 lock (state.Gate)
                 {
+                    var known = w.Members.Count;
                     (i.Chat, i.ChatNumber) = (chat.Name ?? users.GetValueOrDefault(chat.With ?? "")?.Name, n);
                     var members = (chat.Type == "p2p" ? [chat.With!] : chat.Members ?? []).Select(id => UserFor(state, w, me, users, id)).Append(me.Id).Distinct().ToList();
                     if (!i.Channels.TryGetValue(chat.Id, out var channelId) || w.Channel(channelId) == null)
@@ -105,7 +107,7 @@ public static class LarkArea
                     foreach (var m in chat.Messages.Where(m => !i.Messages.ContainsKey(m.Id)))
                     {
                         var msg = new Message { Id = state.NextId(), ChannelId = c.Id, UserId = UserFor(state, w, me, users, m.From), Body = m.Text, CreatedAt = m.At.ToUnixTimeMilliseconds() };
-                        if (chat.Pins?.Contains(m.Id) == true) { (msg.PinnedAt, msg.PinnedBy) = (msg.CreatedAt, msg.UserId); i.Counts["pins"] = i.Counts.GetValueOrDefault("pins") + 1; }
+                        if (i.Reactions && chat.Pins?.Contains(m.Id) == true) { (msg.PinnedAt, msg.PinnedBy) = (msg.CreatedAt, msg.UserId); i.Counts["pins"] = i.Counts.GetValueOrDefault("pins") + 1; }
                         if (i.Reactions)
                             foreach (var g in (chat.Reactions ?? []).Where(r => r.Message == m.Id).GroupBy(r => r.Emoji))
                             {
@@ -117,14 +119,16 @@ public static class LarkArea
                         i.Counts["messages"] = i.Counts.GetValueOrDefault("messages") + 1;
                         news.Add(msg);
                     }
+                    people = w.Members.Skip(known).Select(m => m.View(false)).ToList();
                 }
+                foreach (var person in people) await state.Sockets.ToWorkspace(w.Id, new { Type = "user", User = person });
                 if (news.Count > 0)
                 {
                     object view;
                     lock (state.Gate) view = c.View(w, me.Id);
                     await state.Sockets.ToChannel(w.Id, c, new { Type = "channel", Channel = view });
                 }
-                await Task.Delay(150);
+                await Task.Delay(1500);
             }
             bool notify;
             lock (state.Gate) { (i.Phase, i.Chat, i.Running, i.Syncing, i.LastAt) = ("done", null, false, false, State.Now); notify = i.Notify; i.Notify = false; }

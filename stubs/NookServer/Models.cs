@@ -65,6 +65,8 @@ public class Member
     {
         Id, Name, Title, Role, Deactivated, AvatarUrl, Status, Email, DndUntil,
         Prefs = self ? Prefs : null, Busy, TimeZone, OffWork,
+        // A placeholder (an imported person with no account) hasn't joined yet.
+        NotJoined = AccountId == 0 ? true : (bool?)null,
     };
 
     public object Onboarding(Workspace w) => new
@@ -74,7 +76,7 @@ public class Member
             new { Id = "profile", Done = AvatarUrl != null || Title != "" },
             new { Id = "invite", Done = w.Members.Count > 1 },
             new { Id = "message", Done = w.Messages.Values.Any(m => m.UserId == Id) },
-            new { Id = "app", Done = Apps.Count > 0 },
+            new { Id = "desktop", Done = Apps.Count > 0 },
             new { Id = "mobile", Done = false },
         },
         Dismissed, Setup = true, Welcome, NewMember, Apps,

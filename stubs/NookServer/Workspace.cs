@@ -10,7 +10,8 @@ public static class WorkspaceArea
         app.MapGet("/api/w/{ws}/bootstrap", (HttpContext ctx, string ws) =>
         {
             if (state.Caller(ctx, ws, out var error) is not (Workspace w, Member me)) return error;
-            var online = state.Sockets.Online(ws);
+            // The caller is about to open its socket, so it counts as online already.
+            var online = state.Sockets.Online(ws).Union([me.Id]).Order().ToList();
             lock (state.Gate)
             {
                 var snapshot = JsonSerializer.SerializeToNode(new

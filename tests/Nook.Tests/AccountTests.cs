@@ -247,6 +247,13 @@ public class AccountTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task SignedInMemberSeesThemselfOnline()
+    {
+        var store = await stub.SignedIn(NewAccount(), Password);
+        Assert.Contains(store.Me!.Id, store.Online);
+    }
+
+    [Fact]
     public async Task PhotoIsUploadedShownAndRemoved()
     {
         var store = await stub.SignedIn(NewAccount(), Password);

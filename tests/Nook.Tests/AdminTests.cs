@@ -87,6 +87,16 @@ public class AdminTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task TheJoinLinkComesBackWithoutAnEmailSoTheInviteDialogFindsIt()
+    {
+        var ada = await Owner("Join Co");
+
+        await ada.CreateInvite("member", null!, null!, true);
+
+        Assert.Contains(await ada.Invites(), i => i.Permanent && i.Email == null);
+    }
+
+    [Fact]
     public async Task ABotPostsWhatIsSentToItsAddressInItsChannelUntilItIsTurnedOff()
     {
         var ada = await Owner("Bots Co");
@@ -147,6 +157,7 @@ public class AdminTests(StubFixture stub)
 
         Assert.Equal(("pro", "Pilot"), (set.Plan, set.CustomName));
         Assert.False(removed.HasCustom);
+        Assert.Contains((await ada.Api.Overview()).Audit, a => a.Action == "custom-plan" && a.WorkspaceId == id);
     }
 
     [Fact]

@@ -56,6 +56,20 @@ public class ImportTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task ImportWithoutPinsAndReactionsCopiesNeitherAndMakesItsPeopleKnown()
+    {
+        var store = await Member();
+        var url = await store.LarkStart(groups: false, reactions: false, null, "daily");
+        using (var browser = new HttpClient()) (await browser.PostAsync(url, null)).EnsureSuccessStatusCode();
+
+        var done = await Until(store.LarkStatus, s => s.IsDone);
+        Assert.Equal(0, done.Counts!.Pins);
+        Assert.Equal(0, done.Counts.Reactions);
+        var dms = await Until(() => Task.FromResult(store.Channels.Values.Where(c => c.IsDM).ToList()), l => l.Count == 2);
+        Assert.All(dms.SelectMany(c => c.MemberIds), id => Assert.True(store.Users.ContainsKey(id)));
+    }
+
+    [Fact]
     public async Task SyncIsKeptOnItsIntervalUntilStopped()
     {
         var store = await Member();

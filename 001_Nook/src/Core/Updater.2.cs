@@ -148,6 +148,8 @@ namespace Nook.Core
                         bytes = buf.ToArray();
                     }
                 }
+                // The progress already posted lands before the outcome, so it can't write over it.
+                await Dispatcher.UIThread.InvokeAsync(() => { });
 
                 // The hash is checked on the in-memory bytes before anything touches disk, so a
                 // mismatched download never reaches the temp folder or the installer command.

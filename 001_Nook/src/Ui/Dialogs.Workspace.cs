@@ -236,7 +236,9 @@ public static partial class WorkspaceAdmin
                 chBox.Children.Add(new TextBlock { Text = L.T("publicJoin.guestNeedsChannel"), FontSize = 12, Foreground = Pal.Red });
             _body.Children.Add(chBox);
 
-            // description + rules
+            // description + rules; the reused boxes leave the last redraw's panels first
+            (desc.Parent as Panel)?.Children.Remove(desc);
+            (rules.Parent as Panel)?.Children.Remove(rules);
             _body.Children.Add(new StackPanel { Spacing = 6, Children = { Section(L.T("publicJoin.description")), desc } });
             _body.Children.Add(new StackPanel { Spacing = 6, Children = { Section(L.T("publicJoin.rules")), rules } });
             var save = Btn(L.T("common.save"), "primary");

@@ -165,7 +165,7 @@ public static partial class LarkImportPanel {
       var bar = new ProgressBar { Minimum = 0, Maximum = 1, Value = Math.Max(0.02, st.Value), Height = 10, CornerRadius = new CornerRadius(5), Foreground = Pal.Accent, Background = Pal.Gray100 };
       body.Children.Add(bar);
       body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = {
-        new ProgressBar { IsIndeterminate = true, Width = 40, Height = 4, VerticalAlignment = VerticalAlignment.Center, Foreground = Pal.Accent },
+        new ProgressBar { IsIndeterminate = true, Width = 40, MinWidth = 0, Height = 4, VerticalAlignment = VerticalAlignment.Center, Foreground = Pal.Accent },
         new TextBlock { Text = st.PhaseText, FontSize = 14, Foreground = Pal.Gray700, TextWrapping = TextWrapping.Wrap },
       } });
       body.Children.Add(Box(Rich(L.T("import.myLark.runsOnServer"), 13, GreenText), GreenBg));
@@ -220,7 +220,7 @@ public static partial class LarkImportPanel {
         body.Children.Add(Box(new TextBlock { Text = st.UnfinishedText, FontSize = 13, Foreground = AmberText, TextWrapping = TextWrapping.Wrap }, AmberBg));
       }
       if (waiting) body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = {
-        new ProgressBar { IsIndeterminate = true, Width = 40, Height = 4, VerticalAlignment = VerticalAlignment.Center, Foreground = Pal.Accent },
+        new ProgressBar { IsIndeterminate = true, Width = 40, MinWidth = 0, Height = 4, VerticalAlignment = VerticalAlignment.Center, Foreground = Pal.Accent },
         new TextBlock { Text = L.T("import.myLark.waitingBrowser"), FontSize = 13, Foreground = Pal.Gray600, TextWrapping = TextWrapping.Wrap, MaxWidth = 480 },
       } });
 

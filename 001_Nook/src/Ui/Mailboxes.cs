@@ -331,7 +331,7 @@ public static class Mailboxes {
       Margin = new Thickness(20), Spacing = 12,
       Children = {
         new TextBlock { Text = title, FontWeight = FontWeight.Bold },
-        new TextBlock { Text = text, Foreground = Pal.Gray600 },
+        new TextBlock { Text = text, Foreground = Pal.Gray600, TextWrapping = TextWrapping.Wrap },
         new StackPanel {
           Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right,
           Children = { cancel, confirm },

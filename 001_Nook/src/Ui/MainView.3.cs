@@ -190,8 +190,9 @@ public partial class MainView : UserControl
 
 		BuildRail();
 		BuildSidebar();
-		// Re-skin when appearance prefs change too - cheap, once per change.
-		string look = $"{store.Me?.Prefs?.MessageStyle}|{store.Me?.Prefs?.Alignment}|{StatusUi.Signature(store)}";
+		// Re-skin when appearance prefs change too - cheap, once per change - and when reminders
+		// change, since their chips sit on the rows.
+		string look = $"{store.Me?.Prefs?.MessageStyle}|{store.Me?.Prefs?.Alignment}|{StatusUi.Signature(store)}|{string.Join(",", store.Reminders.Select(r => r.Id))}";
 		// No restyle on the first pass, because shownLook starts null; after that, any change in
 		// style, alignment or status signature forces both panes to rebuild.
 		bool restyle = shownLook != null && look != shownLook;

@@ -186,7 +186,7 @@ public partial class MainView : UserControl
         if (own && !m.IsDeleted)
         {
             Item(L.T("common.edit"), () => StartEdit(m));
-            Item(L.T("modals.people.delete"), () => ConfirmDelete(m)).Foreground = Pal.Red;
+            Item(L.T("common.delete"), () => ConfirmDelete(m)).Foreground = Pal.Red;
         }
         return items;
     }

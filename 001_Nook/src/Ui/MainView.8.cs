@@ -39,8 +39,8 @@ public partial class MainView : UserControl
               new TextBlock { Text = L.T("sidebar.menu.updateNow", ("version", latest.Version)), FontSize = 13, Foreground = Pal.Gray400 } } },
             Background = Brushes.Transparent, BorderBrush = Pal.Gray200, BorderThickness = new Thickness(1),
             Padding = new Thickness(12, 7), CornerRadius = new CornerRadius(8), Cursor = new Cursor(StandardCursorType.Hand), Margin = new Thickness(0, 0, 0, 4) };
-        var status = new TextBlock { FontSize = 11, Foreground = Pal.Gray400, Margin = new Thickness(12, 0, 12, 4) };
-        var bar = new ProgressBar { IsVisible = false, Height = 8, Margin = new Thickness(12, 0, 12, 4) };
+        var status = new TextBlock { FontSize = 11, Foreground = Pal.Gray400, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(12, 0, 12, 4) };
+        var bar = new ProgressBar { IsVisible = false, Height = 8, Maximum = 1, Margin = new Thickness(12, 0, 12, 4) };
         // Disabling first blocks a second click from starting a parallel install while the first
         // is awaited.
         now.Click += async (_, _) => { now.IsEnabled = false;

@@ -47,6 +47,8 @@ public partial class MainView
     /// and the account button that opens the account popover.
     void BuildRail()
     {
+        // The open account popover keeps its button; closing it builds the rail again.
+        if (userMenu?.IsOpen == true) return;
         if (rail.Child == null)
         {
             var dock = new DockPanel();
@@ -171,8 +173,17 @@ public partial class MainView
         AddSection(list, "dms", L.T("sidebar.directMessages"), store.Sorted(IsDirect).ToList(),
             HeaderButton("plus", L.T("sidebar.newMessage"), () => OnNewMessage(null, new RoutedEventArgs())));
         if (store.CanInvite) list.Children.Add(MenuRow(L.T("sidebar.invitePeople"), () => OnInvitePeople(null, new RoutedEventArgs()), "user-plus"));
+        if (Onboarding.Checklist(store, ChecklistAct) is { } setup) list.Children.Add(setup);
         sidebarScroll.Content = list;
         Dispatcher.UIThread.Post(() => RestoreSidebarScroll(keep), DispatcherPriority.Loaded);
+    }
+
+    /// An unfinished item of the setup card leads to where it is done.
+    void ChecklistAct(string id)
+    {
+        if (id == "profile") Dialogs.Safe(store, () => SettingsWindow.Show(this, store, "profile"));
+        else if (id == "invite") OnInvitePeople(null, new RoutedEventArgs());
+        else Go("chats");
     }
 
     /// A section's title; clicking it folds or unfolds the section.

@@ -50,11 +50,13 @@ public static class SettingsWindow
         field,
     } };
 
-    static Button Btn(string text, bool primary = false) => new()
+    static Button Btn(string text, bool primary = false)
     {
-        Content = text, Background = primary ? Pal.Accent : null, Foreground = primary ? Brushes.White : null,
-        HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(14, 6),
-    };
+        var b = new Button { Content = text, HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(14, 6) };
+        // Only the primary button is coloured; a plain one keeps the theme's brushes.
+        if (primary) { b.Background = Pal.Accent; b.Foreground = Brushes.White; }
+        return b;
+    }
 
     /// <summary>A pref as a checkbox; `on` reads it from me.prefs, `value` is what a tick writes.</summary>
     static CheckBox Toggle(Store store, string label, bool on, string key, Func<bool, object?> value)
@@ -86,7 +88,12 @@ public static class SettingsWindow
         var upload = Btn(me?.AvatarUrl == null ? L.T("onboarding.welcome.profile.photo") : L.T("onboarding.welcome.profile.changePhoto"));
         var remove = Btn(L.T("settings.profile.removePhoto"));
         remove.IsVisible = me?.AvatarUrl != null;
-        void Shown() { avatar.Content = Avatar.Make(store, store.Me, 64); remove.IsVisible = store.Me?.AvatarUrl != null; photoError.Text = ""; }
+        void Shown()
+        {
+            avatar.Content = Avatar.Make(store, store.Me, 64);
+            upload.Content = store.Me?.AvatarUrl == null ? L.T("onboarding.welcome.profile.photo") : L.T("onboarding.welcome.profile.changePhoto");
+            remove.IsVisible = store.Me?.AvatarUrl != null; photoError.Text = "";
+        }
         upload.Click += async (_, _) =>
         {
             var picks = await win.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { AllowMultiple = false, FileTypeFilter = [FilePickerFileTypes.ImageAll] });
@@ -342,6 +349,8 @@ public static class SettingsWindow
                 };
                 mailboxes.Children.Add(Row(a.Email, design));
             }
+            // Each mailbox's rules, under its address where there are several.
+            foreach (var a in accounts) mailboxes.Children.Add(MailRules.Box(win, store, a, accounts.Count > 1));
         });
 
         col.Children.Add(Heading(L.T("settings.replies.title")));

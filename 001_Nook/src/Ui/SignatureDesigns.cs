@@ -334,6 +334,7 @@ public static class SignatureDesigns
                 Text = L.T("mail.templates.socialHint"),
                 FontSize = 12,
                 Foreground = Pal.Gray500,
+                TextWrapping = TextWrapping.Wrap,
             });
             var socials = Socials();
             // There are no social fields until a preview supplies the list of networks.

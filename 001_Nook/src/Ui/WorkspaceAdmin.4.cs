@@ -63,8 +63,8 @@ public static partial class WorkspaceAdmin
 
         public async Task Merge(object? s,RoutedEventArgs e,User u,Action redraw)
         {
-            // The list refreshes only when the dialog reports true.
-            if (await MergePerson.Show(win,store,u)) redraw();
+            // The list refreshes only when the dialog reports true, without the merged-away person.
+            if (await MergePerson.Show(win,store,u)) { store.ForgetUser(u.Id); redraw(); }
         }
     }
 }
