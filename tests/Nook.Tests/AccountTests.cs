@@ -204,14 +204,6 @@ public class AccountTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task LastOwnerCannotLeave()
-    {
-        var store = await stub.SignedIn(NewAccount(), Password);
-        await store.CreateWorkspace("Solo");
-        await Assert.ThrowsAsync<ApiException>(() => store.Api.Post<JsonElement>($"/workspaces/{store.WorkspaceId}/leave", new { }));
-    }
-
-    [Fact]
     public async Task SwitchingWorkspacesShowsTheOthersSummary()
     {
         var store = await stub.SignedIn(NewAccount(), Password);

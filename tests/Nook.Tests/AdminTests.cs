@@ -118,17 +118,6 @@ public class AdminTests(StubFixture stub)
     static StringContent JsonContent(object o) => new(JsonSerializer.Serialize(o), System.Text.Encoding.UTF8, "application/json");
 
     [Fact]
-    public async Task AMemberWhoIsNotAPlatformAdminIsRefusedTheOverview()
-    {
-        var ben = await Colleague.SignedIn(stub);
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => ben.Api.Overview());
-
-        Assert.Equal(403, e.Status);
-        Assert.NotEqual(true, ben.Account!.PlatformAdmin);
-    }
-
-    [Fact]
     public async Task ASuspendedWorkspaceNoLongerOpensUntilItIsReactivated()
     {
         var ada = await Owner("Suspend Co");

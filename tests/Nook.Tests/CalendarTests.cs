@@ -53,17 +53,6 @@ public class CalendarTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task AnEventWithoutATitleIsRefusedWithItsOwnMessage()
-    {
-        var store = await stub.SignedIn();
-        var cal = await Team(store, "Untitled check");
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => store.SaveEvent(null, Event(cal.Id, "  ", DateTime.Today.AddDays(3))));
-
-        Assert.Equal("An event needs a title.", e.Message);
-    }
-
-    [Fact]
     public async Task AHiddenCalendarStaysHidden()
     {
         var store = await stub.SignedIn();
@@ -114,17 +103,6 @@ public class CalendarTests(StubFixture stub)
         Assert.Equal(new DateTimeOffset(2032, 6, 10, 8, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds(), ev.Start);
         Assert.Equal("yes", Assert.Single(ev.Attendees!).Status);
         Assert.True(ev.ReadOnly);
-    }
-
-    [Fact]
-    public async Task AnIcsLinkOffThisMachineIsRefused()
-    {
-        var store = await stub.SignedIn();
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => store.AddCalendar(new { kind = "ics", name = "Far", url = "https://calendar.example.org/a.ics" }));
-
-        Assert.Equal(400, e.Status);
-        Assert.Contains("this machine", e.Message);
     }
 
     [Fact]

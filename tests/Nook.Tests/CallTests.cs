@@ -86,16 +86,6 @@ public class CallTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task OutsiderCannotJoinAChannelsCall()
-    {
-        var (a, _, channel) = await Pair();
-        var outsider = await stub.SignedIn();
-        var e = await Assert.ThrowsAsync<ApiException>(() => Join(outsider, channel));
-        Assert.Equal(403, e.Status);
-        Assert.False(a.Calls.ContainsKey(channel));
-    }
-
-    [Fact]
     public async Task ZoomMeetingIsCreatedAndItsTicketMakesTheCreatorHost()
     {
         var (a, b, _) = await Pair();

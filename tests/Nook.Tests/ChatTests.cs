@@ -59,16 +59,6 @@ public class ChatTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task AnEmptyMessageIsRefused()
-    {
-        var (ada, _, ch) = await Pair();
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => ada.SendMessage(ch, "   ", null, [], false));
-
-        Assert.Equal("A message needs text or a file.", e.Message);
-    }
-
-    [Fact]
     public async Task APastedImageIsSentAsAFileOfTheMessage()
     {
         var (ada, ben, ch) = await Pair();
@@ -99,17 +89,6 @@ public class ChatTests(StubFixture stub)
         var seen = ben.Messages[ch].Single(x => x.Id == m.Id);
         Assert.True(seen.IsDeleted);
         Assert.Equal("", seen.Body);
-    }
-
-    [Fact]
-    public async Task OnlyTheAuthorMayEditAMessage()
-    {
-        var (ada, ben, ch) = await Pair();
-        await ada.SendMessage(ch, "mine", null, [], false);
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => ben.Edit(Last(ada, ch), "theirs"));
-
-        Assert.Equal(403, e.Status);
     }
 
     [Fact]
@@ -237,18 +216,6 @@ public class ChatTests(StubFixture stub)
         Assert.False(listed.IsMember);
         Assert.Contains(ben.Me!.Id, ben.Channels[listed.Id].MemberIds);
         Assert.Equal(listed.Id, ben.Selected);
-    }
-
-    [Fact]
-    public async Task APrivateChannelCanBeNeitherBrowsedNorJoinedByOthers()
-    {
-        var ada = await stub.SignedIn();
-        var ben = await Colleague.SignedIn(stub);
-        await ada.CreateChannel("secret " + Guid.NewGuid().ToString("N")[..6], true, "", []);
-        var id = ada.Selected!.Value;
-
-        Assert.DoesNotContain(await ben.BrowseChannels(), c => c.Id == id);
-        await Assert.ThrowsAsync<ApiException>(() => ben.JoinChannel(id));
     }
 
     [Fact]

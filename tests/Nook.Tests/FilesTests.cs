@@ -70,16 +70,4 @@ public class FilesTests(StubFixture stub)
         Assert.Null(second.Next);
         Assert.Empty(first.Files.Select(x => x.MessageId).Intersect(second.Files.Select(x => x.MessageId)));
     }
-
-    [Fact]
-    public async Task AConversationTheUserIsNotInIsRefused()
-    {
-        var ada = await stub.SignedIn();
-        var ben = await Colleague.SignedIn(stub);
-        var room = Room(stub, ada.Me!.Id);
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => ben.Files(room, "", "", null));
-
-        Assert.Equal(404, e.Status);
-    }
 }

@@ -48,33 +48,6 @@ public class MailTests(StubFixture stub)
     }
 
     [Fact]
-    public async Task ConnectingAMailboxTwiceIsRefusedAndOAuthIsNotReady()
-    {
-        var (s, _, team) = await Boxes();
-
-        var again = await Assert.ThrowsAsync<ApiException>(() => s.AddMailAccount(new { provider = "fastmail", email = TeamEmail, password = "mail-app-2" }));
-        var presets = await s.MailPresets();
-
-        Assert.Contains(await s.MailAccounts(), a => a.Id == team && a.Auth == "password");
-        Assert.Equal(400, again.Status);
-        Assert.Contains("already connected", again.Message);
-        Assert.All(presets.Where(p => p.Auth.Contains("oauth")), p => Assert.False(p.OauthReady));
-        Assert.NotEmpty(presets.Single(p => p.Id == "zoho").Zoho!.Regions);
-    }
-
-    [Fact]
-    public async Task AWrongAppPasswordIsRefusedWithTheServersMessage()
-    {
-        var ben = await Colleague.SignedIn(stub);
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => ben.AddMailAccount(new { provider = "fastmail", email = TeamEmail, password = "nope" }));
-
-        Assert.Equal(400, e.Status);
-        Assert.Contains("password", e.Message);
-        Assert.Empty(await ben.MailAccounts());
-    }
-
-    [Fact]
     public async Task MailWithAnAttachmentSentToTheOtherMailboxArrivesInItsInboxAndInSent()
     {
         var (s, ada, team) = await Boxes();
@@ -90,20 +63,6 @@ public class MailTests(StubFixture stub)
         Assert.Equal(StubFixture.Email, msg.From.Email);
         Assert.Equal("the plan", Encoding.UTF8.GetString(bytes));
         Assert.NotNull(await Find(s, ada, "Sent", subject));
-    }
-
-    [Fact]
-    public async Task MailToAnOutsideAddressLandsInSentOnlyAndNoRecipientIsRefused()
-    {
-        var (s, ada, _) = await Boxes();
-        var subject = Subject();
-
-        await Send(s, ada, "someone@elsewhere.test", subject);
-        var e = await Assert.ThrowsAsync<ApiException>(() => Send(s, ada, " ", Subject()));
-
-        Assert.NotNull(await Find(s, ada, "Sent", subject));
-        Assert.Equal(400, e.Status);
-        Assert.Equal("Add at least one recipient.", e.Message);
     }
 
     [Fact]

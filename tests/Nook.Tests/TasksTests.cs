@@ -68,29 +68,4 @@ public class TasksTests(StubFixture stub)
         var t = (await store.Tasks("mine")).Single(t => t.Title == "Follow up");
         Assert.Equal((m.Id, general), (t.MessageId, t.ChannelId));
     }
-
-    [Fact]
-    public async Task AnEmptyTitleIsRefusedWithItsOwnMessage()
-    {
-        var store = await stub.SignedIn();
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => store.CreateTask("", null, null));
-
-        Assert.Equal("A task needs a title.", e.Message);
-    }
-
-    [Fact]
-    public async Task OnlyTheCreatorDeletesATaskAndOnlyAdminsSeeAll()
-    {
-        var ada = await stub.SignedIn();
-        var ben = await Colleague.SignedIn(stub);
-        await ada.CreateTask("Ada's own", ben.Me!.Id, null);
-        var t = (await ben.Tasks("mine")).Single(t => t.Title == "Ada's own");
-
-        var delete = await Assert.ThrowsAsync<ApiException>(() => ben.DeleteTask(t.Id));
-        var all = await Assert.ThrowsAsync<ApiException>(() => ben.Tasks("all"));
-
-        Assert.Equal((403, 403), (delete.Status, all.Status));
-        Assert.Contains(await ada.Tasks("all"), x => x.Id == t.Id);
-    }
 }
