@@ -10,32 +10,11 @@ namespace Nook.Tests;
 [Collection("stub")]
 public class AccountTests(StubFixture stub)
 {
-    const string Password = "pass-word-9";
-
-    /// <summary>A fresh account with a password, a member of the seed workspace unless told not to be.</summary>
-    string NewAccount(bool member = true)
-    {
-        var state = S.StubServer.State(stub.Server);
-        var email = $"p{Guid.NewGuid():N}@nook.test";
-        lock (state.Gate)
-        {
-            var a = new S.Account { Id = state.Accounts.Max(x => x.Id) + 1, Email = email, Name = "Pat Lee" };
-            S.State.SetPassword(a, Password);
-            state.Accounts.Add(a);
-            if (member) state.Workspace("w1")!.Members.Add(new S.Member { Id = state.NextId(), AccountId = a.Id, Email = email, Name = a.Name });
-        }
-        return email;
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
-    }
+    const string Password = StubFixture.Password;
 
     async Task<(Store Store, string Email, List<string> Backup, string Secret)> WithTwoStep()
     {
-        var email = NewAccount();
+        var email = stub.NewAccount();
         var store = await stub.SignedIn(email, Password);
         var setup = await store.TwoStepSetup();
         var backup = await store.TwoStepEnable(S.AccountArea.Totp(setup.Secret, DateTimeOffset.UtcNow));
@@ -86,7 +65,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task ChangedPasswordIsTheOneThatSignsIn()
     {
-        var email = NewAccount();
+        var email = stub.NewAccount();
         var store = await stub.SignedIn(email, Password);
         await Assert.ThrowsAsync<ApiException>(() => store.ChangePassword("not-it", "new-pass-99"));
         await store.ChangePassword(Password, "new-pass-99");
@@ -98,7 +77,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task SigningOutOtherDevicesEndsTheirSession()
     {
-        var email = NewAccount();
+        var email = stub.NewAccount();
         var here = await stub.SignedIn(email, Password);
         var there = await stub.SignedIn(email, Password);
 
@@ -110,7 +89,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task IdentitiesAndPasskeysAreListedAndRemoved()
     {
-        var email = NewAccount();
+        var email = stub.NewAccount();
         var store = await stub.SignedIn(email, Password);
         var state = S.StubServer.State(stub.Server);
         lock (state.Gate)
@@ -140,7 +119,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task BrowserHandOffSignsTheAppInOnceThePageIsFilled()
     {
-        var email = NewAccount();
+        var email = stub.NewAccount();
         var store = stub.NewStore();
         var poll = Guid.NewGuid().ToString("N");
         var waiting = store.SignInWithBrowser(poll, CancellationToken.None);
@@ -164,7 +143,7 @@ public class AccountTests(StubFixture stub)
         var waiting = store.WaitForQr(poll, CancellationToken.None, s => scanned |= s);
         using var phone = new HttpClient();
         await phone.GetStringAsync(link);
-        await Until(() => scanned);
+        await StubFixture.Until(() => scanned);
         await Approve(poll, "", "", cancel: "1");
         Assert.Equal(Store.QrResult.Cancelled, await waiting);
     }
@@ -172,7 +151,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task CreatedWorkspaceOpensWithItsGeneralChannel()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         await store.CreateWorkspace("Pine Cabin");
 
         Assert.Equal("Pine Cabin", store.Workspace!.Name);
@@ -183,7 +162,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task InviteLinkJoinsAndTheWorkspaceCanBeLeft()
     {
-        var store = await stub.SignedIn(NewAccount(member: false), Password);
+        var store = await stub.SignedIn(stub.NewAccount(member: false), Password);
         Assert.Equal(Phase.NoWorkspace, store.Phase);
         var invite = await (await stub.SignedIn()).CreateInvite("member", "", []);
 
@@ -198,7 +177,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task LinkThatIsNotAnInviteIsRefused()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         Assert.Equal(400, (await Assert.ThrowsAsync<ApiException>(() => store.JoinWorkspace("https://example.com/hello"))).Status);
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => store.JoinWorkspace($"{stub.Url}/invite/harbor/nope"))).Status);
     }
@@ -206,7 +185,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task SwitchingWorkspacesShowsTheOthersSummary()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         await store.CreateWorkspace("Second");
         await store.LoadSummaries();
         Assert.Equal("Harbor Studio", store.Summaries["w1"].Name);
@@ -218,7 +197,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task WelcomeIsDueUntilFinished()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         Assert.False(store.Onboarding!.Welcome);
         await store.FinishWelcome();
         Assert.True(store.Onboarding!.Welcome);
@@ -227,13 +206,13 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task StatusDoNotDisturbAndBusyReachTheOtherMember()
     {
-        var me = await stub.SignedIn(NewAccount(), Password);
-        var other = await stub.SignedIn(NewAccount(), Password);
+        var me = await stub.SignedIn(stub.NewAccount(), Password);
+        var other = await stub.SignedIn(stub.NewAccount(), Password);
         await me.SetStatus("🍔", "Lunch", DateTime.Now.AddHours(1), mute: true, busy: true);
 
         Assert.NotNull(me.Me!.DndUntil);
         Assert.NotNull(me.Me.Busy);
-        await Until(() => other.Users[me.Me.Id].Status?.Text == "Lunch");
+        await StubFixture.Until(() => other.Users[me.Me.Id].Status?.Text == "Lunch");
         await me.ClearStatus();
         Assert.Null(me.Me!.Status);
     }
@@ -241,14 +220,14 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task SignedInMemberSeesThemselfOnline()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         Assert.Contains(store.Me!.Id, store.Online);
     }
 
     [Fact]
     public async Task PhotoIsUploadedShownAndRemoved()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         byte[] png = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
         await store.UploadAvatar("me.png", new MemoryStream(png), "image/png");
 
@@ -260,7 +239,7 @@ public class AccountTests(StubFixture stub)
     [Fact]
     public async Task ThemeAndTimeZoneAreKept()
     {
-        var store = await stub.SignedIn(NewAccount(), Password);
+        var store = await stub.SignedIn(stub.NewAccount(), Password);
         await store.SetPref("theme", "dark");
         await store.SetTimeZone("manual", "Europe/Warsaw");
 

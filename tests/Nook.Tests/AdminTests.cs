@@ -18,16 +18,10 @@ public class AdminTests(StubFixture stub)
     }
 
     /// <summary>An account of its own with a password, for the account actions.</summary>
-    async Task<(int Id, string Email)> Account(string email)
+    (int Id, string Email) Account()
     {
-        var state = stub.Server.State();
-        lock (state.Gate)
-        {
-            var a = new NookServer.Account { Id = state.Accounts.Max(x => x.Id) + 1, Email = email, Name = "Cleo" };
-            State.SetPassword(a, "cleo-pass-1");
-            state.Accounts.Add(a);
-            return (a.Id, email);
-        }
+        var email = stub.NewAccount(member: false);
+        return (stub.Server.State().AccountByEmail(email)!.Id, email);
     }
 
     [Fact]
@@ -64,10 +58,10 @@ public class AdminTests(StubFixture stub)
     {
         var ada = await Owner("Invite Co");
         var channel = ada.Channels.Values.Single().Id;
-        var (_, email) = await Account("cleo.invite@nook.test");
+        var (_, email) = Account();
 
         var invite = await ada.CreateInvite("guest", email, [channel]);
-        var cleo = await stub.SignedIn(email, "cleo-pass-1");
+        var cleo = await stub.SignedIn(email, StubFixture.Password);
         await cleo.JoinWorkspace(invite.Url);
 
         Assert.Equal(ada.WorkspaceId, cleo.WorkspaceId);
@@ -165,11 +159,11 @@ public class AdminTests(StubFixture stub)
     public async Task AResetPasswordIsShownOnceAndTheOldOneStopsWorking()
     {
         var ada = await stub.SignedIn();
-        var (id, email) = await Account("cleo.reset@nook.test");
+        var (id, email) = Account();
 
         var r = await ada.Api.AccountAction(id, "password");
 
-        await Assert.ThrowsAsync<ApiException>(() => stub.SignedIn(email, "cleo-pass-1"));
+        await Assert.ThrowsAsync<ApiException>(() => stub.SignedIn(email, StubFixture.Password));
         var cleo = await stub.SignedIn(email, r.Password!);
         Assert.Equal(email, cleo.Account!.Email);
     }
@@ -178,14 +172,14 @@ public class AdminTests(StubFixture stub)
     public async Task ADisabledAccountCannotSignInUntilEnabled()
     {
         var ada = await stub.SignedIn();
-        var (id, email) = await Account("cleo.disabled@nook.test");
+        var (id, email) = Account();
 
         await ada.Api.AccountAction(id, "disable");
-        var e = await Assert.ThrowsAsync<ApiException>(() => stub.SignedIn(email, "cleo-pass-1"));
+        var e = await Assert.ThrowsAsync<ApiException>(() => stub.SignedIn(email, StubFixture.Password));
         await ada.Api.AccountAction(id, "enable");
 
         Assert.Equal(403, e.Status);
-        Assert.NotNull(await stub.SignedIn(email, "cleo-pass-1"));
+        Assert.NotNull(await stub.SignedIn(email, StubFixture.Password));
     }
 
     [Fact]

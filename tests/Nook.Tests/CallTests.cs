@@ -11,40 +11,23 @@ namespace Nook.Tests;
 [Collection("stub")]
 public class CallTests(StubFixture stub)
 {
-    const string Password = "pass-word-10";
-
     /// <summary>Two new members of the seed workspace and a private channel of theirs, both signed in.</summary>
     async Task<(Store A, Store B, int Channel)> Pair()
     {
         var state = S.StubServer.State(stub.Server);
-        var emails = new[] { $"a{Guid.NewGuid():N}@nook.test", $"b{Guid.NewGuid():N}@nook.test" };
+        var emails = new[] { stub.NewAccount(), stub.NewAccount() };
         int channel;
         lock (state.Gate)
         {
             var w = state.Workspace("w1")!;
-            var ids = new List<int>();
-            foreach (var email in emails)
-            {
-                var a = new S.Account { Id = state.Accounts.Max(x => x.Id) + 1, Email = email, Name = email[..5] };
-                S.State.SetPassword(a, Password);
-                state.Accounts.Add(a);
-                var m = new S.Member { Id = state.NextId(), AccountId = a.Id, Email = email, Name = a.Name, Welcome = true };
-                w.Members.Add(m);
-                ids.Add(m.Id);
-            }
+            var ids = emails.Select(e => w.Members.Single(m => m.Email == e).Id).ToList();
             channel = state.NextId();
             w.Channels.Add(new S.Channel { Id = channel, Name = "call-" + channel, Kind = "private", MemberIds = ids, CreatedAt = S.State.Now });
         }
-        var (one, two) = (await stub.SignedIn(emails[0], Password), await stub.SignedIn(emails[1], Password));
+        var (one, two) = (await stub.SignedIn(emails[0]), await stub.SignedIn(emails[1]));
         // Both sockets up, or a call event could go out before one of them hears it.
-        await Until(() => state.Sockets.Online("w1") is var on && on.Contains(one.Me!.Id) && on.Contains(two.Me!.Id));
+        await StubFixture.Until(() => state.Sockets.Online("w1") is var on && on.Contains(one.Me!.Id) && on.Contains(two.Me!.Id));
         return (one, two, channel);
-    }
-
-    static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++) await Task.Delay(50);
-        Assert.True(done());
     }
 
     static async Task<string> Join(Store s, int channel)
@@ -60,13 +43,13 @@ public class CallTests(StubFixture stub)
         a.StartCall(channel, video: true);
         Assert.Equal($"/call/w1/{channel}?video=1", a.CallPage(channel, true, false).PathAndQuery);
         var mine = await Join(a, channel);
-        await Until(() => b.Ringing?.ChannelId == channel);
+        await StubFixture.Until(() => b.Ringing?.ChannelId == channel);
 
         var theirs = await Join(b, channel);
-        await Until(() => b.Ringing == null && a.Calls[channel].Participants.Count == 2);
+        await StubFixture.Until(() => b.Ringing == null && a.Calls[channel].Participants.Count == 2);
         await Leave(b, channel, theirs);
         await Leave(a, channel, mine);
-        await Until(() => !b.Calls.ContainsKey(channel));
+        await StubFixture.Until(() => !b.Calls.ContainsKey(channel));
         var record = (await b.Api.Get<MessagePage>($"/channels/{channel}/messages", b.WorkspaceId)).Messages.Last();
         Assert.Equal("answered", record.Call!.Status);
     }
@@ -76,13 +59,13 @@ public class CallTests(StubFixture stub)
     {
         var (a, b, channel) = await Pair();
         var conn = await Join(a, channel);
-        await Until(() => b.Ringing != null);
+        await StubFixture.Until(() => b.Ringing != null);
         b.DismissRinging();
 
         Assert.Null(b.Ringing);
         Assert.True(b.Calls.ContainsKey(channel));
         await Leave(a, channel, conn);
-        await Until(() => !b.Calls.ContainsKey(channel));
+        await StubFixture.Until(() => !b.Calls.ContainsKey(channel));
     }
 
     [Fact]
@@ -111,7 +94,7 @@ public class CallTests(StubFixture stub)
         Assert.NotNull(join);
 
         await ZoomNative.Open(a, join!);
-        await Until(() => ZoomNative.State == ZoomNative.Phase.InMeeting);
+        await StubFixture.Until(() => ZoomNative.State == ZoomNative.Phase.InMeeting);
         ZoomNative.Cancel();
         Assert.Equal(ZoomNative.Phase.Idle, ZoomNative.State);
     }

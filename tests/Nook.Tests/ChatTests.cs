@@ -6,21 +6,15 @@ namespace Nook.Tests;
 [Collection("stub")]
 public class ChatTests(StubFixture stub)
 {
-    static async Task Until(Func<bool> done, int seconds = 10)
-    {
-        for (var end = DateTime.Now.AddSeconds(seconds); !done(); await Task.Delay(50))
-            if (DateTime.Now > end) throw new TimeoutException("The change never arrived.");
-    }
-
     /// <summary>Ada and Ben, both connected live, in a new channel of Ada's that Ada has open.</summary>
     async Task<(Store Ada, Store Ben, int Channel)> Pair()
     {
         var ada = await stub.SignedIn();
         var ben = await Colleague.SignedIn(stub);
-        await Until(() => ada.Connected && ben.Connected);
+        await StubFixture.Until(() => ada.Connected && ben.Connected);
         await ada.CreateChannel("room " + Guid.NewGuid().ToString("N")[..8], false, "", [ben.Me!.Id]);
         var id = ada.Selected!.Value;
-        await Until(() => ben.Channels.ContainsKey(id));
+        await StubFixture.Until(() => ben.Channels.ContainsKey(id));
         return (ada, ben, id);
     }
 
@@ -47,13 +41,13 @@ public class ChatTests(StubFixture stub)
     {
         var ada = await stub.SignedIn();
         var ben = await Colleague.SignedIn(stub);
-        await Until(() => ben.Connected);
+        await StubFixture.Until(() => ben.Connected);
 
         await ada.OpenDm([ben.Me!.Id]);
         var dm = ada.Selected!.Value;
         await ada.SendMessage(dm, "hi @Ben Ortiz", null, [], false);
 
-        await Until(() => ben.Messages.GetValueOrDefault(dm)?.Any(m => m.Body == $"hi <@{ben.Me.Id}>") == true);
+        await StubFixture.Until(() => ben.Messages.GetValueOrDefault(dm)?.Any(m => m.Body == $"hi <@{ben.Me.Id}>") == true);
         Assert.True(ben.Channels[dm].IsDM);
         Assert.True(ben.Channels[dm].Mentions > 0);
     }
@@ -66,7 +60,7 @@ public class ChatTests(StubFixture stub)
 
         await ada.SendMessage(ch, "", null, [png.Id], false);
 
-        await Until(() => ben.Messages.GetValueOrDefault(ch)?.Any(m => m.Files.Any(f => f.Id == png.Id)) == true);
+        await StubFixture.Until(() => ben.Messages.GetValueOrDefault(ch)?.Any(m => m.Files.Any(f => f.Id == png.Id)) == true);
         Assert.True(Assert.Single(Last(ada, ch).Files).IsImage);
     }
 
@@ -96,7 +90,7 @@ public class ChatTests(StubFixture stub)
     {
         var (ada, _, ch) = await Pair();
         var laptop = await stub.SignedIn();
-        await Until(() => laptop.Connected);
+        await StubFixture.Until(() => laptop.Connected);
         await ada.SendMessage(ch, "keep this", null, [], false);
         var m = Last(ada, ch);
 
@@ -105,7 +99,7 @@ public class ChatTests(StubFixture stub)
 
         Assert.Equal(m.Id, Assert.Single(await ada.Pins(ch)).Id);
         Assert.Contains(await ada.List("saved"), x => x.Id == m.Id);
-        await Until(() => laptop.SavedIds.Contains(m.Id));
+        await StubFixture.Until(() => laptop.SavedIds.Contains(m.Id));
     }
 
     [Fact]
@@ -117,7 +111,7 @@ public class ChatTests(StubFixture stub)
 
         await ada.Remind(m, DateTime.Now.AddSeconds(1));
         Assert.Contains(ada.Reminders, r => r.MessageId == m.Id);
-        await Until(() => ada.Notifications.Any(n => n.Link?.MessageId == m.Id));
+        await StubFixture.Until(() => ada.Notifications.Any(n => n.Link?.MessageId == m.Id));
         await ada.LoadNotifications();
         var unread = ada.NotificationsUnread;
         await ada.MarkNotificationsRead();
@@ -127,7 +121,7 @@ public class ChatTests(StubFixture stub)
         Assert.Equal(("reminder", ch), (n.Kind, n.Link!.ChannelId));
         Assert.True(unread > 0);
         Assert.Equal(0, ada.NotificationsUnread);
-        await Until(() => !ada.Reminders.Any(r => r.MessageId == m.Id));
+        await StubFixture.Until(() => !ada.Reminders.Any(r => r.MessageId == m.Id));
     }
 
     [Fact]
@@ -169,7 +163,7 @@ public class ChatTests(StubFixture stub)
         await ben.OpenThread(root.Id);
         await ben.SendMessage(ch, "answer", root.Id, [], false);
 
-        await Until(() => ada.Messages[ch].Single(x => x.Id == root.Id).ReplyCount == 1);
+        await StubFixture.Until(() => ada.Messages[ch].Single(x => x.Id == root.Id).ReplyCount == 1);
         Assert.Equal("answer", Assert.Single(ben.Threads[root.Id]).Body);
         Assert.Equal(new List<int> { ben.Me!.Id }, ada.Messages[ch].Single(x => x.Id == root.Id).ReplyUserIds);
     }
@@ -197,8 +191,8 @@ public class ChatTests(StubFixture stub)
         await ada.Schedule(ch, "soon", null, [], false, DateTime.Now.AddSeconds(1));
 
         Assert.DoesNotContain(ada.Scheduled, s => s.Id == cancelled.Id);
-        await Until(() => ben.Messages.GetValueOrDefault(ch)?.Any(m => m.Body == "soon") == true);
-        await Until(() => !ada.Scheduled.Any(s => s.ChannelId == ch));
+        await StubFixture.Until(() => ben.Messages.GetValueOrDefault(ch)?.Any(m => m.Body == "soon") == true);
+        await StubFixture.Until(() => !ada.Scheduled.Any(s => s.ChannelId == ch));
     }
 
     [Fact]
@@ -225,6 +219,6 @@ public class ChatTests(StubFixture stub)
 
         ada.Typing(ch, null);
 
-        await Until(() => ben.TypingNames(ch, null).Contains("Ada Park"));
+        await StubFixture.Until(() => ben.TypingNames(ch, null).Contains("Ada Park"));
     }
 }

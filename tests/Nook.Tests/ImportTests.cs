@@ -10,23 +10,7 @@ namespace Nook.Tests;
 [Collection("stub")]
 public class ImportTests(StubFixture stub)
 {
-    const string Password = "pass-word-11";
-
-    async Task<Store> Member()
-    {
-        var state = S.StubServer.State(stub.Server);
-        var email = $"i{Guid.NewGuid():N}@nook.test";
-        lock (state.Gate)
-        {
-            var a = new S.Account { Id = state.Accounts.Max(x => x.Id) + 1, Email = email, Name = "Ida Lund" };
-            S.State.SetPassword(a, Password);
-            state.Accounts.Add(a);
-            var m = new S.Member { Id = state.NextId(), AccountId = a.Id, Email = email, Name = a.Name, Welcome = true };
-            state.Workspace("w1")!.Members.Add(m);
-            state.Workspace("w1")!.Channels.First(c => c.Name == "general").MemberIds.Add(m.Id);
-        }
-        return await stub.SignedIn(email, Password);
-    }
+    Task<Store> Member() => stub.SignedIn(stub.NewAccount());
 
     static async Task<T> Until<T>(Func<Task<T>> get, Func<T, bool> done)
     {

@@ -49,6 +49,35 @@ public sealed class StubFixture : IAsyncLifetime
         await store.SignIn(email, password);
         return store;
     }
+
+    /// <summary>A fresh account with the seed's password; unless told not to be, a member of the
+    /// seed workspace and its #general.</summary>
+    public string NewAccount(bool member = true)
+    {
+        var state = Server.State();
+        var email = $"p{Guid.NewGuid():N}@nook.test";
+        lock (state.Gate)
+        {
+            var a = new NookServer.Account { Id = state.Accounts.Max(x => x.Id) + 1, Email = email, Name = "Pat " + email[1..5] };
+            State.SetPassword(a, Password);
+            state.Accounts.Add(a);
+            if (member)
+            {
+                var w = state.Workspace("w1")!;
+                var m = new NookServer.Member { Id = state.NextId(), AccountId = a.Id, Email = email, Name = a.Name };
+                w.Members.Add(m);
+                w.Channels.First(c => c.Name == "general").MemberIds.Add(m.Id);
+            }
+        }
+        return email;
+    }
+
+    /// <summary>Waits up to ten seconds for what the server sends to arrive.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var end = DateTime.Now.AddSeconds(10); !done(); await Task.Delay(50))
+            if (DateTime.Now > end) throw new TimeoutException("The change never arrived.");
+    }
 }
 
 [CollectionDefinition("stub")]
