@@ -23,7 +23,7 @@ public class ViewTests
         new Api().ForgetSession();
         var window = new MainWindow();
         window.Show();
-        await Until(() => window.Content is SignInView);
+        await Until(() => window.Content is SignInView && All<TextBox>(window).Count() >= 2);
         return window;
     }
 
