@@ -23,7 +23,7 @@ public class CatalogueTests
         return d.FullName;
     }
 
-    static Dictionary<string, string> English() =>
+    internal static Dictionary<string, string> English() =>
         JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Root(), "001_Nook", "i18n", "en.json")))!;
 
     // Each literal key the source looks up, with the ("name", value) placeholders passed at that

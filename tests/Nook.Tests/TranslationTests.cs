@@ -11,19 +11,12 @@ namespace Nook.Tests;
 
 public class TranslationTests
 {
-    static string Root()
-    {
-        var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "Nook.slnx"))) d = d.Parent!;
-        return d.FullName;
-    }
-
     // Each shipped catalogue has every English key, with its placeholders, and every plural branch
     // L.PluralForm can pick in that language.
     [Fact]
     public void EveryCatalogueCoversEnglish()
     {
-        var en = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(Root(), "001_Nook", "i18n", "en.json")))!;
+        var en = CatalogueTests.English();
         var gaps = new List<string>();
         foreach (var lang in new[] { "es", "it", "fr", "de", "pl" })
         {
