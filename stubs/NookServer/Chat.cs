@@ -1,8 +1,10 @@
 // A stand-in for the Nook server: chat (/api/w/{ws}/channels, /dms, /messages, /search, /saved,
 // /needs-you, /reminders, /scheduled, /notifications) kept in memory — channels and direct messages,
-// messages and threads, edits, deletes, reactions, pins, saves, marks, forwards, reminders and
-// scheduled sends that fire on time, and the websocket events (message, message_update, channel,
-// read, read_receipt, typing, saved, scheduled, notification) to the members concerned.
+// their icons and who may post, pin, add people or share files, combining one into another,
+// messages and threads, edits, deletes, reactions, pins, saves, marks (an action adds its owner's
+// task), forwards, reminders and scheduled sends that fire on time, and the websocket events
+// (message, message_update, channel, read, read_receipt, typing, saved, scheduled, notification) to
+// the members concerned.
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -70,6 +72,9 @@ public static class ChatArea
     static bool CanManage(Channel c, Member me)
         => c.Kind != "dm" && (IsAdmin(me) || c.CreatedBy == me.Id || (me.Role == "manager" && c.MemberIds.Contains(me.Id)));
 
+    /// <summary>From a channel they can't manage, a member may move only their own messages elsewhere.</summary>
+    static bool OnlyMine(Channel c, Member me) => c.Kind != "dm" && !CanManage(c, me);
+
     /// <summary>Members read their channels; anyone may look into a public one.</summary>
     static bool Sees(Channel c, Member me) => c.MemberIds.Contains(me.Id) || c.Kind == "public";
 
@@ -87,6 +92,13 @@ public static class ChatArea
     static string Plain(Workspace w, string body)
         => Regex.Replace(body, @"<@(\d+)>", m => "@" + (w.User(int.Parse(m.Groups[1].Value))?.Name ?? "someone"));
 
+    /// <summary>Who the groups a body mentions (<!g:id>) hold, or null when it mentions none.</summary>
+    static List<int>? GroupMembers(State state, Workspace w, string body)
+    {
+        var ids = Regex.Matches(body, @"<!g:(\d+)>").SelectMany(m => AdminArea.GroupMembers(state, w, int.Parse(m.Groups[1].Value))).Distinct().ToList();
+        return ids.Count == 0 ? null : ids;
+    }
+
     /// <summary>A reply changed: the thread root's count, last reply time and repliers follow.</summary>
     static void Recount(Workspace w, Message root)
     {
@@ -103,10 +115,12 @@ public static class ChatArea
         (Message?, IResult?, string?) No(int status, string why) => (null, State.Error(status, why), why);
         if (!c.MemberIds.Contains(me.Id)) return No(403, "You're not in this conversation.");
         if (c.Archived == true) return No(403, "This channel is archived.");
+        if (c.PostPolicy == "managers" && !CanManage(c, me)) return No(403, "Only managers can post in this channel.");
         body = body.Trim();
         var files = FilesArea.FindAll(state, w.Id, fileIds, out _);
         if (files == null) return No(400, "A file is missing; attach it again.");
         files.AddRange(carried ?? []);
+        if (files.Count > 0 && c.AllowFiles == false && !CanManage(c, me)) return No(403, "Files can't be shared in this channel.");
         if (body.Length == 0 && files.Count == 0 && forward == null) return No(400, "A message needs text or a file.");
         Message? root = null;
         if (parentId is int pid && (!w.Messages.TryGetValue(pid, out root) || root.ChannelId != c.Id || root.ParentId != null || root.Deleted == true))
@@ -117,6 +131,7 @@ public static class ChatArea
         {
             Id = state.NextId(), ChannelId = c.Id, UserId = me.Id, ParentId = parentId, Body = body, CreatedAt = State.Now,
             Kind = announcement ? "announcement" : "message", Files = files, Forward = forward,
+            GroupMemberIds = GroupMembers(state, w, body),
         };
         w.Messages[m.Id] = m;
         if (root == null) c.Reads[me.Id] = m.Id;
@@ -344,6 +359,11 @@ public static class ChatArea
             if (r.Body.ContainsKey("topic")) c.Topic = ((string?)r.Body["topic"])?.Trim() is { Length: > 0 } t ? t : null;
             if ((bool?)r.Body["archived"] is { } archived) c.Archived = archived ? true : null;
             if ((bool?)r.Body["kind"] is { } makePrivate) c.Kind = makePrivate ? "private" : "public";
+            if (r.Body.ContainsKey("icon")) c.Icon = ((string?)r.Body["icon"])?.Trim() is { Length: > 0 } icon ? icon : null;
+            if ((string?)r.Body["postPolicy"] is { } post) c.PostPolicy = post;
+            if ((bool?)r.Body["allowFiles"] is { } allowFiles) c.AllowFiles = allowFiles;
+            if ((string?)r.Body["pinPolicy"] is { } pin) c.PinPolicy = pin;
+            if ((string?)r.Body["memberPolicy"] is { } add) c.MemberPolicy = add;
             o.Channel(w, c);
             return Ok(new { Channel = c.View(w, me.Id) });
         });
@@ -352,6 +372,7 @@ public static class ChatArea
         {
             if (Open(w, me, r, out var error) is not { } c || c.Kind == "dm") return error;
             if (!c.MemberIds.Contains(me.Id) && !CanManage(c, me)) return State.Error(403, "You're not in this channel.");
+            if (c.MemberPolicy == "managers" && !CanManage(c, me)) return State.Error(403, "Only managers can add people to this channel.");
             foreach (var id in Ints(r.Body["userIds"]))
                 if (w.User(id) is { Deactivated: not true } && !c.MemberIds.Contains(id)) c.MemberIds.Add(id);
             o.Channel(w, c);
@@ -402,6 +423,42 @@ public static class ChatArea
             return Ok(new { Channel = c.View(w, me.Id) });
         });
 
+        // Who a conversation could be combined into a group message with, and whether only the caller's own messages would move.
+        On("GET", "/channels/{id:int}/combine-options", (w, me, r, o) =>
+            Open(w, me, r, out var error) is not { } c ? error
+                : Ok(new { People = w.Members.Where(m => m.Deactivated != true).Select(m => m.Id).ToList(), OnlyMine = OnlyMine(c, me) ? true : (bool?)null }));
+
+        // {dmWith} makes or reuses the group message of those people, {into} names another channel: the
+        // messages move there and the conversation goes (unless only the caller's own could move).
+        On("POST", "/channels/{id:int}/combine", (w, me, r, o) =>
+        {
+            if (Open(w, me, r, out var error) is not { } c) return error;
+            if (!c.MemberIds.Contains(me.Id) && !IsAdmin(me)) return State.Error(403, "You're not in this conversation.");
+            if (c.IsDefault == true) return State.Error(400, "The general channel can't be combined.");
+            Channel? into;
+            if (r.Body["dmWith"] is JsonArray)
+            {
+                var people = Ints(r.Body["dmWith"]).Where(id => w.User(id) is { Deactivated: not true }).Append(me.Id).ToHashSet();
+                if (people.Count > 9) return State.Error(400, "A group message holds up to nine people.");
+                into = w.Channels.FirstOrDefault(x => x.Kind == "dm" && x.MemberIds.ToHashSet().SetEquals(people));
+                if (into == null)
+                {
+                    into = new Channel { Id = state.NextId(), Kind = "dm", Name = "", MemberIds = [.. people], CreatedBy = me.Id, CreatedAt = State.Now };
+                    w.Channels.Add(into);
+                }
+            }
+            else if ((into = w.Channel(Int(r.Body["into"]))) is not { Kind: not "dm" } || !(into.MemberIds.Contains(me.Id) || IsAdmin(me)))
+                return State.Error(404, "That channel is gone.");
+            if (into == c) return State.Error(400, "Pick another conversation to combine it with.");
+            var mine = OnlyMine(c, me);
+            // Only the caller's own threads, replies and all, when the rest aren't theirs to move.
+            bool Moves(Message m) => !mine || (m.ParentId is int p ? w.Messages.GetValueOrDefault(p) : m) is { BotId: null } root && root.UserId == me.Id;
+            foreach (var m in w.Messages.Values.Where(m => m.ChannelId == c.Id && Moves(m)).ToList()) m.ChannelId = into.Id;
+            if (!mine) w.Channels.Remove(c);
+            o.To(c.MemberIds.Union(into.MemberIds), new { Type = "resync" });
+            return Ok(new { ChannelId = into.Id });
+        });
+
         On("GET", "/channels/{id:int}/pins", (w, me, r, o) =>
             Open(w, me, r, out var error) is not { } c ? error
                 : Page(w.Messages.Values.Where(m => m.ChannelId == c.Id && m.PinnedAt != null && m.Deleted != true).OrderBy(m => m.PinnedAt)));
@@ -427,6 +484,7 @@ public static class ChatArea
             var body = ((string?)r.Body["body"] ?? "").Trim();
             if (body.Length == 0 && m.Files.Count == 0) return State.Error(400, "A message needs text or a file.");
             m.Body = body;
+            m.GroupMemberIds = GroupMembers(state, w, body);
             m.EditedAt = State.Now;
             o.To(c.MemberIds, new { Type = "message_update", Message = m });
             return Ok(new { Message = m });
@@ -475,6 +533,7 @@ public static class ChatArea
         {
             if (Find(w, me, r, out var error) is not (var m, var c)) return error;
             if (!c.MemberIds.Contains(me.Id) || m.ParentId != null || m.Deleted == true) return State.Error(403, "Only messages in the channel can be pinned.");
+            if (c.PinPolicy == "managers" && !CanManage(c, me)) return State.Error(403, "Only managers can pin messages here.");
             var pinned = (bool?)r.Body["pinned"] == true;
             m.PinnedAt = pinned ? State.Now : null;
             m.PinnedBy = pinned ? me.Id : null;
@@ -513,9 +572,15 @@ public static class ChatArea
             if (kind != null && kind is not ("decision" or "action" or "question" or "blocker")) return State.Error(400, "Unknown mark.");
             var owner = (int?)r.Body["ownerId"];
             if (owner != null && w.User(owner.Value) == null) return State.Error(404, "That person isn't in the workspace.");
+            // An action gets its owner's task, kept while the action stays theirs.
+            var taskId = m.Mark is { } had && (string?)had["kind"] == "action" && (int?)had["ownerId"] == owner ? (int?)had["taskId"] : null;
+            if (kind == "action" && owner is int ownerId && taskId == null)
+                taskId = TasksArea.ForMessage(state, w, me, ownerId, Plain(w, m.Body).Split('\n')[0].Trim() is { Length: > 0 } line ? line : "Action",
+                    (long?)r.Body["dueAt"], m);
             m.Mark = kind == null ? null : new JsonObject
             {
                 ["kind"] = kind, ["state"] = "open", ["ownerId"] = owner, ["dueAt"] = (long?)r.Body["dueAt"], ["by"] = me.Id, ["at"] = State.Now,
+                ["taskId"] = taskId,
             };
             o.To(c.MemberIds, new { Type = "message_update", Message = m });
             return Ok(new { Message = m });

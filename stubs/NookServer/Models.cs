@@ -1,6 +1,7 @@
 // A stand-in for the Nook server: the in-memory records it keeps, and their wire views
 // (camelCase JSON, nulls left out) in the shapes the client's Core records read.
 using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
 
 namespace NookServer;
 
@@ -94,6 +95,12 @@ public class Channel
     public bool? Archived { get; set; }
     public int? CreatedBy { get; set; }
     public long? CreatedAt { get; set; }
+    public string? Icon { get; set; }
+    /// <summary>"managers" or "everyone" (null counts as everyone); files are allowed unless AllowFiles is false.</summary>
+    public string? PostPolicy { get; set; }
+    public string? PinPolicy { get; set; }
+    public string? MemberPolicy { get; set; }
+    public bool? AllowFiles { get; set; }
     /// <summary>user id → last message id that user has read.</summary>
     public Dictionary<int, int> Reads { get; } = [];
 
@@ -119,7 +126,7 @@ public class Channel
             LastMessage = last == null ? null : new { last.Id, last.UserId, last.BotId, Text = last.Body },
             MemberIds, LastReadId = Reads.TryGetValue(userId, out var r) ? r : (int?)null,
             Unread = unread, Mentions = mentions,
-            IsDefault, Archived, CreatedBy, CreatedAt,
+            IsDefault, Archived, CreatedBy, CreatedAt, Icon, PostPolicy, PinPolicy, MemberPolicy, AllowFiles,
             Reads = Reads.ToDictionary(kv => kv.Key.ToString(), kv => kv.Value),
         };
     }
@@ -149,10 +156,12 @@ public class Message
     public long? LastReplyAt { get; set; }
     public List<int>? ReplyUserIds { get; set; }
     public JsonObject? Call { get; set; }
+    /// <summary>The members of the groups the body mentions (<!g:id>) when it was written; not sent.</summary>
+    [JsonIgnore] public List<int>? GroupMemberIds { get; set; }
 
-    /// <summary>A direct @-mention, a channel-wide ping or an announcement.</summary>
+    /// <summary>A direct @-mention, a mention of a group the user is in, a channel-wide ping or an announcement.</summary>
     public bool Mentions(int userId)
-        => Body.Contains($"<@{userId}>") || Body.Contains("<!channel>") || Body.Contains("<!here>") || Kind == "announcement";
+        => Body.Contains($"<@{userId}>") || GroupMemberIds?.Contains(userId) == true || Body.Contains("<!channel>") || Body.Contains("<!here>") || Kind == "announcement";
 }
 
 public record Reaction(string Emoji, List<int> UserIds);

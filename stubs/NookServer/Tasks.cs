@@ -1,5 +1,6 @@
 // A stand-in for the Nook server: tasks (/api/w/{ws}/tasks) kept in memory — by scope, with an
-// assignee, due date, files and a linked message; done/undo, edit, delete, attach and remove files.
+// assignee, due date, files and a linked message; done/undo, edit, delete, attach and remove files;
+// marking a message as an action with an owner in chat adds the owner's task.
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 
@@ -41,6 +42,18 @@ public static class TasksArea
         var t = Of(state).FirstOrDefault(t => t.Id == id && t.WorkspaceId == w.Id);
         error = State.Error(404, "Task not found.");
         return t != null && Sees(me, t) ? t : null;
+    }
+
+    /// <summary>The owner's task for an action marked on a message; returns its id (take state.Gate).</summary>
+    public static int ForMessage(State state, Workspace w, Member by, int ownerId, string title, long? dueAt, Message m)
+    {
+        var t = new TaskRecord
+        {
+            Id = state.NextId(), WorkspaceId = w.Id, Title = title, AssigneeId = ownerId, CreatedBy = by.Id, DueAt = dueAt,
+            MessageId = m.Id, ChannelId = m.ChannelId, CreatedAt = State.Now,
+        };
+        Of(state).Add(t);
+        return t.Id;
     }
 
     static string? Assignee(Workspace w, JsonNode? node, Member me, out int id)

@@ -1332,9 +1332,9 @@ public partial class Store
                     {
                         c = c with { Unread = (c.Unread ?? 0) + 1 };
                         // Channel-wide pings and announcements count as mentions as well as direct
-                        // @-mentions.
+                        // @-mentions and mentions of a group we belong to.
                         if (Me != null && (m.Body.Contains($"<@{Me.Id}>") || m.Body.Contains("<!channel>") || m.Body.Contains("<!here>")
-                                           || m.Kind == "announcement"))
+                                           || m.Kind == "announcement" || Groups.Any(g => g.MemberIds.Contains(Me.Id) && m.Body.Contains($"<!g:{g.Id}>"))))
                             c = c with { Mentions = (c.Mentions ?? 0) + 1 };
                     }
                     Channels[m.ChannelId] = c;
