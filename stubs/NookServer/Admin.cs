@@ -39,6 +39,8 @@ public static class AdminArea
     static readonly ConditionalWeakTable<State, Data> all = new();
     static Data Of(State s) => all.GetValue(s, _ => new());
     static Extra X(State s, Workspace w) { var d = Of(s); if (!d.Ws.TryGetValue(w.Id, out var x)) d.Ws[w.Id] = x = new(); return x; }
+    /// <summary>Closed by its owner or a platform admin (use under state.Gate); the session no longer lists it.</summary>
+    public static bool Closed(State s, Workspace w) => X(s, w).ClosedAt != null;
     static string NewToken(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
     static IResult Ok(object o) => Results.Json(o, State.Json);
     static string Base(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";

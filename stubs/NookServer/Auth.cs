@@ -14,7 +14,7 @@ public static class AuthArea
                 return Results.Json(new
                 {
                     Account = a.View(),
-                    Workspaces = state.Workspaces.Where(w => w.MemberFor(a.Id) != null).Select(w => w.Ref()).ToList(),
+                    Workspaces = state.Workspaces.Where(w => w.MemberFor(a.Id) != null && !AdminArea.Closed(state, w)).Select(w => w.Ref()).ToList(),
                 }, State.Json);
         });
 
