@@ -431,7 +431,7 @@ public static class AdminArea
                     Workspaces = state.Workspaces.Select(AdminWs).ToList(),
                     Accounts = state.Accounts.Select(acc => new
                     {
-                        acc.Id, acc.Email, acc.Name, DisabledAt = d.Disabled.TryGetValue(acc.Id, out var at) ? at : (long?)null,
+                        acc.Id, acc.Email, acc.Name, acc.CreatedAt, acc.LastSignIn, DisabledAt = d.Disabled.TryGetValue(acc.Id, out var at) ? at : (long?)null,
                         TwoFactor = AccountArea.SecurityOf(state, acc.Id).Secret != null,
                         Workspaces = state.Workspaces.Where(w => w.MemberFor(acc.Id) != null).Select(w => new
                         {

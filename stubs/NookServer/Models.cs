@@ -14,6 +14,9 @@ public class Account
     /// <summary>PBKDF2 salt and hash; null when the account has no password.</summary>
     public byte[]? Salt { get; set; }
     public byte[]? Hash { get; set; }
+    public long CreatedAt { get; set; } = State.Now;
+    /// <summary>Set when a session starts (State.NewSession).</summary>
+    public long? LastSignIn { get; set; }
 
     public object View() => new { Id, Email, Name, PlatformAdmin };
 }

@@ -50,11 +50,15 @@ public class State
     static byte[] HashOf(string password, byte[] salt)
         => Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
-    /// <summary>Starts a session for the account and returns its token.</summary>
+    /// <summary>Starts a session for the account, noting its last sign-in, and returns its token.</summary>
     public string NewSession(int accountId)
     {
         var token = Base64Url(RandomNumberGenerator.GetBytes(32));
-        lock (Gate) Sessions[token] = accountId;
+        lock (Gate)
+        {
+            Sessions[token] = accountId;
+            if (Accounts.FirstOrDefault(a => a.Id == accountId) is { } a) a.LastSignIn = Now;
+        }
         return token;
     }
 
