@@ -130,14 +130,14 @@ public static class LarkArea
                 }
                 await Task.Delay(1500);
             }
-            bool notify;
-            lock (state.Gate) { (i.Phase, i.Chat, i.Running, i.Syncing, i.LastAt) = ("done", null, false, false, State.Now); notify = i.Notify; i.Notify = false; }
-            if (notify)
-                await state.Sockets.ToUser(w.Id, me.Id, new
-                {
-                    Type = "notification",
-                    Notification = new { Id = state.NextId(), Kind = "import", Title = "Lark import finished", Body = $"{i.Counts.GetValueOrDefault("messages")} messages copied", CreatedAt = State.Now },
-                });
+            var o = new Outbox(state, w.Id);
+            lock (state.Gate)
+            {
+                (i.Phase, i.Chat, i.Running, i.Syncing, i.LastAt) = ("done", null, false, false, State.Now);
+                if (i.Notify) ChatArea.Notify(state, w, me.Id, "import", "Lark import finished", $"{i.Counts.GetValueOrDefault("messages")} messages copied", null, o);
+                i.Notify = false;
+            }
+            await o.Send();
         }
         catch (Exception e) when (e is IOException or JsonException)
         {
