@@ -1,10 +1,43 @@
-// A stand-in for the Nook server: you in a workspace — onboarding, seen-app, profile and prefs (/api/w/{ws}/me, /onboarding).
+// A stand-in for the Nook server: you in a workspace — onboarding, seen-app, profile and prefs (/api/w/{ws}/me, /onboarding),
+// and the off-work spell your working hours (prefs.workingHours) give in your time zone.
 using System.Text.Json.Nodes;
 
 namespace NookServer;
 
 public static class MeArea
 {
+    static readonly string[] Days = ["sun", "mon", "tue", "wed", "thu", "fri", "sat"];
+
+    static int Minutes(string? hhmm) => hhmm?.Split(':') is [var h, var m] && int.TryParse(h, out var hh) && int.TryParse(m, out var mm) ? hh * 60 + mm : 0;
+
+    /// <summary>Off work now by the member's own working hours, in their zone (UTC when unknown): {until: the next start},
+    /// or null while working, with hours off or not shown. A range ending at or before its start runs past midnight.</summary>
+    public static JsonObject? OffWork(JsonObject prefs, string? timeZone)
+    {
+        if (prefs["workingHours"] is not JsonObject hours || (bool?)hours["enabled"] != true || (bool?)hours["showOffWork"] == false) return null;
+        var zone = TimeZoneInfo.Utc;
+        try { if (timeZone != null) zone = TimeZoneInfo.FindSystemTimeZoneById(timeZone); } catch (TimeZoneNotFoundException) { }
+        var now = DateTimeOffset.UtcNow;
+        var today = TimeZoneInfo.ConvertTime(now, zone).Date;
+        long? until = null;
+        for (var day = today.AddDays(-1); day <= today.AddDays(8); day = day.AddDays(1))
+            foreach (var range in hours["days"]?[Days[(int)day.DayOfWeek]] as JsonArray ?? [])
+            {
+                int start = Minutes((string?)range?["start"]), end = Minutes((string?)range?["end"]);
+                if (start == end) continue;
+                DateTimeOffset At(int minutes)
+                {
+                    var t = day.AddMinutes(minutes);
+                    while (zone.IsInvalidTime(t)) t = t.AddMinutes(30);
+                    return TimeZoneInfo.ConvertTimeToUtc(t, zone);
+                }
+                var from = At(start);
+                if (from <= now && now < At(end > start ? end : end + 1440)) return null;
+                if (from > now && (until == null || from.ToUnixTimeMilliseconds() < until)) until = from.ToUnixTimeMilliseconds();
+            }
+        return new JsonObject { ["until"] = until };
+    }
+
     public static void Map(WebApplication app, State state)
     {
         app.MapPost("/api/w/{ws}/me/seen-app", (HttpContext ctx, string ws, JsonObject body) =>

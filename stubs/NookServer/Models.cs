@@ -56,7 +56,7 @@ public class Member
     public JsonObject? Status { get; set; }
     public long? DndUntil { get; set; }
     public JsonObject? Busy { get; set; }
-    public JsonObject? OffWork { get; set; }
+    public JsonObject? OffWork => MeArea.OffWork(Prefs, TimeZone);
     public JsonObject Prefs { get; set; } = [];
     // onboarding
     public bool Dismissed { get; set; }
