@@ -276,6 +276,56 @@ public static class AdminArea
             x.JoinSlug = NewToken(9);
             return Ok(Join(ctx, x));
         }));
+        // The public join page /join/{slug}: the workspace's name, description and rules, and a button that
+        // adds the signed-in account with the page's role and channels (the sign-in form first, with no session).
+        string H(string s) => System.Net.WebUtility.HtmlEncode(s);
+        Workspace? Joinable(string slug)
+        {
+            lock (state.Gate) return state.Workspaces.FirstOrDefault(w => X(state, w) is { JoinEnabled: true } x && x.JoinSlug == slug);
+        }
+        IResult JoinPage(Workspace w, string body, int status = 200)
+        {
+            lock (state.Gate)
+            {
+                var x = X(state, w);
+                var rules = x.JoinRules == "" ? "" : $"<h3>Rules</h3><p style=white-space:pre-wrap>{H(x.JoinRules)}</p>";
+                return AccountArea.Page($"Join {w.Name}", $"<p style=white-space:pre-wrap>{H(x.JoinDescription)}</p>{rules}{body}", status);
+            }
+        }
+        const string JoinOff = "<p>This join page is turned off or doesn't exist.</p>";
+        app.MapGet("/join/{slug}", (HttpContext ctx, string slug) =>
+            Joinable(slug) is not { } w ? AccountArea.Page("Nook", JoinOff, 404)
+            : state.AccountOf(ctx) is null ? JoinPage(w, AccountArea.SignInForm($"/join/{slug}"))
+            : JoinPage(w, $"<form method=post action='/join/{slug}'><button>Join {H(w.Name)}</button></form>"));
+        app.MapPost("/join/{slug}", async (HttpContext ctx, string slug) =>
+        {
+            if (Joinable(slug) is not { } w) return AccountArea.Page("Nook", JoinOff, 404);
+            if (state.AccountOf(ctx) is not { } a)
+            {
+                var form = await ctx.Request.ReadFormAsync();
+                if (AccountArea.CheckForm(state, form, out var error) is not { } signed) return JoinPage(w, AccountArea.SignInForm($"/join/{slug}", error), 401);
+                AccountArea.SignIn(ctx, state, signed.Id);
+                return Results.Redirect($"/join/{slug}");
+            }
+            Member me;
+            List<Channel> joined;
+            lock (state.Gate)
+            {
+                if (w.MemberFor(a.Id) != null) return JoinPage(w, "<p>You're already in this workspace. Open Nook to go on.</p>");
+                var x = X(state, w);
+                w.Members.Add(me = WorkspacesArea.NewMember(state, a, x.JoinRole));
+                joined = w.Channels.Where(c => c.IsDefault == true || x.JoinChannels.Contains(c.Id)).ToList();
+                joined.ForEach(c => c.MemberIds.Add(me.Id));
+            }
+            await state.Sockets.ToWorkspace(w.Id, new { Type = "user", User = me.View(false) }, except: me.Id);
+            foreach (var c in joined)
+            {
+                object view;
+                lock (state.Gate) view = c.View(w, me.Id);
+                await state.Sockets.ToChannel(w.Id, c, new { Type = "channel", Channel = view });
+            }
+            return JoinPage(w, $"<p>You joined {H(w.Name)}. Open Nook to go on.</p>");
+        });
 
         // ---- groups ----
         IResult GroupsChanged(Extra x, List<object> ev) { ev.Add(new { Type = "groups", Groups = Groups(x) }); return Ok(new { Groups = Groups(x) }); }

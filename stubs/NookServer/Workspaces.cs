@@ -37,7 +37,7 @@ public static class WorkspacesArea
         return slug;
     }
 
-    static Member NewMember(State state, Account a, string role) => new()
+    public static Member NewMember(State state, Account a, string role) => new()
     {
         Id = state.NextId(), AccountId = a.Id, Email = a.Email, Name = a.Name, Role = role, NewMember = true,
     };
