@@ -58,6 +58,9 @@ public partial class MainView
             rail.Child = dock;
             userMenu = AccountFlyout();
             debugMe = new Button { Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Flyout = userMenu };
+            // The popover takes the width of what it holds (the status panel opens beside the
+            // menu), not the theme's 456 px cap.
+            debugMe.Resources["FlyoutThemeMaxWidth"] = double.PositiveInfinity;
             ToolTip.SetTip(debugMe, store.Me?.Name);
         }
         var current = page ?? "chats";
