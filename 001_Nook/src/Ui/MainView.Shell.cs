@@ -8,6 +8,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 using Nook.Core;
 
@@ -146,6 +147,10 @@ public partial class MainView
     /// keeps its focus; the list is rebuilt on every change.
     void BuildSidebar()
     {
+        // The workspace's sidebar style: "dark" draws the sidebar in the dark colours in either
+        // theme.
+        Pal.DarkSidebar = store.Workspace?.SidebarTheme == "dark";
+        sidebar.Background = Pal.Side;
         if (sidebar.Child == null)
         {
             filter = "";
@@ -162,8 +167,9 @@ public partial class MainView
             DockPanel.SetDock(sidebarHead, Dock.Top);
             dock.Children.Add(sidebarHead);
             dock.Children.Add(sidebarScroll);
-            sidebar.Child = dock;
+            sidebar.Child = new ThemeVariantScope { Child = dock };
         }
+        ((ThemeVariantScope)sidebar.Child).RequestedThemeVariant = Pal.DarkSidebar ? ThemeVariant.Dark : ThemeVariant.Default;
         var keep = sidebarScroll.Offset;
         var list = new StackPanel { Margin = new Thickness(8, 4, 8, 16) };
         var plus = HeaderButton("plus", L.T("modals.browse.title"), () => { });
@@ -178,6 +184,7 @@ public partial class MainView
         if (store.CanInvite) list.Children.Add(MenuRow(L.T("sidebar.invitePeople"), () => OnInvitePeople(null, new RoutedEventArgs()), "user-plus"));
         if (Onboarding.Checklist(store, ChecklistAct) is { } setup) list.Children.Add(setup);
         sidebarScroll.Content = list;
+        Pal.DarkSidebar = false;
         Dispatcher.UIThread.Post(() => RestoreSidebarScroll(keep), DispatcherPriority.Loaded);
     }
 

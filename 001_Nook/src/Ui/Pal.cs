@@ -9,9 +9,11 @@ public static class Pal
     /// <summary>
     /// Compares against the application's actual variant, so a Default or system-following theme
     /// resolves to light or dark; with no current application this is false and light colours are
-    /// used.
+    /// used. While DarkSidebar is set it is true in either theme.
     /// </summary>
-    public static bool Dark => Application.Current?.ActualThemeVariant == ThemeVariant.Dark;
+    public static bool Dark => DarkSidebar || Application.Current?.ActualThemeVariant == ThemeVariant.Dark;
+    /// <summary>Set while the sidebar is drawn in the workspace's dark sidebar style.</summary>
+    public static bool DarkSidebar;
     /// <summary>
     /// Colours are 24-bit RGB; alpha is forced to fully opaque, so any alpha bits in the argument
     /// are ignored.
