@@ -27,7 +27,7 @@ public class ViewTests
         return window;
     }
 
-    static async Task<MainWindow> SignedIn(string email)
+    internal static async Task<MainWindow> SignedIn(string email)
     {
         var window = await Window();
         await window.Store.SignIn(email, Password);
@@ -37,10 +37,10 @@ public class ViewTests
 
     static string Text(TextBlock t) => t.Inlines is { Count: > 0 } i ? string.Concat(i.OfType<Run>().Select(r => r.Text)) : t.Text ?? "";
 
-    static Button ButtonSaying(Control root, string text) =>
+    internal static Button ButtonSaying(Control root, string text) =>
         root.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => Text(t) == text));
 
-    static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    internal static void Click(Button b) => b.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public async Task SigningInInTheWindowOpensTheMainViewAndAChannelShowsItsMessages()
