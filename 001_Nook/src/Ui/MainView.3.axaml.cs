@@ -92,9 +92,9 @@ public partial class MainView : UserControl
                     // Group pings read as themselves (mine glows); others in accent.
                     if (s.Url != null && s.Url.StartsWith("g:"))
                     {
-                        // The handle after the "g:" prefix is looked up among the store's groups.
+                        // The id after the "g:" prefix is looked up among the store's groups.
                         // If nothing matches, the generic group label is shown in accent colours.
-                        var g = store.Groups.FirstOrDefault(x => x.Handle == s.Url[2..]);
+                        var g = store.Groups.FirstOrDefault(x => x.Id.ToString() == s.Url[2..]);
                         // A missing current user maps to -1 so that Contains runs without a null
                         // id. A null group makes the comparison false, so the ping is drawn as not
                         // mine.
