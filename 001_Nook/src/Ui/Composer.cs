@@ -293,7 +293,7 @@ public class Composer : UserControl
         {
             Content = Icons.Get(icon, 17, Pal.Gray500, 2),
             Background = Brushes.Transparent, BorderThickness = new Thickness(0),
-            Padding = new Thickness(6), CornerRadius = new CornerRadius(4),
+            Padding = new Thickness(6), CornerRadius = new CornerRadius(4), Focusable = false,
         };
         ToolTip.SetTip(b, tip);
         if (click != null) b.Click += (_, _) => click();
