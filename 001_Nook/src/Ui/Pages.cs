@@ -152,7 +152,7 @@ public static class Pages
                         Content = new StackPanel { Children =
                         {
                             new TextBlock { Text = where, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = Pal.Gray500, Margin = new Thickness(20, 4, 20, 0) },
-                            row(m),
+                            new Border { IsHitTestVisible = false, Child = row(m) },
                         } },
                     };
                     item.Click += (_, _) => open(m);
