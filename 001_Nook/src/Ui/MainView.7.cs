@@ -150,18 +150,21 @@ public partial class MainView : UserControl
     /// <summary>Opens what a notification points at: its thread, or the message flashed.</summary>
     async Task OpenNotification(AppNotification n, int channelId)
     {
-        await store.Select(channelId);
         // A parent id means the notification belongs to a thread reply and wins over a plain
         // message id.
         if (n.Link.ParentId is int parentId)
         {
+            await store.Select(channelId);
             await store.OpenThread(parentId);
         }
         else if (n.Link.MessageId is int messageId)
         {
             flash = messageId;
+            // Selects the channel and pages back until the message is loaded, as search's go-to does.
+            await store.GoTo(new Message(messageId, channelId, 0, null, "", 0, null, null, null, "", null, null, null, [], [], null));
             ShowMessages(true, false);
         }
+        else await store.Select(channelId);
     }
 
     /// <summary>Keeps the view where it was once older messages have grown the list above it.</summary>
