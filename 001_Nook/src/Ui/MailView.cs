@@ -159,9 +159,9 @@ public partial class MailView : UserControl
         // Re-sync now and then while the view is up, so new mail shows
         // without a manual refresh.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
-        // Skip the periodic reload while a message is open, so the reader isn't disturbed under
-        // the person reading.
-        timer.Tick += (_, _) => { if (selected == null) _ = LoadList(); };
+        // Skip the periodic reload while a message is open, mails are picked or older pages are
+        // loaded, so the reader isn't disturbed under the person reading, picking or paging.
+        timer.Tick += (_, _) => { if (selected == null && picked.Count == 0 && page == 0) _ = LoadList(); };
         // The timer only runs while the view is in the visual tree; detaching stops it, so a
         // hidden view makes no network calls.
         AttachedToVisualTree += (_, _) => timer.Start();
