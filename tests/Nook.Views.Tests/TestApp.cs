@@ -12,8 +12,9 @@ namespace Nook.Views.Tests;
 
 public static class TestApp
 {
+    // Skia draws the text, so a click lands on what it would land on on screen.
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Nook.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<Nook.App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>The stub server, started once, with the client's settings in a folder of this run's own.</summary>

@@ -35,7 +35,7 @@ public class ViewTests
         return window;
     }
 
-    static string Text(TextBlock t) => t.Inlines is { Count: > 0 } i ? string.Concat(i.OfType<Run>().Select(r => r.Text)) : t.Text ?? "";
+    internal static string Text(TextBlock t) => t.Inlines is { Count: > 0 } i ? string.Concat(i.OfType<Run>().Select(r => r.Text)) : t.Text ?? "";
 
     internal static Button ButtonSaying(Control root, string text) =>
         root.GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => Text(t) == text));
