@@ -313,17 +313,9 @@ public static class AdminArea
             {
                 if (w.MemberFor(a.Id) != null) return JoinPage(w, "<p>You're already in this workspace. Open Nook to go on.</p>");
                 var x = X(state, w);
-                w.Members.Add(me = WorkspacesArea.NewMember(state, a, x.JoinRole));
-                joined = w.Channels.Where(c => c.IsDefault == true || x.JoinChannels.Contains(c.Id)).ToList();
-                joined.ForEach(c => c.MemberIds.Add(me.Id));
+                (me, joined) = WorkspacesArea.AddMember(state, w, a, x.JoinRole, x.JoinChannels);
             }
-            await state.Sockets.ToWorkspace(w.Id, new { Type = "user", User = me.View(false) }, except: me.Id);
-            foreach (var c in joined)
-            {
-                object view;
-                lock (state.Gate) view = c.View(w, me.Id);
-                await state.Sockets.ToChannel(w.Id, c, new { Type = "channel", Channel = view });
-            }
+            await WorkspacesArea.Announce(state, w, me, joined);
             return JoinPage(w, $"<p>You joined {H(w.Name)}. Open Nook to go on.</p>");
         });
 

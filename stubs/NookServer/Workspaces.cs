@@ -37,10 +37,33 @@ public static class WorkspacesArea
         return slug;
     }
 
-    public static Member NewMember(State state, Account a, string role) => new()
+    static Member NewMember(State state, Account a, string role) => new()
     {
         Id = state.NextId(), AccountId = a.Id, Email = a.Email, Name = a.Name, Role = role, NewMember = true,
     };
+
+    /// <summary>Adds the account with the role to the workspace, its default channels and those named
+    /// (take state.Gate); returns the new member and the channels it joined.</summary>
+    public static (Member, List<Channel>) AddMember(State state, Workspace w, Account a, string role, ICollection<int> channelIds)
+    {
+        var me = NewMember(state, a, role);
+        w.Members.Add(me);
+        var joined = w.Channels.Where(c => c.IsDefault == true || channelIds.Contains(c.Id)).ToList();
+        joined.ForEach(c => c.MemberIds.Add(me.Id));
+        return (me, joined);
+    }
+
+    /// <summary>Tells the workspace of a member who joined, and each channel they joined its new view.</summary>
+    public static async Task Announce(State state, Workspace w, Member me, List<Channel> joined)
+    {
+        await state.Sockets.ToWorkspace(w.Id, new { Type = "user", User = me.View(false) }, except: me.Id);
+        foreach (var c in joined)
+        {
+            object view;
+            lock (state.Gate) view = c.View(w, me.Id);
+            await state.Sockets.ToChannel(w.Id, c, new { Type = "channel", Channel = view });
+        }
+    }
 
     public static void Map(WebApplication app, State state)
     {
@@ -71,7 +94,7 @@ public static class WorkspacesArea
             if (state.AccountOf(ctx) is not { } a) return State.Error(401, "You are signed out.");
             Workspace w;
             Member me;
-            List<Channel> joined = [];
+            List<Channel> joined;
             lock (state.Gate)
             {
                 var invite = Invites(state).FirstOrDefault(i => i.Token == token);
@@ -82,23 +105,11 @@ public static class WorkspacesArea
                     return State.Error(403, "This invite is for another email address.");
                 w = found;
                 if (w.MemberFor(a.Id) is { } already) return Results.Json(new { Workspace = w.Ref() }, State.Json);
-                me = NewMember(state, a, invite.Role);
-                w.Members.Add(me);
+                (me, joined) = AddMember(state, w, a, invite.Role, invite.ChannelIds);
                 invite.Uses++;
                 if (!invite.Permanent && invite.Email != null) Invites(state).Remove(invite);
-                foreach (var c in w.Channels.Where(c => c.IsDefault == true || invite.ChannelIds.Contains(c.Id)))
-                {
-                    c.MemberIds.Add(me.Id);
-                    joined.Add(c);
-                }
             }
-            await state.Sockets.ToWorkspace(w.Id, new { Type = "user", User = me.View(false) }, except: me.Id);
-            foreach (var c in joined)
-            {
-                object view;
-                lock (state.Gate) view = c.View(w, me.Id);
-                await state.Sockets.ToChannel(w.Id, c, new { Type = "channel", Channel = view });
-            }
+            await Announce(state, w, me, joined);
             return Results.Json(new { Workspace = w.Ref() }, State.Json);
         });
 
