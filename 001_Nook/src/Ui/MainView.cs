@@ -206,15 +206,16 @@ public partial class MainView : UserControl
 	/// exists.</summary>
 	void FlashIfAsked()
 	{
-		// Runs on every render and waits until the target row exists. Clearing flash first means
-		// it only highlights once.
+		// Runs on every render and waits until the target row exists. The target stays until the
+		// highlight fades, so a row rebuilt meanwhile (the channel's load landing after a go-to,
+		// say) is highlighted again.
 		if (flash is not { } id || !rowsById.TryGetValue(id, out var row)) return;
-		flash = null;
 		// Posting at Loaded priority lets the row be laid out before BringIntoView. The highlight
 		// fades after two seconds.
 		Dispatcher.UIThread.Post(() =>
 		{
 			row.BringIntoView();
+			DispatcherTimer.RunOnce(() => { if (flash == id) flash = null; }, TimeSpan.FromSeconds(2));
 			if (row is not Panel p) return;
 			p.Background = Pal.MentionBg;
 			DispatcherTimer.RunOnce(() => p.Background = Brushes.Transparent, TimeSpan.FromSeconds(2));
