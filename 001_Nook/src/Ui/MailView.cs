@@ -160,8 +160,9 @@ public partial class MailView : UserControl
         // without a manual refresh.
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         // Skip the periodic reload while a message is open, mails are picked or older pages are
-        // loaded, so the reader isn't disturbed under the person reading, picking or paging.
-        timer.Tick += (_, _) => { if (selected == null && picked.Count == 0 && page == 0) _ = LoadList(); };
+        // on the list, so the reader isn't disturbed under the person reading, picking or paging;
+        // a list emptied by a move holds no older pages any more.
+        timer.Tick += (_, _) => { if (selected == null && picked.Count == 0 && (page == 0 || items.Count == 0)) _ = LoadList(); };
         // The timer only runs while the view is in the visual tree; detaching stops it, so a
         // hidden view makes no network calls.
         AttachedToVisualTree += (_, _) => timer.Start();
