@@ -46,6 +46,8 @@ public class Composer : UserControl
     readonly Button more = new();
     readonly MenuFlyout moreMenu = new() { Placement = PlacementMode.TopEdgeAlignedLeft };
     int toolsShown = -1;
+    /// The text box's selection as the "…" menu opens; the menu takes focus, and the selection with it.
+    (int, int) moreSelection;
     readonly Dictionary<Button, double> toolWidths = new();
 
     // @ mention autocomplete sits on its own popup over the top of the box.
@@ -134,10 +136,11 @@ public class Composer : UserControl
         // In a narrow window the tools that fit stay and the rest go under a "…";
         // FitTools decides which.
         more.Content = Icons.Get("ellipsis", 17, Pal.Gray500, 2);
-        (more.Background, more.BorderThickness, more.Padding, more.Width, more.CornerRadius) = (Brushes.Transparent, new Thickness(0), new Thickness(6), 29, new CornerRadius(4));
+        (more.Background, more.BorderThickness, more.Padding, more.Width, more.CornerRadius, more.Focusable) = (Brushes.Transparent, new Thickness(0), new Thickness(6), 29, new CornerRadius(4), false);
         more.IsVisible = false;
         ToolTip.SetTip(more, L.T("common.more"));
         more.Flyout = moreMenu;
+        moreMenu.Opening += (_, _) => moreSelection = (text.SelectionStart, text.SelectionEnd);
         tools.Children.Add(more);
 
         // Announce, the clock for scheduling, and send, right of the tools.
@@ -281,8 +284,9 @@ public class Composer : UserControl
                 Icon = Icons.Get(icon, 16, Pal.Gray600, 2),
             };
             // Posting lets the menu close first, so a tool that opens a flyout anchored on "…"
-            // does not open while the menu is still closing.
-            item.Click += (_, _) => Dispatcher.UIThread.Post(() => run(more));
+            // does not open while the menu is still closing. The selection is put back first, so
+            // a mark wraps it as the toolbar's buttons do.
+            item.Click += (_, _) => Dispatcher.UIThread.Post(() => { (text.SelectionStart, text.SelectionEnd) = moreSelection; run(more); });
             moreMenu.Items.Add(item);
         }
     }
@@ -471,7 +475,7 @@ public class Composer : UserControl
         if (!scheduledOpen) return;
         foreach (var item in mine)
         {
-            var body = Markup.Plain(item.Body, i => store.Users.GetValueOrDefault(i)?.Name);
+            var body = Markup.Plain(item.Body, i => store.Users.GetValueOrDefault(i)?.Name, i => store.Groups.FirstOrDefault(g => g.Id == i)?.Handle);
             // A message with only attachments shows a file count instead of a blank row.
             if (body.Trim().Length == 0 && item.FileCount > 0)
                 body = L.T("channel.scheduled.files", ("count", item.FileCount!.Value));
