@@ -91,6 +91,8 @@ public class ChatRuleTests(StubFixture stub)
         await ada.SendMessage(ch, $"@{handle} lunch?", null, [], false);
 
         await StubFixture.Until(() => ben.Channels[ch].Mentions == 1);
+        // The live preview, like a banner, reads the group by its handle.
+        Assert.Equal($"@{handle} lunch?", ben.Channels[ch].LastMessage!.Text);
         Assert.Equal(1, (await Colleague.SignedIn(stub)).Channels[ch].Mentions);
     }
 }

@@ -98,10 +98,11 @@ public static partial class Markup
     }
     static readonly Regex OlLine = new(@"^\s{0,3}(\d{1,3})[.)]\s+(.+)$"), UlLine = new(@"^\s{0,3}[-*•]\s+(.+)$");
 
-    // Plain-text preview: a GIF becomes a label, mentions become names, fences are dropped.
-    public static string Plain(string body, Func<int, string?> name) =>
+    // Plain-text preview: a GIF becomes a label, mentions become names (a group its handle), fences are dropped.
+    public static string Plain(string body, Func<int, string?> name, Func<int, string?>? group = null) =>
         IsGif(body) is not null ? "GIF" :
-        Regex.Replace(Regex.Replace(body, @"<@(\d+)>", m => "@" + (name(int.Parse(m.Groups[1].Value)) ?? L.T("common.someone"))),
+        Regex.Replace(Regex.Replace(Regex.Replace(body, @"<@(\d+)>", m => "@" + (name(int.Parse(m.Groups[1].Value)) ?? L.T("common.someone"))),
+            @"<!g:(\d+)>", m => "@" + (group?.Invoke(int.Parse(m.Groups[1].Value)) ?? L.T("format.group"))),
             @"<!(channel|here)>", "@$1").Replace("```", "").Trim();
 
     // The GIF service: its API and its static CDN. Like NOOK_SERVER, a non-empty NOOK_GIFS points

@@ -1324,7 +1324,7 @@ public partial class Store
                     var isOpen = Selected == m.ChannelId && WindowActive;
                     var preview = m.IsCallRecord
                         ? L.T(m.Call?.Missed == true ? "server.preview.missedCall" : "server.preview.call")
-                        : Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name);
+                        : Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name, id => Groups.FirstOrDefault(g => g.Id == id)?.Handle);
                     c = c with { LastMessageAt = m.CreatedAt, LastMessage = new LastMessage(m.Id, m.UserId, m.BotId, preview) };
                     // Counts as unread unless it is ours, already shown, or in the open focused
                     // channel. Call records count only when the call was missed.
@@ -1647,7 +1647,7 @@ public partial class Store
         if (p?.BannerDetails != false)
         {
             title = c.IsDM ? NameOf(m.UserId, m.BotId) : L.T("workspace.alert.inChannel", ("name", NameOf(m.UserId, m.BotId)), ("channel", c.Name));
-            body = Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name);
+            body = Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name, id => Groups.FirstOrDefault(g => g.Id == id)?.Handle);
             // A message with no text falls back to a file or generic line so the banner is never
             // empty.
             if (body.Length == 0) body = m.Files?.Count > 0 ? L.T("workspace.alert.sentFile") : L.T("sidebar.newMessage");
