@@ -4,6 +4,8 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
+using Avalonia.VisualTree;
 using Nook.Core;
 using Nook.Ui;
 using Xunit;
@@ -22,6 +24,11 @@ public class ChatViewTests
         window.MouseUp(at, MouseButton.Left, mods);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>Whether the message's row wears the go-to highlight.</summary>
+    static bool Flashed(Window window, string text) =>
+        All<SelectableTextBlock>(window).Where(t => Text(t) == text).SelectMany(t => t.GetVisualAncestors().OfType<Panel>())
+            .Any(p => (p.Background as ISolidColorBrush)?.Color == ((ISolidColorBrush)Pal.MentionBg).Color);
 
     static async Task Open(MainWindow window, string name)
     {
@@ -61,6 +68,29 @@ public class ChatViewTests
     }
 
     [AvaloniaFact]
+    public async Task CodeFromTheMoreMenuWrapsTheSelectedWord()
+    {
+        var window = await SignedIn("ada@nook.test");
+        await Open(window, "general");
+        window.Width = 560;
+        var composer = window.GetLogicalDescendants().OfType<Composer>().First();
+        var box = composer.GetLogicalDescendants().OfType<TextBox>().First();
+        var more = composer.GetLogicalDescendants().OfType<Button>().First(b => ToolTip.GetTip(b) as string == L.T("common.more"));
+        await Until(() => more.IsVisible && more.Bounds.Width > 0);
+        box.Text = "one two";
+        await Until(() => box.Focus());
+        (box.SelectionStart, box.SelectionEnd) = (4, 7);
+
+        Press(window, more);
+        MenuItem? code = null;
+        await Until(() => (code = ((MenuFlyout)more.Flyout!).Items.OfType<MenuItem>().FirstOrDefault(i => i.Header as string == L.T("composer.tool.code") && i.Bounds.Width > 0)) != null);
+        Press(window, code!);
+
+        await Until(() => box.Text != "one two");
+        Assert.Equal("one `two`", box.Text);
+    }
+
+    [AvaloniaFact]
     public async Task ClickingASearchResultsTextGoesToTheMessage()
     {
         var window = await SignedIn("ada@nook.test");
@@ -77,7 +107,7 @@ public class ChatViewTests
 
         Press(window, All<SelectableTextBlock>(window).First(t => Text(t) == "needle in the haystack"));
 
-        await Until(() => store.Selected == found);
+        await Until(() => store.Selected == found && Flashed(window, "needle in the haystack"));
     }
 
     [AvaloniaFact]
@@ -99,7 +129,7 @@ public class ChatViewTests
         await Until(() => ((Control)flyout.Content!).GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "the old one"));
         Click(((Control)flyout.Content!).GetLogicalDescendants().OfType<Button>().First(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "the old one")));
 
-        await Until(() => store.Selected == ch && All<SelectableTextBlock>(window).Any(t => Text(t) == "the old one"));
+        await Until(() => store.Selected == ch && Flashed(window, "the old one"));
     }
 
     [AvaloniaFact]
@@ -125,5 +155,13 @@ public class ChatViewTests
         for (var end = DateTime.Now.AddSeconds(62); DateTime.Now < end; await Task.Delay(100)) Avalonia.Threading.Dispatcher.UIThread.RunJobs();
 
         Assert.Contains(All<TextBlock>(window), t => t.Text == all);
+
+        // Once a delete has emptied the list, it holds no older pages or picks: the reload is back.
+        Click(ButtonSaying(window, L.T("common.delete")));
+        await Until(() => !All<TextBlock>(window).Any(t => t.Text?.StartsWith("Pile ") == true));
+        await store.MailSend(ada, new { to = "ada@nook.test", subject = "Fresh one", text = "x", withSig = false });
+        for (var end = DateTime.Now.AddSeconds(62); DateTime.Now < end && !All<TextBlock>(window).Any(t => t.Text == "Fresh one"); await Task.Delay(100))
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Contains(All<TextBlock>(window), t => t.Text == "Fresh one");
     }
 }
