@@ -51,7 +51,7 @@ public static class AdminArea
     static object Info(State s, Workspace w)
     {
         var x = X(s, w);
-        return new { w.Name, w.LogoUrl, w.Accent, x.SidebarTheme, x.WorkingHours };
+        return new { w.Name, w.LogoUrl, w.Accent, x.SidebarTheme, LarkApp = LarkArea.Available, x.WorkingHours };
     }
     static List<object> Groups(Extra x) => x.Groups.Select(g => g.View()).ToList();
     /// <summary>Who is in the workspace's group of this id, for a message that mentions it (take state.Gate).</summary>

@@ -33,6 +33,9 @@ public static class LarkArea
 
     static string File => Path.Combine(AppContext.BaseDirectory, "lark-export.json");
 
+    /// <summary>Whether the import can be offered: the workspace record carries it as larkApp.</summary>
+    public static bool Available => System.IO.File.Exists(File);
+
     static readonly Dictionary<string, long> Every = new() { ["hourly"] = 3_600_000, ["4h"] = 14_400_000, ["daily"] = 86_400_000 };
 
     static Import Of(State state, Workspace w, Member me)
@@ -44,7 +47,7 @@ public static class LarkArea
 
     static object View(Import i) => new
     {
-        Available = System.IO.File.Exists(File), i.Connected, i.Phase, Counts = new
+        Available, i.Connected, i.Phase, Counts = new
         {
             Messages = i.Counts.GetValueOrDefault("messages"), Chats = i.Counts.GetValueOrDefault("chats"), Groups = i.Counts.GetValueOrDefault("groups"),
             Pins = i.Counts.GetValueOrDefault("pins"), Reactions = i.Counts.GetValueOrDefault("reactions"), Skipped = i.Skipped.ToList(),
@@ -167,7 +170,6 @@ public static class LarkArea
     public static void Map(WebApplication app, State state)
     {
         var all = imports.GetValue(state, _ => []);
-        state.BootstrapExtras.Add((w, me, snapshot) => { if (snapshot["workspace"] is JsonObject info) info["larkApp"] = System.IO.File.Exists(File); });
 
         // Copies what's new for every import whose sync is due, and ends syncs past their date.
         var ticker = new Timer(_ =>

@@ -54,6 +54,16 @@ public class AdminTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task SavingTheGeneralSettingsKeepsTheLarkImportOffered()
+    {
+        var ada = await Owner("Lark Co");
+
+        ada.SetWorkspace((await ada.Api.Patch<WorkspaceEnvelope>("/workspace", new { name = "Lark Co", sidebarTheme = "dark" }, ada.WorkspaceId)).Workspace);
+
+        Assert.True(ada.Workspace!.LarkApp);
+    }
+
+    [Fact]
     public async Task AnInviteWithRoleAndChannelAddsThePersonWhoJoinsWithItsLink()
     {
         var ada = await Owner("Invite Co");
