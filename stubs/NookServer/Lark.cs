@@ -144,7 +144,7 @@ public static class LarkArea
         }
         catch (Exception e) when (e is IOException or JsonException)
         {
-            lock (state.Gate) (i.Error, i.Running, i.Syncing) = (e.Message, false, false);
+            lock (state.Gate) (i.Error, i.Running, i.Syncing, i.Notify) = (e.Message, false, false, false);
         }
     }
 
@@ -222,7 +222,7 @@ public static class LarkArea
             {
                 w = state.Workspace(ws);
                 me = w?.User(user);
-                if (w != null && me != null && Of(state, w, me) is { Pending: { } p } found && p == code) { i = found; (i.Pending, i.Connected) = (null, true); }
+                if (w != null && me != null && Of(state, w, me) is { Pending: { } p } found && p == code) { i = found; (i.Pending, i.Connected, i.Notify) = (null, true, true); }
             }
             if (i == null) return AccountArea.Page("Lark (stand-in)", "<p>This link has expired. Start again in Nook.</p>", 410);
             Start(state, w!, me!, i);

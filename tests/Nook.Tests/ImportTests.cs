@@ -54,6 +54,17 @@ public class ImportTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task AnImportStartedFromTheAllowPageSendsTheFinishedNotice()
+    {
+        var store = await Member();
+        var url = await store.LarkStart(groups: false, reactions: false, null, "daily");
+
+        using (var browser = new HttpClient()) (await browser.PostAsync(url, null)).EnsureSuccessStatusCode();
+
+        await StubFixture.Until(() => store.Notifications.Any(n => n.Kind == "import" && n.Title == "Lark import finished"));
+    }
+
+    [Fact]
     public async Task SyncIsKeptOnItsIntervalUntilStopped()
     {
         var store = await Member();
