@@ -56,6 +56,8 @@ public static class AdminArea
     static List<object> Groups(Extra x) => x.Groups.Select(g => g.View()).ToList();
     /// <summary>Who is in the workspace's group of this id, for a message that mentions it (take state.Gate).</summary>
     public static List<int> GroupMembers(State s, Workspace w, int id) => X(s, w).Groups.FirstOrDefault(g => g.Id == id)?.MemberIds ?? [];
+    /// <summary>The handle of the workspace's group of this id, or null when it is gone (take state.Gate).</summary>
+    public static string? GroupHandle(State s, Workspace w, int id) => X(s, w).Groups.FirstOrDefault(g => g.Id == id)?.Handle;
     static List<object> Bots(Extra x) => x.Bots.Select(b => b.Wire()).ToList();
     static List<object> Emojis(Workspace w, Extra x) => x.Emojis.Select(e => (object)new { e.Name, Url = $"/api/w/{w.Id}/emojis/{e.Name}/image", e.CreatedBy }).ToList();
     static object Join(HttpContext ctx, Extra x) => new { PublicJoin = new

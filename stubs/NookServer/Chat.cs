@@ -89,8 +89,9 @@ public static class ChatArea
     static List<string> Strings(JsonNode? n) => n is JsonArray a ? a.Select(x => (string?)x).OfType<string>().ToList() : [];
 
     /// <summary>The body with mentions spelled out, for search and previews.</summary>
-    static string Plain(Workspace w, string body)
-        => Regex.Replace(body, @"<@(\d+)>", m => "@" + (w.User(int.Parse(m.Groups[1].Value))?.Name ?? "someone"));
+    static string Plain(State state, Workspace w, string body)
+        => Regex.Replace(body, @"<@(\d+)>|<!g:(\d+)>", m => "@" + (m.Groups[1].Success ? w.User(int.Parse(m.Groups[1].Value))?.Name ?? "someone"
+            : AdminArea.GroupHandle(state, w, int.Parse(m.Groups[2].Value)) ?? "group"));
 
     /// <summary>Who the groups a body mentions (<!g:id>) hold, or null when it mentions none.</summary>
     static List<int>? GroupMembers(State state, Workspace w, string body)
@@ -218,7 +219,7 @@ public static class ChatArea
             var m = w.Messages.GetValueOrDefault(r.MessageId);
             var who = m == null ? null : w.User(m.UserId)?.Name;
             Notify(state, w, r.UserId, "reminder", who == null ? "Reminder" : $"Reminder: {who}'s message",
-                m == null || m.Deleted == true ? "The message was deleted." : Plain(w, m.Body),
+                m == null || m.Deleted == true ? "The message was deleted." : Plain(state, w, m.Body),
                 m == null ? null : new { ChannelId = m.ChannelId, MessageId = m.Id, m.ParentId }, o);
         }
         o?.Send().Wait();
@@ -557,7 +558,7 @@ public static class ChatArea
             if (w.Channel(Int(r.Body["channelId"])) is not { } to) return State.Error(404, "Conversation not found.");
             var forward = new JsonObject
             {
-                ["kind"] = "message", ["subject"] = "", ["text"] = Plain(w, m.Body), ["body"] = m.Body,
+                ["kind"] = "message", ["subject"] = "", ["text"] = Plain(state, w, m.Body), ["body"] = m.Body,
                 ["authorName"] = w.User(m.UserId)?.Name, ["origin"] = from.Kind == "dm" ? null : "#" + from.Name, ["at"] = m.CreatedAt,
             };
             var (posted, refused, _) = Post(state, w, me, to, (string?)r.Body["note"] ?? "", null, [], false, o, forward, m.Files);
@@ -575,7 +576,7 @@ public static class ChatArea
             // An action gets its owner's task, kept while the action stays theirs.
             var taskId = m.Mark is { } had && (string?)had["kind"] == "action" && (int?)had["ownerId"] == owner ? (int?)had["taskId"] : null;
             if (kind == "action" && owner is int ownerId && taskId == null)
-                taskId = TasksArea.ForMessage(state, w, me, ownerId, Plain(w, m.Body).Split('\n')[0].Trim() is { Length: > 0 } line ? line : "Action",
+                taskId = TasksArea.ForMessage(state, w, me, ownerId, Plain(state, w, m.Body).Split('\n')[0].Trim() is { Length: > 0 } line ? line : "Action",
                     (long?)r.Body["dueAt"], m);
             m.Mark = kind == null ? null : new JsonObject
             {
@@ -601,7 +602,7 @@ public static class ChatArea
             if (q.Length == 0) return State.Error(400, "Type something to search for.");
             var mine = w.ChannelsOf(me.Id).Select(c => c.Id).ToHashSet();
             return Page(w.Messages.Values.Reverse()
-                .Where(m => m.Deleted != true && mine.Contains(m.ChannelId) && Plain(w, m.Body).Contains(q, StringComparison.CurrentCultureIgnoreCase))
+                .Where(m => m.Deleted != true && mine.Contains(m.ChannelId) && Plain(state, w, m.Body).Contains(q, StringComparison.CurrentCultureIgnoreCase))
                 .Take(PageSize));
         });
 

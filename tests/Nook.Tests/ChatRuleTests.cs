@@ -95,4 +95,19 @@ public class ChatRuleTests(StubFixture stub)
         Assert.Equal($"@{handle} lunch?", ben.Channels[ch].LastMessage!.Text);
         Assert.Equal(1, (await Colleague.SignedIn(stub)).Channels[ch].Mentions);
     }
+
+    [Fact]
+    public async Task AGroupMentionReadsAsItsHandleInSearchAndInATaskTitle()
+    {
+        var (ada, ben, ch) = await Pair();
+        var handle = "crew" + Guid.NewGuid().ToString("N")[..6];
+        Assert.Equal("", await ada.CreateGroup(handle, "", [ben.Me!.Id]));
+        await ada.SendMessage(ch, $"@{handle} book the venue", null, [], false);
+        var m = ada.Messages[ch].Last();
+
+        await ada.Mark(m.Id, "action", ben.Me.Id);
+
+        Assert.Contains(await ada.Search("@" + handle), x => x.Id == m.Id);
+        Assert.Equal($"@{handle} book the venue", Assert.Single(await ben.Tasks("mine"), t => t.MessageId == m.Id).Title);
+    }
 }
