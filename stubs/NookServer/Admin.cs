@@ -471,7 +471,7 @@ public static class AdminArea
                 return Ok(new
                 {
                     Me = a.Email,
-                    Totals = new { Workspaces = state.Workspaces.Count, ClosedWorkspaces = state.Workspaces.Count(w => X(state, w).ClosedAt != null), Accounts = state.Accounts.Count, NewAccountsThisWeek = 0 },
+                    Totals = new { Workspaces = state.Workspaces.Count, ClosedWorkspaces = state.Workspaces.Count(w => X(state, w).ClosedAt != null), Accounts = state.Accounts.Count, NewAccountsThisWeek = state.Accounts.Count(acc => acc.CreatedAt > State.Now - 7 * 86_400_000L) },
                     Workspaces = state.Workspaces.Select(AdminWs).ToList(),
                     Accounts = state.Accounts.Select(acc => new
                     {

@@ -166,6 +166,17 @@ public class AdminTests(StubFixture stub)
     }
 
     [Fact]
+    public async Task TheOverviewCountsTheAccountsMadeThisWeek()
+    {
+        var ada = await stub.SignedIn();
+        var before = (await ada.Api.Overview()).Totals.NewAccountsThisWeek;
+
+        Account();
+
+        Assert.Equal(before + 1, (await ada.Api.Overview()).Totals.NewAccountsThisWeek);
+    }
+
+    [Fact]
     public async Task AResetPasswordIsShownOnceAndTheOldOneStopsWorking()
     {
         var ada = await stub.SignedIn();
