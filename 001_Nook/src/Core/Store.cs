@@ -1324,7 +1324,7 @@ public partial class Store
                     var isOpen = Selected == m.ChannelId && WindowActive;
                     var preview = m.IsCallRecord
                         ? L.T(m.Call?.Missed == true ? "server.preview.missedCall" : "server.preview.call")
-                        : Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name, id => Groups.FirstOrDefault(g => g.Id == id)?.Handle);
+                        : Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name, GroupHandle);
                     c = c with { LastMessageAt = m.CreatedAt, LastMessage = new LastMessage(m.Id, m.UserId, m.BotId, preview) };
                     // Counts as unread unless it is ours, already shown, or in the open focused
                     // channel. Call records count only when the call was missed.
@@ -1405,6 +1405,9 @@ public partial class Store
         // A DM with no one else in it is a self-DM.
         return names.Count == 0 ? L.T("lib.store.selfDm", ("name", Me?.Name ?? "")) : string.Join(", ", names);
     }
+
+    /// <summary>The handle of the group with this id, or null when the workspace has no such group.</summary>
+    public string? GroupHandle(int id) => Groups.FirstOrDefault(g => g.Id == id)?.Handle;
 
     public string NameOf(int userId, int? botId)
         => botId is int bot && Bots.TryGetValue(bot, out var b) ? b.Name : Users.GetValueOrDefault(userId)?.Name ?? L.T("lib.store.someone");
@@ -1647,7 +1650,7 @@ public partial class Store
         if (p?.BannerDetails != false)
         {
             title = c.IsDM ? NameOf(m.UserId, m.BotId) : L.T("workspace.alert.inChannel", ("name", NameOf(m.UserId, m.BotId)), ("channel", c.Name));
-            body = Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name, id => Groups.FirstOrDefault(g => g.Id == id)?.Handle);
+            body = Markup.Plain(m.Body, id => Users.GetValueOrDefault(id)?.Name, GroupHandle);
             // A message with no text falls back to a file or generic line so the banner is never
             // empty.
             if (body.Length == 0) body = m.Files?.Count > 0 ? L.T("workspace.alert.sentFile") : L.T("sidebar.newMessage");

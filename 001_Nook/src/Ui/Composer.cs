@@ -475,7 +475,7 @@ public class Composer : UserControl
         if (!scheduledOpen) return;
         foreach (var item in mine)
         {
-            var body = Markup.Plain(item.Body, i => store.Users.GetValueOrDefault(i)?.Name, i => store.Groups.FirstOrDefault(g => g.Id == i)?.Handle);
+            var body = Markup.Plain(item.Body, i => store.Users.GetValueOrDefault(i)?.Name, store.GroupHandle);
             // A message with only attachments shows a file count instead of a blank row.
             if (body.Trim().Length == 0 && item.FileCount > 0)
                 body = L.T("channel.scheduled.files", ("count", item.FileCount!.Value));

@@ -224,7 +224,7 @@ public static class Decisions
                 if (Badge(store, m, compact: !showChat) is Control b) inner.Children.Add(b);
                 inner.Children.Add(new TextBlock
                 {
-                    Text = m.Card?.Title ?? Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle),
+                    Text = m.Card?.Title ?? Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle),
                     FontSize = 14, Foreground = Pal.Gray900, TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
                 });
                 var row = new Button

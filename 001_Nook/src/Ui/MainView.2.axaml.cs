@@ -360,7 +360,7 @@ public partial class MainView : UserControl
                 });
                 col.Children.Add(new TextBlock
                 {
-                    Text = Markup.Plain(pin.Body, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle), FontSize = 14, Foreground = Pal.Gray800,
+                    Text = Markup.Plain(pin.Body, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle), FontSize = 14, Foreground = Pal.Gray800,
                     TextWrapping = TextWrapping.Wrap, MaxHeight = 120, TextTrimming = TextTrimming.CharacterEllipsis
                 });
                 row.Children.Add(col);

@@ -144,7 +144,7 @@ public partial class MainView : UserControl
     {
         // Mentions are resolved to user names through the store; a user it does not know gets null
         // from this lookup.
-        var title = Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle).Trim();
+        var title = Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle).Trim();
         // An empty plain-text body falls back to a localized title; longer bodies are cut to their
         // first 200 characters, e.g. a 250-character body keeps characters 0–199.
         var shortTitle = title.Length == 0 ? L.T("app.chat.followUp") : title.Length > 200 ? title[..200] : title;

@@ -289,7 +289,7 @@ public partial class MainView : UserControl
                             Text = (f.Kind == "email" ? "✉ " + (f.Subject ?? T("common.email")) : T("forward.forwardedFrom", ("from", f.Origin ?? T("app.chat.aConversation"))) + " · " + f.AuthorName),
                             FontWeight = FontWeight.SemiBold, FontSize = 13, Foreground = Pal.Gray700
                         },
-                        new SelectableTextBlock { Text = f.Kind == "email" ? f.Text ?? "" : Markup.Plain(f.Body ?? "", id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle), Foreground = Pal.Gray700, TextWrapping = TextWrapping.Wrap, MaxLines = 8 }
+                        new SelectableTextBlock { Text = f.Kind == "email" ? f.Text ?? "" : Markup.Plain(f.Body ?? "", id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle), Foreground = Pal.Gray700, TextWrapping = TextWrapping.Wrap, MaxLines = 8 }
                     }
                 }
             };

@@ -182,7 +182,7 @@ public partial class MainView : UserControl
         Item(saved ? L.T("message.tool.unsave") : L.T("message.tool.save"),
             () => Dialogs.Safe(store, () => store.SetSaved(m, !saved)));
         items.Add(MessageActions.RemindMenu(this, store, m));
-        Item(L.T("app.chat.copyText"), () => _ = TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle)));
+        Item(L.T("app.chat.copyText"), () => _ = TopLevel.GetTopLevel(this)?.Clipboard?.SetTextAsync(Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle)));
         if (own && !m.IsDeleted)
         {
             Item(L.T("common.edit"), () => StartEdit(m));
@@ -196,7 +196,7 @@ public partial class MainView : UserControl
         editingId = m.Id;
         // The draft is the plain-text form of the body, with user ids replaced by names; an
         // unknown id is passed as null to Markup.Plain.
-        editDraft = Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle);
+        editDraft = Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle);
         RedrawEditing(m);
     }
 

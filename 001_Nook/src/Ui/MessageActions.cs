@@ -219,7 +219,7 @@ public static class MessageActions
             Background = Pal.Gray50,
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(10),
-            Child = new TextBlock { Text = Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle), FontSize = 13, Foreground = Pal.Gray600, TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = TextTrimming.CharacterEllipsis },
+            Child = new TextBlock { Text = Markup.Plain(m.Body, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle), FontSize = 13, Foreground = Pal.Gray600, TextWrapping = TextWrapping.Wrap, MaxLines = 3, TextTrimming = TextTrimming.CharacterEllipsis },
         };
         var query = new TextBox { PlaceholderText = LTrans.T("forward.searchPlaceholder"), FontSize = 14 };
         var list = new StackPanel();
@@ -483,7 +483,7 @@ public static class MessageActions
                 Padding = new Thickness(10, 6),
                 Child = new TextBlock
                 {
-                    Text = LTrans.T("tasks.form.linked", ("text", Markup.Plain(seedText, id => store.Users.GetValueOrDefault(id)?.Name, id => store.Groups.FirstOrDefault(g => g.Id == id)?.Handle))),
+                    Text = LTrans.T("tasks.form.linked", ("text", Markup.Plain(seedText, id => store.Users.GetValueOrDefault(id)?.Name, store.GroupHandle))),
                     FontSize = 12,
                     Foreground = Pal.Gray500,
                     TextTrimming = TextTrimming.CharacterEllipsis,
