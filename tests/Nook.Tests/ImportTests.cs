@@ -10,7 +10,13 @@ namespace Nook.Tests;
 [Collection("stub")]
 public class ImportTests(StubFixture stub)
 {
-    Task<Store> Member() => stub.SignedIn(stub.NewAccount());
+    async Task<Store> Member()
+    {
+        var store = await stub.SignedIn(stub.NewAccount());
+        // The imported chats and the finished notice come as live events, so only to a connected store.
+        await StubFixture.Until(() => store.Connected);
+        return store;
+    }
 
     static async Task<T> Until<T>(Func<Task<T>> get, Func<T, bool> done)
     {
