@@ -110,4 +110,21 @@ public class ChatRuleTests(StubFixture stub)
         Assert.Contains(await ada.Search("@" + handle), x => x.Id == m.Id);
         Assert.Equal($"@{handle} book the venue", Assert.Single(await ben.Tasks("mine"), t => t.MessageId == m.Id).Title);
     }
+
+    [Fact]
+    public async Task AnEditedMessageKeepsItsGroupMention()
+    {
+        var (ada, ben, ch) = await Pair();
+        var handle = "crew" + Guid.NewGuid().ToString("N")[..6];
+        Assert.Equal("", await ada.CreateGroup(handle, "", [ben.Me!.Id]));
+        await StubFixture.Until(() => ben.Groups.Any(g => g.Handle == handle));
+        await ben.SendMessage(ch, $"@{handle} hello", null, [], false);
+        var m = ben.Messages[ch].Last();
+
+        await ben.Edit(m, $"@{handle} hello again");
+
+        var id = ben.Groups.Single(g => g.Handle == handle).Id;
+        // The body is the server's reply to the edit.
+        Assert.Equal($"<!g:{id}> hello again", ben.Messages[ch].Single(x => x.Id == m.Id).Body);
+    }
 }

@@ -1500,7 +1500,7 @@ public partial class Store
 
     public async Task Edit(Message m, string text)
     {
-        var encoded = Markup.EncodeMentions(text, Users.Values);
+        var encoded = EncodeMentions(text);
         var r = await Api.Patch<MessageEnvelope>($"/messages/{m.Id}", new { body = encoded }, WorkspaceId);
         Upsert(r.Message);
     }
