@@ -18,6 +18,15 @@ public class ChatRuleTests(StubFixture stub)
         return (ada, ben, id);
     }
 
+    /// <summary>A new group of Ada's with Ben in it, once Ben's store knows it.</summary>
+    static async Task<UserGroup> Crew(Store ada, Store ben)
+    {
+        var handle = "crew" + Guid.NewGuid().ToString("N")[..6];
+        Assert.Equal("", await ada.CreateGroup(handle, "", [ben.Me!.Id]));
+        await StubFixture.Until(() => ben.Groups.Any(g => g.Handle == handle));
+        return ben.Groups.Single(g => g.Handle == handle);
+    }
+
     [Fact]
     public async Task AChannelIsCombinedIntoAnotherAndThatOneIntoAGroupMessage()
     {
@@ -84,9 +93,7 @@ public class ChatRuleTests(StubFixture stub)
     public async Task AGroupMentionCountsForItsMembersLiveAndWhenTheyComeBack()
     {
         var (ada, ben, ch) = await Pair();
-        var handle = "crew" + Guid.NewGuid().ToString("N")[..6];
-        Assert.Equal("", await ada.CreateGroup(handle, "", [ben.Me!.Id]));
-        await StubFixture.Until(() => ben.Groups.Any(g => g.Handle == handle));
+        var handle = (await Crew(ada, ben)).Handle;
 
         await ada.SendMessage(ch, $"@{handle} lunch?", null, [], false);
 
@@ -100,8 +107,7 @@ public class ChatRuleTests(StubFixture stub)
     public async Task AGroupMentionReadsAsItsHandleInSearchAndInATaskTitle()
     {
         var (ada, ben, ch) = await Pair();
-        var handle = "crew" + Guid.NewGuid().ToString("N")[..6];
-        Assert.Equal("", await ada.CreateGroup(handle, "", [ben.Me!.Id]));
+        var handle = (await Crew(ada, ben)).Handle;
         await ada.SendMessage(ch, $"@{handle} book the venue", null, [], false);
         var m = ada.Messages[ch].Last();
 
@@ -115,16 +121,13 @@ public class ChatRuleTests(StubFixture stub)
     public async Task AnEditedMessageKeepsItsGroupMention()
     {
         var (ada, ben, ch) = await Pair();
-        var handle = "crew" + Guid.NewGuid().ToString("N")[..6];
-        Assert.Equal("", await ada.CreateGroup(handle, "", [ben.Me!.Id]));
-        await StubFixture.Until(() => ben.Groups.Any(g => g.Handle == handle));
-        await ben.SendMessage(ch, $"@{handle} hello", null, [], false);
+        var crew = await Crew(ada, ben);
+        await ben.SendMessage(ch, $"@{crew.Handle} hello", null, [], false);
         var m = ben.Messages[ch].Last();
 
-        await ben.Edit(m, $"@{handle} hello again");
+        await ben.Edit(m, $"@{crew.Handle} hello again");
 
-        var id = ben.Groups.Single(g => g.Handle == handle).Id;
         // The body is the server's reply to the edit.
-        Assert.Equal($"<!g:{id}> hello again", ben.Messages[ch].Single(x => x.Id == m.Id).Body);
+        Assert.Equal($"<!g:{crew.Id}> hello again", ben.Messages[ch].Single(x => x.Id == m.Id).Body);
     }
 }
