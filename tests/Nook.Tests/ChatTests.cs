@@ -193,6 +193,13 @@ public class ChatTests(StubFixture stub)
         Assert.DoesNotContain(ada.Scheduled, s => s.Id == cancelled.Id);
         await StubFixture.Until(() => ben.Messages.GetValueOrDefault(ch)?.Any(m => m.Body == "soon") == true);
         await StubFixture.Until(() => !ada.Scheduled.Any(s => s.ChannelId == ch));
+
+        // A cancel the server turns away leaves the message listed, as it will still go out.
+        await ada.Schedule(ch, "kept", null, [], false, DateTime.Now.AddHours(1));
+        var kept = Assert.Single(ada.Scheduled, s => s.ChannelId == ch);
+        ada.Api.ForgetSession();
+        await ada.Unschedule(kept.Id);
+        Assert.Contains(ada.Scheduled, s => s.Id == kept.Id);
     }
 
     [Fact]

@@ -587,7 +587,7 @@ public partial class Store
             // If the server gives no list back, only the removed entry is dropped locally.
             Scheduled = r.Scheduled ?? Scheduled.Where(x => x.Id != id).ToList();
         }
-        catch { Scheduled = Scheduled.Where(x => x.Id != id).ToList(); }
+        catch (Exception e) { Report(e); }
         Notify();
     }
 
