@@ -296,7 +296,7 @@ internal static class AdminPlanEditor
             setMode(m);
             // Pre-filling on the switch (not on render) means the field only
             // ever shows a real number, and opening the sheet never writes one.
-            if (m == LimitMode.Number && getN() < 1) setN(10);
+            if (m == LimitMode.Number && getN() < 1) { setN(10); number.Value = 10; }
             number.IsVisible = m == LimitMode.Number;
         };
 
