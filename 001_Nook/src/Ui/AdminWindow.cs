@@ -154,12 +154,13 @@ public class AdminWindow : UserControl
         {
             data = await AdminApi.Overview(store.Api);
             loadError = null;
+            notFound = false;
         }
         catch (OperationCanceledException) { }
         catch (Exception e)
         {
             // A failure whose message contains "401" shows the not-found text instead of the raw
-            // error. Note that notFound is never reset by a later successful load.
+            // error. A later successful load resets notFound.
             if (e.Message.Contains("401")) notFound = true;
             else loadError = e.Message;
         }
