@@ -26,7 +26,7 @@ public class AnimatedImage : Image
                 var decoded = await Task.Run(() => Decode(data));
                 frames.AddRange(decoded);
                 if (frames.Count > 0) Source = frames[0].bitmap;
-                Start();
+                if (TopLevel.GetTopLevel(this) != null) Start();
             } catch { }
         };
         DetachedFromVisualTree += (_, _) => timer?.Stop();
