@@ -339,6 +339,7 @@ public class CalendarView : UserControl
   }
 
   private List<CalEvent> events = new();
+  private int loadSeq;
   private const double HourHeight = 48;
 
   /// <summary>
@@ -348,7 +349,8 @@ public class CalendarView : UserControl
   private async System.Threading.Tasks.Task Load()
   {
     // Range and title are taken from the state at the time of the call. Two Loads close together
-    // can finish in either order, and the last to finish is what is drawn.
+    // can finish in either order; only the result of the latest call is drawn.
+    var seq = ++loadSeq;
     var (from, to) = Range();
     title.Text = view switch
     {
@@ -359,11 +361,13 @@ public class CalendarView : UserControl
     DrawMini();
     try
     {
-      events = await store.Events(from, to);
+      var got = await store.Events(from, to);
+      if (seq != loadSeq) return;
+      events = got;
       // A successful load hides any earlier error, including one from Reload's calendar fetch.
       status.IsVisible = false;
     }
-    catch (Exception e) { Fail(e); }
+    catch (Exception e) { if (seq != loadSeq) return; Fail(e); }
     Draw();
   }
 
