@@ -267,7 +267,7 @@ public class DateField : UserControl
         // grid shown always has pickable days.
         System.DateTime seed = Value ?? (minDay is { } e && e > System.DateTime.Today ? e : System.DateTime.Today);
         month = new System.DateTime(seed.Year, seed.Month, 1);
-        cursor = seed;
+        cursor = seed.Date;
         mode = Mode.Days;
         body.Children.Clear();
         Draw(0, false);
