@@ -86,6 +86,24 @@ public class ViewTests
     }
 
     [AvaloniaFact]
+    public async Task TheFilesPagesPersonSearchTakesEveryLetterTyped()
+    {
+        var window = await SignedIn("ada@nook.test");
+        Click(ButtonSaying(window, L.T("files.title")));
+        await Until(() => All<TextBox>(window).Any(t => t.PlaceholderText == L.T("files.findPerson")));
+        var query = All<TextBox>(window).First(t => t.PlaceholderText == L.T("files.findPerson"));
+        await Until(() => query.Focus());
+
+        foreach (var letter in "ben")
+        {
+            window.KeyTextInput(letter.ToString());
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.Equal("ben", query.Text);
+    }
+
+    [AvaloniaFact]
     public async Task OnlyAdminsGetTheWorkspaceAdminTabs()
     {
         lock (State.Gate) NookServer.State.SetPassword(State.AccountByEmail("ben@nook.test")!, Password);

@@ -115,6 +115,7 @@ public class FilesPage : UserControl
         query.PlaceholderText = group == "people" ? L.T("files.findPerson") : L.T("files.findChannel");
         // The search box is reused across redraws to keep focus and text; it must leave its old
         // parent before being added to the new layout, as a control can have only one parent.
+        var hadFocus = query.IsFocused;
         if (query.Parent is Panel p) p.Children.Remove(query);
         var filters = new DockPanel();
         DockPanel.SetDock(tabs, Dock.Left);
@@ -144,6 +145,7 @@ public class FilesPage : UserControl
         list.Children.Add(grid);
         root.Children.Add(new ScrollViewer { Content = list });
         Content = root;
+        if (hadFocus) Dispatcher.UIThread.Post(() => query.Focus());
     }
 
     /// <summary>One folder on the files list, named after the person or channel it belongs to.</summary>
