@@ -291,6 +291,7 @@ public static class MailCompose
             countdown.Text = L.T("mail.compose.sendingIn", ("count", left));
             ready.IsVisible = false;
             pending.IsVisible = true;
+            later.IsEnabled = false;
             // The timer is stored outside the handler so Undo, the close handler and the tick
             // itself can stop it.
             timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -325,6 +326,7 @@ public static class MailCompose
         undo.Click += (_, _) =>
         {
             timer?.Stop();
+            later.IsEnabled = true;
             pending.IsVisible = false;
             ready.IsVisible = true;
         };
