@@ -198,6 +198,8 @@ public partial class MailView : UserControl
 
     // --- lista -------------------------------------------------------------
 
+    private int listLoadSeq;
+
     private async Task LoadList(bool more = false)
     {
         if (account is not int a) return;
@@ -205,10 +207,13 @@ public partial class MailView : UserControl
         // leaves an empty list rather than stale mail from another folder.
         if (!more) { page = 0; items.Clear(); }
         loading = true;
+        int gen = ++listLoadSeq;
         listStatus.Text = L.T("common.loading"); listStatus.IsVisible = true;
         try
         {
             var res = await store.MailMessages(a, folder, more ? page + 1 : 0, search);
+            // Only the most recent request may change the list; an older one is dropped.
+            if (gen != listLoadSeq) return;
             // The page counter only advances after the request succeeds, so a failed "load older"
             // can be retried for the same page.
             if (more) page++;
@@ -219,7 +224,7 @@ public partial class MailView : UserControl
             hasMore = res.HasMore ?? false;
             if (!more) ShowError(null);
         }
-        catch (Exception e) { ShowError(e.Message); }
+        catch (Exception e) { if (gen != listLoadSeq) return; ShowError(e.Message); }
         // The flag is cleared on both success and failure, because DrawList uses it to decide
         // whether the empty-list status shows.
         loading = false;
