@@ -509,8 +509,10 @@ public static class MessageActions
             // Focus is captured before the await, since it may move while the clipboard is read.
             var focused = w.FocusManager?.GetFocusedElement() as TextBox;
             List<FileInfo>? pasted = null;
+            uploading++;
             try { pasted = await TaskBits.Paste(w, store); }
             catch (Exception ex) { Say(error, ex.Message); return; }
+            finally { uploading--; }
             // A null result means no files, so this falls back to a normal text paste into
             // whichever field had focus.
             if (pasted is null) { focused?.Paste(); return; }
