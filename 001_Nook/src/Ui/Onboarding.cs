@@ -59,7 +59,7 @@ public static class Onboarding
         // 40%. Each side is floored at 0.001 so that an all-done or none-done list still yields a
         // valid definition. The other column then shrinks to almost nothing rather than to an
         // exact zero.
-        Grid bar = new Grid { Height = 4, Margin = new Thickness(0, 6, 0, 4), ColumnDefinitions = new ColumnDefinitions($"{Math.Max(done, 0.001)}*,{Math.Max(items.Count - done, 0.001)}*") };
+        Grid bar = new Grid { Height = 4, Margin = new Thickness(0, 6, 0, 4), ColumnDefinitions = new ColumnDefinitions(FormattableString.Invariant($"{Math.Max(done, 0.001)}*,{Math.Max(items.Count - done, 0.001)}*")) };
         Border fill = new Border { Background = Pal.Accent, CornerRadius = new CornerRadius(2) };
         Border rest = new Border { Background = Pal.Gray200, CornerRadius = new CornerRadius(2) };
         Grid.SetColumn(rest, 1);
