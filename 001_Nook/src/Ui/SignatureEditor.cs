@@ -84,7 +84,7 @@ public class SignatureEditor : UserControl
         {
             var b = new Button { Padding = new Thickness(8, 3), CornerRadius = new CornerRadius(6), BorderThickness = default };
             b.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5, Children = { Icons.Get(icon, 12, Pal.Gray700), new TextBlock { Text = text, FontSize = 12, Foreground = Pal.Gray800 } } };
-            b.Click += (_, _) => { if (mode != id) { mode = id; Refresh(); } };
+            b.Click += async (_, _) => { if (mode != id) { if (mode == "design") await Pull(); mode = id; Refresh(); } };
             return b;
         }
 
