@@ -377,7 +377,7 @@ public static partial class WorkspaceAdmin
                 l.Add(u);
             }
             var fallback = store.FrameEmoji;
-            foreach (var u in store.WorkspaceUsers)
+            foreach (var u in store.WorkspaceUsers.Where(x => x.Bot == true && x.Deactivated != true))
             {
                 foreach (var (code, _) in u.Emoji ?? new List<EmojiPair>()) Add(code, u);
                 // A user whose icon is exactly the frame emoji is listed under that code too. The
