@@ -228,7 +228,7 @@ public static partial class WorkspaceAdmin
                     name = name.Text,
                     icon,
                     postsInChannelId = posts.Count > 0 ? posts[Math.Max(0, postsIn.SelectedIndex)].Id : (int?)null,
-                    addsToCalendarId = adds.Count > 0 ? adds[Math.Max(0, addsTo.SelectedIndex)].Id : (int?)null
+                    addsToCalendarId = addsTo.SelectedIndex > 0 && addsTo.SelectedIndex <= adds.Count ? adds[addsTo.SelectedIndex - 1].Id : (int?)null
                 });
                 // The new bot is appended to a fresh list, and the returned secret is kept per bot
                 // id. The address is shown before the form closes.
