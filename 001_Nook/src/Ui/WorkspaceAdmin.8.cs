@@ -305,11 +305,12 @@ public static partial class WorkspaceAdmin
             adding.AttachedToVisualTree += (_, _) => { PaintIcons(); FillAddsTo(); };
 
             var error = Note();
+            var create = Btn(L.T("bots.form.create"), "primary");
 
             async void Create()
             {
-                addButton.IsEnabled = false;
-                addButton.Tag = L.T("bots.form.creating");
+                create.IsEnabled = false;
+                create.Tag = L.T("bots.form.creating");
                 error.Text = null;
                 // On success the credentials are shown and the form is hidden. On failure the form
                 // stays open with the reason under it.
@@ -321,13 +322,12 @@ public static partial class WorkspaceAdmin
                 else
                     error.Text = reason;
                 // The button is re-enabled on both paths, so a failed creation can be retried.
-                addButton.Tag = L.T("bots.form.create");
-                addButton.IsEnabled = true;
+                create.Tag = L.T("bots.form.create");
+                create.IsEnabled = true;
             }
 
             var cancel = Btn(L.T("common.cancel"), "secondary");
             cancel.Click += (_, _) => adding.IsVisible = false;
-            var create = Btn(L.T("bots.form.create"), "primary");
             create.Click += (_, _) => Create();
 
             adding.Children.Add(new TextBlock
