@@ -691,7 +691,7 @@ public class CalendarView : UserControl
     var grid = new Avalonia.Controls.Primitives.UniformGrid { Columns = 7 };
 
     for (var i = 0; i < 7; i++)
-      grid.Children.Add(((Control)new TextBlock { Text = L.Date(first.AddDays(i), "ddd"), FontSize = 13, Foreground = Pal.Gray600, Margin = new Thickness(8, 6) }));
+      grid.Children.Add(new TextBlock { Text = L.Date(first.AddDays(i), "ddd"), FontSize = 13, Foreground = Pal.Gray600, Margin = new Thickness(8, 6) });
 
     // A fixed 6×7 board, so every month has the same height, even one that fits in five weeks.
     var board = new Avalonia.Controls.Primitives.UniformGrid { Columns = 7, Rows = 6 };
@@ -817,51 +817,51 @@ public class CalendarView : UserControl
     {
       var d = days[i];
       var isToday = d == DateTime.Today;
-      head.Children.Add(((Control)new StackPanel { Spacing = 2, Margin = new Thickness(0, 6), HorizontalAlignment = HorizontalAlignment.Center }.With(
+      head.Children.Add(new StackPanel { Spacing = 2, Margin = new Thickness(0, 6), HorizontalAlignment = HorizontalAlignment.Center }.With(
         new TextBlock { Text = L.Date(d, "ddd"), FontSize = 12, Foreground = Pal.Gray500, HorizontalAlignment = HorizontalAlignment.Center },
         new Border
         {
           Width = 32, Height = 32, CornerRadius = new CornerRadius(16),
           Background = isToday ? Pal.Accent : Brushes.Transparent,
           Child = new TextBlock { Text = d.Day.ToString(), FontSize = 18, FontWeight = FontWeight.SemiBold, Foreground = isToday ? Brushes.White : Pal.Gray900, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
-        })).Grid(0, i + 1));
+        }).Grid(0, i + 1));
     }
 
     var top = new StackPanel();
-    top.Children.Add(((Control)new Border
+    top.Children.Add(new Border
     {
       BorderBrush = Pal.Line, BorderThickness = new Thickness(0, 0, 0, 1),
       Child = head,
-    }));
+    });
 
     // ---- all-day strip ----------------------------------------------------
     var allday = days.Select(d => shown.Where(e => e.AllDay && e.Start < Ms(d.AddDays(1)) && e.End > Ms(d)).ToList()).ToList();
     if (allday.Any(l => l.Count > 0))
     {
       var strip = new Grid { ColumnDefinitions = ColumnDefinitions.Parse(cols) };
-      strip.Children.Add(((Control)new TextBlock { Text = L.T("calendar.allDay"), FontSize = 10, Foreground = Pal.Gray400, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4) }).Grid(0, 0));
+      strip.Children.Add(new TextBlock { Text = L.T("calendar.allDay"), FontSize = 10, Foreground = Pal.Gray400, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4) }.Grid(0, 0));
       for (var i = 0; i < days.Count; i++)
       {
         var col = new StackPanel { Spacing = 2, Margin = new Thickness(2) };
         foreach (var e in allday[i]) col.Children.Add(Chip(e));
         strip.Children.Add(col.Grid(0, i + 1));
       }
-      top.Children.Add(((Control)new Border { BorderBrush = Pal.Line, BorderThickness = new Thickness(0, 0, 0, 1), Child = strip }));
+      top.Children.Add(new Border { BorderBrush = Pal.Line, BorderThickness = new Thickness(0, 0, 0, 1), Child = strip });
     }
 
     // A line every hour.
     var lines = new Grid { ColumnDefinitions = ColumnDefinitions.Parse(cols), Height = 24 * HourHeight };
     for (var h = 0; h < 24; h++)
     {
-      lines.Children.Add(((Control)new TextBlock
+      lines.Children.Add(new TextBlock
       {
         // Each label is lifted 7 px so it sits centred on its line; midnight has no label because
         // it would be cut off at the top.
         Text = h == 0 ? "" : L.Time(DateTime.Today.AddHours(h)),
         FontSize = 10, Foreground = Pal.Gray400, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
         Margin = new Thickness(0, h * HourHeight - 7, 6, 0),
-      }));
-      lines.Children.Add(((Control)new Border { Height = 1, Background = Pal.Gray100, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, h * HourHeight, 0, 0) })
+      });
+      lines.Children.Add(new Border { Height = 1, Background = Pal.Gray100, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, h * HourHeight, 0, 0) }
         .Grid(0, 1, columnSpan: days.Count));
     }
 
@@ -869,7 +869,7 @@ public class CalendarView : UserControl
     {
       var d = days[i];
       var col = new Panel { Background = Brushes.Transparent };
-      col.Children.Add(((Control)new Border { Width = 1, Background = Pal.Gray100, HorizontalAlignment = HorizontalAlignment.Left }));
+      col.Children.Add(new Border { Width = 1, Background = Pal.Gray100, HorizontalAlignment = HorizontalAlignment.Left });
       // Double-click an empty slot: create at that half hour. The time is the
       // y position, so there's no coordinate math to get wrong.
       col.DoubleTapped += async (_, de) =>
@@ -894,7 +894,7 @@ public class CalendarView : UserControl
       }
       // The now line is placed once when drawn and doesn't move until the next redraw.
       if (d == DateTime.Today) // the now line
-        col.Children.Add(((Control)new Border { Height = 2, Background = Brushes.Red, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, (DateTime.Now.Hour * 60 + DateTime.Now.Minute) / 60.0 * HourHeight, 0, 0) }));
+        col.Children.Add(new Border { Height = 2, Background = Brushes.Red, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, (DateTime.Now.Hour * 60 + DateTime.Now.Minute) / 60.0 * HourHeight, 0, 0) });
       lines.Children.Add(col.Grid(0, i + 1));
     }
 
