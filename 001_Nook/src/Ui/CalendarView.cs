@@ -901,7 +901,7 @@ public class CalendarView : UserControl
     // The grid has a fixed height, 24 hours at HourHeight each, and scrolls.
     var scroll = new ScrollViewer { Content = lines };
     // Opens at 08:00, not at midnight.
-    scroll.AttachedToVisualTree += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => scroll.Offset = new Vector(0, 8 * 48), Avalonia.Threading.DispatcherPriority.Background);
+    scroll.AttachedToVisualTree += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => scroll.Offset = new Vector(0, 8 * HourHeight), Avalonia.Threading.DispatcherPriority.Background);
 
     var page = new DockPanel();
     DockPanel.SetDock(top, Dock.Top);

@@ -88,7 +88,7 @@ public sealed class TimeOnlyField : UserControl
         bool sel = m == minutes;
         var b = new Button
         {
-            Height = 30, HorizontalAlignment = HorizontalAlignment.Stretch,
+            Height = Row, HorizontalAlignment = HorizontalAlignment.Stretch,
             Background = sel ? Pal.Accent : Brushes.Transparent,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             CornerRadius = new CornerRadius(9), BorderThickness = new Thickness(0),
