@@ -1308,7 +1308,7 @@ public partial class Store
                 if (m == null) return;
                 // Already showing it — our own send or an edit — so it doesn't count as new.
                 var pending = Messages.TryGetValue(m.ChannelId, out var held) && held.Any(x => x.Id == m.Id)
-                    || (m.ParentId is { } threadParent && Threads.TryGetValue(threadParent, out var held3) && held3.Any(x => x.Id == m.Id));
+                    || (m.ParentId is { } threadParent && Threads.TryGetValue(threadParent, out var heldReplies) && heldReplies.Any(x => x.Id == m.Id));
                 Upsert(m);
                 if (type == "message") StoppedTyping(m);
                 // Alerts only for new messages that are not call records and not our own. A bot

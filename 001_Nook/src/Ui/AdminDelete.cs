@@ -24,14 +24,14 @@ internal static class AdminDelete
         void ShowSecond()
         {
             var typed = new TextBox { PlaceholderText = w.Name };
-            var go2 = AdminUi.Primary(L.T("admin.delete.confirm")).With(b => b.HorizontalAlignment = HorizontalAlignment.Stretch);
-            go2.IsEnabled = false;
+            var confirm = AdminUi.Primary(L.T("admin.delete.confirm")).With(b => b.HorizontalAlignment = HorizontalAlignment.Stretch);
+            confirm.IsEnabled = false;
             // The confirm button is enabled only when the trimmed input equals the workspace name
             // exactly, with case and inner spacing compared as-is.
-            typed.TextChanged += (_, _) => go2.IsEnabled = (typed.Text ?? "").Trim() == w.Name;
-            go2.Click += async (_, _) => {
-                go2.IsEnabled = false;
-                go2.Content = L.T("admin.delete.deleting");
+            typed.TextChanged += (_, _) => confirm.IsEnabled = (typed.Text ?? "").Trim() == w.Name;
+            confirm.Click += async (_, _) => {
+                confirm.IsEnabled = false;
+                confirm.Content = L.T("admin.delete.deleting");
                 error.IsVisible = false;
                 try {
                     // The untrimmed typed text is what gets sent. The returned flag says whether
@@ -47,8 +47,8 @@ internal static class AdminDelete
                 } catch (Exception ex) {
                     error.Text = ex.Message;
                     error.IsVisible = true;
-                    go2.Content = L.T("admin.delete.confirm");
-                    go2.IsEnabled = true;
+                    confirm.Content = L.T("admin.delete.confirm");
+                    confirm.IsEnabled = true;
                 }
             };
             // The same cancel button moves into the second row. An Avalonia control can have only
@@ -59,7 +59,7 @@ internal static class AdminDelete
                 Children = { AdminUi.Text(L.T("modals.delete.typeToConfirm", ("name", w.Name)), 13, FontWeight.SemiBold, Pal.Gray800, wrap: true),
                     typed,
                     new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0),
-                        Children = { cancel, go2 } } }
+                        Children = { cancel, confirm } } }
             };
             typed.Focus();
         }

@@ -191,9 +191,9 @@ public static class TaskBits
         // name.
         if (files is { Length: > 0 }) return await Upload(store, files);
         if (await data.TryGetBitmapAsync() is not { } bmp) return null;
-        using var yes = bmp;
+        using var bitmap = bmp;
         byte[] png;
-        using (var ms = new MemoryStream()) { yes.Save(ms); png = ms.ToArray(); }
+        using (var ms = new MemoryStream()) { bitmap.Save(ms); png = ms.ToArray(); }
         // Unlike the other empty cases, an image that encodes to zero bytes throws, so the caller
         // can show the message.
         if (png.Length == 0) throw new Exception(L.T("app.composer.pasteEmpty"));
