@@ -140,7 +140,7 @@ public partial class MainView : UserControl
 		}
 	}
 
-#if MV6_UPDATE_ROW // A repeat of MainView.AccountMenu's UpdateRow, written against an Updater API (Apply, LaunchApply) that doesn't exist; MainView.AccountMenu's copy is built.
+#if UPDATER_APPLY_ROW // A repeat of MainView.AccountMenu's UpdateRow, written against an Updater API (Apply, LaunchApply) that doesn't exist; MainView.AccountMenu's copy is built.
 	/// The update row; shows download progress while applying.
 	Control? UpdateRow(Flyout? menu)
 	{
