@@ -20,7 +20,7 @@ public partial class MainView : UserControl
     private int newBelow;        // messages that arrived below the viewport
     private int? lastShownId;    // last message seen by PlaceChat
 
-    // Unread boundary (#12): the message where "new messages" starts,
+    // Unread boundary: the message where "new messages" starts,
     // captured when placing; drawn inline, not as a pill.
     private Control? unreadLine;
 
@@ -234,7 +234,7 @@ public partial class MainView : UserControl
         // Reaching the end, by hand or by the pill, clears the count before the pill is painted.
         if (ScrolledToEnd) newBelow = 0;
         // Only once placed: before the opened chat is positioned the pill
-        // would show for a list that hasn't been drawn yet (#12).
+        // would show for a list that hasn't been drawn yet.
         bool show = positioned && scroller.IsVisible && !ScrolledToEnd;
         pillBox.IsVisible = show;
         if (!show) return;
@@ -257,7 +257,7 @@ public partial class MainView : UserControl
     }
 
     // keepPosition = a refresh of the same channel, not a switch: the
-    // placement stays, nothing is scrolled (#29) and new arrivals get the pill.
+    // placement stays, nothing is scrolled and new arrivals get the pill.
     private void PlaceChat(bool keepPosition, bool fromOlder, bool wasAtEnd, int channelId)
     {
         var all = store.Messages.GetValueOrDefault(channelId);
