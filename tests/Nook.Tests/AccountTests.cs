@@ -6,7 +6,7 @@ using S = NookServer;
 
 namespace Nook.Tests;
 
-/// <summary>Issue 9: sign-in, account security, workspaces, onboarding, status and profile.</summary>
+/// <summary>Sign-in, account security, workspaces, onboarding, status and profile.</summary>
 [Collection("stub")]
 public class AccountTests(StubFixture stub)
 {

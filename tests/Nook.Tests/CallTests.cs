@@ -7,7 +7,7 @@ using S = NookServer;
 
 namespace Nook.Tests;
 
-/// <summary>Issue 10: calls (through the call page's own requests), Zoom and Google Meet on their stand-ins.</summary>
+/// <summary>Calls (through the call page's own requests), Zoom and Google Meet on their stand-ins.</summary>
 [Collection("stub")]
 public class CallTests(StubFixture stub)
 {

@@ -6,7 +6,7 @@ using S = NookServer;
 
 namespace Nook.Tests;
 
-/// <summary>Issue 11: the Lark import, GIFs and the updater against their stand-ins.</summary>
+/// <summary>The Lark import, GIFs and the updater against their stand-ins.</summary>
 [Collection("stub")]
 public class ImportTests(StubFixture stub)
 {

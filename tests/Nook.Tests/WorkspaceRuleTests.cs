@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Nook.Tests;
 
-/// <summary>Issue 16: off-work notes, the import notice, closing a workspace, the public join page and the accounts' dates.</summary>
+/// <summary>Off-work notes, the import notice, closing a workspace, the public join page and the accounts' dates.</summary>
 [Collection("stub")]
 public class WorkspaceRuleTests(StubFixture stub)
 {
