@@ -25,7 +25,7 @@ public static partial class WorkspaceAdmin
         TextBox desc, rules;
         Panel _body;
 
-#if WA_JOIN_LINK // repeats InvitePeople's join link and invite list (Invite.Kind exists nowhere); nothing starts it
+#if JOIN_LINK // repeats InvitePeople's join link and invite list (Invite.Kind exists nowhere); nothing starts it
         /// <summary>
         /// Rebuilds both the join-link row and the open-invite list from one fetch of all invites.
         /// Every button here calls this again after its action, so the screen always shows a fresh

@@ -16,7 +16,7 @@ namespace Nook.Ui;
 /// and when the desk opens.</summary>
 public static partial class WorkspaceAdmin
 {
-#if WA3_PAGE
+#if GENERAL_PAGE
     sealed partial class Page : StackPanel
 #else
     sealed partial class Page
@@ -24,11 +24,11 @@ public static partial class WorkspaceAdmin
     {
         TextBox name;
         TextBlock note;
-#if WA3_PAGE
+#if GENERAL_PAGE
         readonly HoursEditor hours = new();
 #endif
         string accent, sidebar;
-#if WA3_PAGE
+#if GENERAL_PAGE
         readonly Image logo;
 #endif
         TextBox slug;
@@ -38,7 +38,7 @@ public static partial class WorkspaceAdmin
         int check;
         readonly bool admin;
 
-#if WA3_PAGE // the General page as a Page : StackPanel of its own, on members that exist nowhere (Brush, Caption, Theme.Current, HoursEditor, Me(), RemoveButton, Shell, OkEnvelope); GeneralRows is built
+#if GENERAL_PAGE // the General page as a Page : StackPanel of its own, on members that exist nowhere (Brush, Caption, Theme.Current, HoursEditor, Me(), RemoveButton, Shell, OkEnvelope); GeneralRows is built
         public Page()
         {
             Spacing = 14;
@@ -109,7 +109,7 @@ public static partial class WorkspaceAdmin
             var logoButtons = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
             logoButtons.Children.Add(pick);
             logoButtons.Children.Add(remove);
-#if WA3_PAGE
+#if GENERAL_PAGE
             Children.Add(logoButtons);
             // Both logo handlers above report into this note, and so do Save, SaveSlug, the member
             // rows and delete.
@@ -252,7 +252,7 @@ public static partial class WorkspaceAdmin
         Button Button(string title, EventHandler<RoutedEventArgs> click) { var b = Btn(title, "secondary"); b.Click += click; return b; }
 #endif
 
-#if WA3_PAGE
+#if GENERAL_PAGE
 
         void AddSwatches()
         {
@@ -305,7 +305,7 @@ public static partial class WorkspaceAdmin
             {
                 store.SetWorkspace((await store.Api.Patch<WorkspaceEnvelope>(
                     "/workspace", new { name = name.Text.Trim(), accent, sidebarTheme = sidebar }, Wid)).Workspace);
-#if WA3_PAGE
+#if GENERAL_PAGE
                 if (admin)
                 {
                     // Null means hours are switched off. Hours are written only when they differ

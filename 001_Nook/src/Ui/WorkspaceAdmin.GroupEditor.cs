@@ -201,7 +201,7 @@ public static partial class WorkspaceAdmin
             Children = { new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Pal.Gray700 }, c }
         };
 
-#if WA2_BOTS_AS_USERS // bots as users: Bots/Emoji/BotBody repeat WorkspaceAdmin.6/.7 on a Store API that exists nowhere (CreateBot, ApiCall, WorkspaceUsers, Upload(bytes), Emojis)
+#if BOTS_AS_USERS // bots as users: Bots/Emoji/BotBody repeat WorkspaceAdmin.BotsEmoji/.EmojiForm on a Store API that exists nowhere (CreateBot, ApiCall, WorkspaceUsers, Upload(bytes), Emojis)
         /// <summary>The Bots card: the workspace's bots, with a way to add one, upload its icon, or remove it.</summary>
         IEnumerable<Control> Bots()
         {

@@ -75,7 +75,7 @@ public static partial class WorkspaceAdmin
 
             yield return new TextBlock { Text = L.T("app.workspace.planOnWeb"), FontSize = 13, Foreground = Pal.Gray500, TextWrapping = TextWrapping.Wrap };
 
-#if WA9_IMPORT // App.LoadWhatsApp and Api.ImportChats exist nowhere
+#if WHATSAPP_IMPORT // App.LoadWhatsApp and Api.ImportChats exist nowhere
             var import = Btn(L.T("modals.workspace.importButton"), "secondary");
             import.Click += async (_, _) => await App.LoadWhatsApp(async raw =>
             {
@@ -132,7 +132,7 @@ public static partial class WorkspaceAdmin
             cancel.Click += (_, _) => win.Close();
             var submit = Btn(L.T("settings.saveChanges"), "primary");
             submit.Click += async (_, _) => await Save();
-#if WA9_SETTINGS // Api.UpdateWorkspaceSettings/SetConfig/Json, AppPaths, App.* exist nowhere; Save (WorkspaceAdmin.3) patches /workspace
+#if WORKSPACE_SETTINGS_SAVE // Api.UpdateWorkspaceSettings/SetConfig/Json, AppPaths, App.* exist nowhere; Save (WorkspaceAdmin.GeneralSave) patches /workspace
             submit.Click += async (_, _) =>
             {
                 SetBusy(submit, true);
@@ -176,7 +176,7 @@ public static partial class WorkspaceAdmin
             yield return note;
         }
 
-#if WA9_INVITE_ROWS // repeats Admin.People's Invites() on an API that exists nowhere (Api.Json, /api/workspace/open-invites, OpenInvites, JoinLink, App.*)
+#if OPEN_INVITE_ROWS // repeats Admin.People's Invites() on an API that exists nowhere (Api.Json, /api/workspace/open-invites, OpenInvites, JoinLink, App.*)
         /* ---------- page: invite someone ---------- */
 
         private IEnumerable<Control> InviteRows()

@@ -109,7 +109,7 @@ public static partial class WorkspaceAdmin
             Show();
         }
 
-#if WA5_GROUP_EDITOR // repeats WorkspaceAdmin.2's GroupEditor, on fields (w, g, handle, members, list…) that editor keeps as its own locals
+#if GROUP_EDITOR_COPY // repeats WorkspaceAdmin.GroupEditor's GroupEditor, on fields (w, g, handle, members, list…) that editor keeps as its own locals
         private CheckBox PersonRow(User u)
         {
             var box = new CheckBox { IsChecked = members.Contains(u.Id) };
@@ -218,7 +218,7 @@ public static partial class WorkspaceAdmin
             return string.Join(" · ", parts);
         }
 
-#if WA5_ORG_BOTS // repeats WorkspaceAdmin.6's AddBot against /organisations/{org}/bots, Store.Organisation/SetBots/Secrets exist nowhere
+#if ORG_BOTS // repeats WorkspaceAdmin.BotsEmoji's AddBot against /organisations/{org}/bots, Store.Organisation/SetBots/Secrets exist nowhere
         private async void AddBot(object? _, RoutedEventArgs __)
         {
             try
