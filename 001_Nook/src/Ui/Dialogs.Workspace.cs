@@ -15,7 +15,7 @@ public static partial class WorkspaceAdmin
 {
     private sealed partial class Page
     {
-        // The public join page's state, drawn by Show and saved by WorkspaceAdmin.5; PublicLink
+        // The public join page's state, drawn by Show and saved by WorkspaceAdmin.PublicJoin; PublicLink
         // makes the controls afresh on each visit.
         PublicJoin? cfg;
         bool busy;

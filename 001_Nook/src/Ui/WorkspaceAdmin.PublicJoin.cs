@@ -192,7 +192,7 @@ public static partial class WorkspaceAdmin
         }
 #endif
 
-        // The bots tab's state; the controls are in WorkspaceAdmin.6.
+        // The bots tab's state; the controls are in WorkspaceAdmin.BotsEmoji.
         StackPanel shown;
         readonly StackPanel icons = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
 
