@@ -95,9 +95,9 @@ public static partial class WorkspaceAdmin
             if (Uri.TryCreate(link, UriKind.Absolute, out var uri)) _ = owner.Launcher.LaunchUriAsync(uri);
         }
 
-        private void Choose(string vv)
+        private void Choose(string picked)
         {
-            role = vv;
+            role = picked;
             Show();
         }
 
