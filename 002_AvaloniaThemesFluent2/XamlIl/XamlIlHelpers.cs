@@ -12,10 +12,10 @@ public static class XamlIlHelpers
     private static IPropertyInfo? s_controlThemeBasedOn;
 
     /// <summary>Setter.Value.</summary>
-    public static IPropertyInfo ca() => s_setterValue ??= new ClrPropertyInfo("Value",
+    public static IPropertyInfo SetterValuePropertyInfo() => s_setterValue ??= new ClrPropertyInfo("Value",
         o => ((Setter)o).Value, (o, v) => ((Setter)o).Value = v, typeof(object));
 
     /// <summary>ControlTheme.BasedOn.</summary>
-    public static IPropertyInfo cd() => s_controlThemeBasedOn ??= new ClrPropertyInfo("BasedOn",
+    public static IPropertyInfo ControlThemeBasedOnPropertyInfo() => s_controlThemeBasedOn ??= new ClrPropertyInfo("BasedOn",
         o => ((ControlTheme)o).BasedOn, (o, v) => ((ControlTheme)o).BasedOn = (ControlTheme?)v, typeof(ControlTheme));
 }

@@ -65,7 +65,7 @@ namespace Avalonia.Themes.Fluent2
                 // The static resource is looked up once, when the theme is built. A theme that
                 // omits "ComboBoxItemPillHeight" fails here instead of at layout time.
                 context.ProvideTargetProperty = XamlIlHelpers
-                    .ca();
+                    .SetterValuePropertyInfo();
                 // ProvideValue runs while the setter is the innermost parent and
                 // ProvideTargetProperty is set, so the lookup sees this setter as its target.
                 // Clearing the property and popping the parent straight after keeps that state
@@ -85,7 +85,7 @@ namespace Avalonia.Themes.Fluent2
                     new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension(
                         (object)"ComboBoxItemPillWidth");
                 context.ProvideTargetProperty = XamlIlHelpers
-                    .ca();
+                    .SetterValuePropertyInfo();
                 var width = widthResource.ProvideValue(context);
                 context.ProvideTargetProperty = null;
                 widthSetter.Value = (global::System
@@ -104,7 +104,7 @@ namespace Avalonia.Themes.Fluent2
                     new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension(
                         (object)"ComboBoxItemPillFill");
                 context.ProvideTargetProperty = XamlIlHelpers
-                    .ca();
+                    .SetterValuePropertyInfo();
                 var fill = fillResource.ProvideValue(context);
                 context.ProvideTargetProperty = null;
                 fillSetter.Value =
@@ -123,7 +123,7 @@ namespace Avalonia.Themes.Fluent2
                     new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension(
                         (object)"ComboBoxItemPillCornerRadius");
                 context.ProvideTargetProperty = XamlIlHelpers
-                    .ca();
+                    .SetterValuePropertyInfo();
                 var radiusX = radiusXResource.ProvideValue(context);
                 context.ProvideTargetProperty = null;
                 radiusXSetter.Value = (global::System
@@ -139,7 +139,7 @@ namespace Avalonia.Themes.Fluent2
                     new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension(
                         (object)"ComboBoxItemPillCornerRadius");
                 context.ProvideTargetProperty = XamlIlHelpers
-                    .ca();
+                    .SetterValuePropertyInfo();
                 var radiusY = radiusYResource.ProvideValue(context);
                 context.ProvideTargetProperty = null;
                 radiusYSetter.Value = (global::System
@@ -183,7 +183,7 @@ namespace Avalonia.Themes.Fluent2
                 // The base theme must resolve to a ControlTheme. The cast below throws if the key
                 // holds any other type.
                 context.ProvideTargetProperty = XamlIlHelpers
-                    .cd();
+                    .ControlThemeBasedOnPropertyInfo();
                 var baseTheme = baseThemeResource.ProvideValue(context);
                 context.ProvideTargetProperty = null;
                 // BasedOn inherits every setter of the default item theme. This theme adds none of

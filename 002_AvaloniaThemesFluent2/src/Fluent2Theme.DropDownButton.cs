@@ -24,7 +24,7 @@ public partial class Fluent2Theme : Styles, IResourceNode
             var basedOnTarget = parent;
             var resourceExtension = new Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension((object)"DefaultDropDownButtonTheme");
             var serviceProvider = context;
-            context.ProvideTargetProperty = CompiledAvaloniaXaml.XamlIlHelpers.cd();
+            context.ProvideTargetProperty = CompiledAvaloniaXaml.XamlIlHelpers.ControlThemeBasedOnPropertyInfo();
             var resource = resourceExtension.ProvideValue((IServiceProvider?)serviceProvider);
             // Cleared right after use so later lookups on this shared context do not see a stale
             // target property.

@@ -27,7 +27,7 @@ public partial class Fluent2Theme : Avalonia.Styling.Styles, Avalonia.Controls.I
             // The target property must be set before ProvideValue so the extension can resolve
             // against it. It is reset to null right after so later extensions never see a stale
             // target.
-            context.ProvideTargetProperty = CompiledAvaloniaXaml.XamlIlHelpers.cd();
+            context.ProvideTargetProperty = CompiledAvaloniaXaml.XamlIlHelpers.ControlThemeBasedOnPropertyInfo();
             var basedOn = basedOnResource.ProvideValue(context);
             context.ProvideTargetProperty = null;
             // The cast throws if the resource named DefaultNavigationPageTheme resolves to
@@ -134,7 +134,7 @@ public partial class Fluent2Theme : Avalonia.Styling.Styles, Avalonia.Controls.I
             var backgroundResource = new Markup.Xaml.MarkupExtensions.DynamicResourceExtension("NavigationBarBackground");
             // The dynamic resource yields a binding rather than a brush, so the bar follows theme
             // changes to NavigationBarBackground at runtime.
-            context.ProvideTargetProperty = CompiledAvaloniaXaml.XamlIlHelpers.ca();
+            context.ProvideTargetProperty = CompiledAvaloniaXaml.XamlIlHelpers.SetterValuePropertyInfo();
             var background = (Data.BindingBase)backgroundResource.ProvideValue(context);
             context.ProvideTargetProperty = null;
             backgroundSetter.Value = background;

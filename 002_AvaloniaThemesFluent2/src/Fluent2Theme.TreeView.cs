@@ -162,7 +162,7 @@ namespace Avalonia.Themes.Fluent2
 				global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension widthResource = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension("TreeViewItemExpandCollapseChevronSize");
 				// The target property is set only for the duration of the resource lookup and
 				// cleared right after, so it cannot leak into a later lookup on the same context.
-				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.ca();
+				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.SetterValuePropertyInfo();
 				object width = widthResource.ProvideValue((global::System.IServiceProvider)context);
 				context.ProvideTargetProperty = null;
 				widthSetter.Value = width;
@@ -175,7 +175,7 @@ namespace Avalonia.Themes.Fluent2
 				// Width and height read the same size resource, so the toggle is always square
 				// whenever that resource is defined.
 				global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension heightResource = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension("TreeViewItemExpandCollapseChevronSize");
-				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.ca();
+				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.SetterValuePropertyInfo();
 				object height = heightResource.ProvideValue((global::System.IServiceProvider)context);
 				context.ProvideTargetProperty = null;
 				heightSetter.Value = height;
@@ -206,7 +206,7 @@ namespace Avalonia.Themes.Fluent2
 				context.PushParent(dataSetter);
 				dataSetter.Property = global::Avalonia.Controls.Shapes.Path.DataProperty;
 				global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension expandedData = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension("TreeViewItemExpandedChevronPathData");
-				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.ca();
+				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.SetterValuePropertyInfo();
 				object data = expandedData.ProvideValue((global::System.IServiceProvider)context);
 				context.ProvideTargetProperty = null;
 				dataSetter.Value = data;
@@ -274,7 +274,7 @@ namespace Avalonia.Themes.Fluent2
 				context.PushParent(theme);
 				theme.TargetType = typeof(global::Avalonia.Controls.TreeViewItem);
 				global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension baseTheme = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension("DefaultTreeViewItemTheme");
-				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.cd();
+				context.ProvideTargetProperty = global::CompiledAvaloniaXaml.XamlIlHelpers.ControlThemeBasedOnPropertyInfo();
 				object basedOn = baseTheme.ProvideValue((global::System.IServiceProvider)context);
 				context.ProvideTargetProperty = null;
 				// Every setter and template comes from the base theme, since this theme adds
