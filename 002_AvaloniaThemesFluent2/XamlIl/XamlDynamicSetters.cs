@@ -12,7 +12,7 @@ namespace CompiledAvaloniaXaml;
 public static class XamlDynamicSetters
 {
     /// <summary>SolidColorBrush.Color.</summary>
-    public static void fr(SolidColorBrush target, object? value)
+    public static void SetSolidColorBrushColor(SolidColorBrush target, object? value)
     {
         if (value is BindingBase binding)
             target.Bind(SolidColorBrush.ColorProperty, binding);
@@ -21,7 +21,7 @@ public static class XamlDynamicSetters
     }
 
     /// <summary>Path.Data at the given priority.</summary>
-    public static void gl(Path target, BindingPriority priority, object? value)
+    public static void SetPathData(Path target, BindingPriority priority, object? value)
     {
         if (value is BindingBase binding)
             target.Bind(Path.DataProperty, binding);

@@ -558,7 +558,7 @@ namespace Avalonia.Themes.Fluent2
                                 // later lookups through the same context don't see Color as their
                                 // target.
                                 sp.ProvideTargetProperty = null;
-                                global::CompiledAvaloniaXaml.XamlDynamicSetters.fr(target, value);
+                                global::CompiledAvaloniaXaml.XamlDynamicSetters.SetSolidColorBrushColor(target, value);
                             }
                         }
                     }

@@ -251,7 +251,7 @@ namespace Avalonia.Themes.Fluent2
 				// The collapsed arrow is set at Template priority, so the setter in the checked
 				// style can override it while the toggle is checked. When the toggle is unchecked
 				// again, the value falls back to this one.
-				global::CompiledAvaloniaXaml.XamlDynamicSetters.gl(path, global::Avalonia.Data.BindingPriority.Template, data);
+				global::CompiledAvaloniaXaml.XamlDynamicSetters.SetPathData(path, global::Avalonia.Data.BindingPriority.Template, data);
 				((global::Avalonia.AvaloniaObject)path).Bind(global::Avalonia.Controls.Shapes.Shape.FillProperty, new global::Avalonia.Data.TemplateBinding(global::Avalonia.Controls.Primitives.TemplatedControl.ForegroundProperty).ProvideValue());
 				((global::Avalonia.AvaloniaObject)path).SetValue<global::Avalonia.Media.Stretch>(global::Avalonia.Controls.Shapes.Shape.StretchProperty, global::Avalonia.Media.Stretch.Uniform, global::Avalonia.Data.BindingPriority.Template);
 				((global::Avalonia.AvaloniaObject)path).SetValue<global::Avalonia.Layout.HorizontalAlignment>(global::Avalonia.Layout.Layoutable.HorizontalAlignmentProperty, global::Avalonia.Layout.HorizontalAlignment.Center, global::Avalonia.Data.BindingPriority.Template);

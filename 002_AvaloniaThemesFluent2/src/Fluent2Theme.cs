@@ -107,9 +107,9 @@ namespace Avalonia.Themes.Fluent2 {
                 // goes into a Color property, not a brush property. It is cleared right after,
                 // before anything else runs on this context.
                 var extension=new StaticResourceExtension(@"HyperlinkVisitedColor");context.ProvideTargetProperty = SolidColorBrush.ColorProperty;var color=extension.ProvideValue((IServiceProvider)context);context.ProvideTargetProperty = null;
-                // The colour is passed to fr before PopParent, so the brush is still the current
-                // parent at that point.
-                CompiledAvaloniaXaml.XamlDynamicSetters.fr(brush,color);context.PopParent();
+                // The colour is passed to SetSolidColorBrushColor before PopParent, so the brush is
+                // still the current parent at that point.
+                CompiledAvaloniaXaml.XamlDynamicSetters.SetSolidColorBrushColor(brush,color);context.PopParent();
                 return brush;
             }
 			public static object Build_330(IServiceProvider e){
@@ -117,7 +117,7 @@ namespace Avalonia.Themes.Fluent2 {
                 // This is the same construction as Build_329: a separate brush built from
                 // HyperlinkVisitedColor. Editing one does not change the other.
                 var extension=new StaticResourceExtension(@"HyperlinkVisitedColor");context.ProvideTargetProperty = SolidColorBrush.ColorProperty;var color=extension.ProvideValue((IServiceProvider)context);context.ProvideTargetProperty = null;
-                CompiledAvaloniaXaml.XamlDynamicSetters.fr(brush,color);context.PopParent();
+                CompiledAvaloniaXaml.XamlDynamicSetters.SetSolidColorBrushColor(brush,color);context.PopParent();
                 return brush;
             }
 			public static object Build_331(IServiceProvider e){
@@ -127,7 +127,7 @@ namespace Avalonia.Themes.Fluent2 {
                 // scales on top of the colour's own alpha. A colour at alpha 255 shows at about
                 // 230, and one at alpha 128 at about 115. Opacity is set after the colour step and
                 // before PopParent.
-                CompiledAvaloniaXaml.XamlDynamicSetters.fr(brush,color);brush.Opacity=0.9;context.PopParent();
+                CompiledAvaloniaXaml.XamlDynamicSetters.SetSolidColorBrushColor(brush,color);brush.Opacity=0.9;context.PopParent();
                 return brush;
             }
 			public static object Build_332(IServiceProvider e){
