@@ -212,16 +212,16 @@ public static partial class WorkspaceAdmin
         /// </summary>
         void onNameTyped(object a, TextChangedEventArgs b)
         {
-            string n = emojiName.Text ?? "";
-            string n2 = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Take(System.Linq.Enumerable.Where(n.ToLowerInvariant(), (char ch) => {
+            string typed = emojiName.Text ?? "";
+            string cleaned = new string(typed.ToLowerInvariant().Where(ch => {
                 if (ch >= 'a' && ch <= 'z') { return true; }
                 if (char.IsDigit(ch)) { return true; }
                 return emojiChars.Contains(ch);
-            }), 32)));
+            }).Take(32).ToArray());
             // The text is only written back when it changed; writing it again triggers this
             // handler, and the second pass finds nothing to change, which ends the loop.
-            if (n2 != n) {
-                emojiName.Text = n2;
+            if (cleaned != typed) {
+                emojiName.Text = cleaned;
             }
         }
 
@@ -230,7 +230,7 @@ public static partial class WorkspaceAdmin
             countTitle.Text = L.T("app.workspace.emojiCount", ("count", store.CustomEmojis.Count));
             grid.Children.Clear();
             // Tiles are sorted by name so their order stays stable between redraws.
-            foreach (var k in System.Linq.Enumerable.OrderBy(store.CustomEmojis.Keys, (string k) => k))
+            foreach (var k in store.CustomEmojis.Keys.OrderBy(k => k))
             {
                 var x = new Button {
                     Content = Icons.Get("x", 10, Pal.Gray400, 3),

@@ -269,7 +269,7 @@ public static partial class WorkspaceAdmin
                 var b = new Button
                 {
                     Width = 30, Height = 30, Padding = new Thickness(0), CornerRadius = new CornerRadius(15),
-                    Background = Brush(cc), BorderBrush = Brush(Nook.Core.L.T("common.divider", System.Array.Empty<ValueTuple<string, object>>())), BorderThickness = new Thickness(2),
+                    Background = Brush(cc), BorderBrush = Brush(Nook.Core.L.T("common.divider")), BorderThickness = new Thickness(2),
                 };
                 // Picking a swatch only changes the field here; the server gets it through Save.
                 b.Click += (_, _) => { this.accent = cc; _ = InApp(); };
@@ -285,7 +285,7 @@ public static partial class WorkspaceAdmin
                 var b = new Button
                 {
                     Width = 22, Height = 30, Padding = new Thickness(0), CornerRadius = new CornerRadius(8),
-                    Background = Brush(vv), BorderBrush = Brush(Nook.Core.L.T("common.divider", System.Array.Empty<ValueTuple<string, object>>())), BorderThickness = new Thickness(2),
+                    Background = Brush(vv), BorderBrush = Brush(Nook.Core.L.T("common.divider")), BorderThickness = new Thickness(2),
                 };
                 b.Click += (_, _) => { sidebar = vv; _ = InApp(); };
                 washes.Children.Add(b);
@@ -366,7 +366,7 @@ public static partial class WorkspaceAdmin
                 {
                     // The server's own reason is preferred; the generic "taken" text is used only
                     // when it gives none.
-                    problem.Text = result.Problem ?? Nook.Core.L.T("app.workspace.addressTaken", System.Array.Empty<ValueTuple<string, object>>());
+                    problem.Text = result.Problem ?? Nook.Core.L.T("app.workspace.addressTaken");
                     problem.IsVisible = true;
                 }
             }
