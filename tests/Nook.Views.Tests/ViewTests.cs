@@ -120,4 +120,27 @@ public class ViewTests
         Assert.Equal(["groups.title", "app.workspace.tab.customEmoji", "modals.leave.confirm"], Tabs(await SignedIn("ben@nook.test")));
         Assert.Equal(7, Tabs(await SignedIn("ada@nook.test")).Length);
     }
+
+    [AvaloniaFact]
+    public async Task TheJoinPageSaysWhyTheServerTurnedAResetOrSaveAway()
+    {
+        var window = await SignedIn("ada@nook.test");
+        await window.Store.UpdatePublicJoin(new { enabled = true });
+        _ = WorkspaceAdmin.Show((MainView)window.Content!, window.Store, "invites");
+        await Until(() => All<TextBlock>(window).Any(t => t.Text == L.T("publicJoin.reset")));
+        var ada = State.Workspace(window.Store.WorkspaceId!)!.Members.Single(m => m.Email == "ada@nook.test");
+        lock (State.Gate) ada.Role = "member";
+        // The page's note is the last line below its Save button.
+        TextBlock Note() => ((Panel)ButtonSaying(window, L.T("common.save")).Parent!).Children.OfType<TextBlock>().Last();
+        try
+        {
+            foreach (var button in new[] { "publicJoin.reset", "common.save" })
+            {
+                Click(ButtonSaying(window, L.T(button)));
+                await Until(() => Note() is { IsVisible: true, Text: "Only workspace admins can do that." });
+                Note().IsVisible = false;
+            }
+        }
+        finally { lock (State.Gate) ada.Role = "owner"; }
+    }
 }

@@ -164,8 +164,8 @@ public static partial class WorkspaceAdmin
             open2.Click += (_, _) => Open(link);
             var reset = Btn(L.T("publicJoin.reset"), "secondary");
             // Reset replaces cfg with the server's reply, so the new URL shows after the redraw.
-            // Unlike the invite buttons, its errors are not caught.
-            reset.Click += async (_, _) => { cfg = await store.ResetPublicJoin(); Show(); };
+            // A failure keeps the old cfg and shows the reason in the note; a success clears it.
+            reset.Click += async (_, _) => { try { cfg = await store.ResetPublicJoin(); note.IsVisible = false; } catch (Exception e) { Say(note, e.Message, true); } Show(); };
             var right = new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(8, 0, 0, 0),
@@ -252,8 +252,10 @@ public static partial class WorkspaceAdmin
                 // anyway.
                 if (!guestOk) return;
                 // Sends the picked channel ids as a list and null text boxes as "". The reply
-                // becomes the new cfg, so the view shows what the server stored.
-                cfg = await store.UpdatePublicJoin(new { role, channels = picked.ToList(), description = desc.Text ?? "", rules = rules.Text ?? "" });
+                // becomes the new cfg, so the view shows what the server stored. A failure keeps
+                // the edits on screen and shows the reason in the note; a success clears it.
+                try { cfg = await store.UpdatePublicJoin(new { role, channels = picked.ToList(), description = desc.Text ?? "", rules = rules.Text ?? "" }); note.IsVisible = false; }
+                catch (Exception e) { Say(note, e.Message, true); return; }
                 // The toggle is reloaded as well, since the saved config may change its state.
                 RenderPublicJoin();
                 Show();
