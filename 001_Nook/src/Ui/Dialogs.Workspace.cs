@@ -164,8 +164,8 @@ public static partial class WorkspaceAdmin
             open2.Click += (_, _) => Open(link);
             var reset = Btn(L.T("publicJoin.reset"), "secondary");
             // Reset replaces cfg with the server's reply, so the new URL shows after the redraw.
-            // A failure keeps the old cfg and shows the reason in the note; a success clears it.
-            reset.Click += async (_, _) => { try { cfg = await store.ResetPublicJoin(); note.IsVisible = false; } catch (Exception e) { Say(note, e.Message, true); } Show(); };
+            // Run keeps the old cfg on a failure and shows the reason in the note.
+            reset.Click += async (_, _) => { await Run(note, async () => cfg = await store.ResetPublicJoin()); Show(); };
             var right = new StackPanel
             {
                 Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(8, 0, 0, 0),
